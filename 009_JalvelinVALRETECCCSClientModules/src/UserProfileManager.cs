@@ -1,0 +1,199 @@
+using System.Xml.Serialization;
+using Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement;
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using Jalvelin.VALRETEC.CCS.Client.Common.AppInterfaces;
+
+namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
+{
+   public class UserProfileManager
+    {
+       private static UserProfileManager _instance;
+        private Users _userGroups { get; set; }
+       public static UserProfileManager Instance
+       {
+           get
+           {
+               if (_instance == null)
+               {
+                   _instance = new UserProfileManager();
+               }
+               return _instance;
+           }
+       }
+
+       public UserProfileManager()
+       {
+           _userGroups = new Users();
+       }
+      
+       
+       public delegate void OnLoadUsers(bool result);
+       public event OnLoadUsers OnLoadUsersEvent;
+       public void LoadUsers()
+       {
+           try
+           {
+               FileTransferObject obj = new FileTransferObject();
+               obj.Filename = "/user/users.xml";
+               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.PLA_LOADFILE, obj), OnLoadUsersCallback, this);
+               DeviceManager.Instance.Request(rc);
+           }
+           catch
+           {
+
+           }
+       }  
+      
+       private void OnLoadUsersCallback(RequestArguments ra, object obj, object token)
+       {
+           if (obj == null || (obj.GetType() != typeof(FileTransferObject)))
+           {
+               return;
+           }
+           FileTransferObject ftf = obj as FileTransferObject;
+           if(ftf.State == TransferState.FAIL)
+           {
+               if(OnLoadUsersEvent != null)
+               {
+                   OnLoadUsersEvent.Invoke(false);
+               }
+               return;
+           }
+           Users usr =  null;
+           if (ftf.State == TransferState.COMPLETE )
+           {
+               if(ftf.FileData != null )
+               {
+                   usr = UsersDeserialzer.Execute(ftf.FileData, ftf.FileSize);
+                   if (usr != null)
+                   {
+                       foreach (var k in usr.Groups)
+                       {
+                           foreach (var u in k.Users)
+                           {
+                               u.Group = k.Name;
+                           }
+                       }
+                   }
+               }
+           }else if(ftf.State == TransferState.NOT_READ)
+           { 
+           }
+           else
+           {
+               return;
+           }
+           lock (_userGroups)
+           { 
+               _userGroups = usr;
+               if (_userGroups == null)
+               {
+                   _userGroups = CreateDefaultUsers();
+                   SaveUsers();
+               }
+            }
+           if (OnLoadUsersEvent != null)
+           {
+               OnLoadUsersEvent.Invoke(true);
+           }
+       }
+       public delegate void OnSaveUsers(bool result);
+       public event OnSaveUsers OnSaveUsersEvent;
+       public void SaveUsers()
+       {
+           try
+           {
+               byte[] serializedData = null;
+               lock (_userGroups)
+               {
+                   if (_userGroups == null)
+                   {
+                       return; 
+                   }
+                   serializedData = UsersSerialzer.Execute(_userGroups);
+                   if (serializedData == null)
+                   {
+                       return;
+                   }
+               }
+               FileTransferObject obj = new FileTransferObject();
+               obj.Filename = "/user/users.xml";
+               obj.FileData = serializedData;
+               obj.FileSize = serializedData.Length;
+               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.PLA_SAVEFILE, obj), OnSaveUsersCallback, this);
+               DeviceManager.Instance.Request(rc);
+           }
+           catch
+           {
+           }
+       }
+       private void OnSaveUsersCallback(RequestArguments ra, object obj, object token)
+       {
+           if (obj == null || (obj.GetType() != typeof(FileTransferObject)))
+           {
+               return;
+           }
+           FileTransferObject ftf = obj as FileTransferObject;
+           if (ftf.State == TransferState.NOT_READ || ftf.State == TransferState.FAIL)
+           {
+               if (OnSaveUsersEvent != null)
+               {
+                   OnSaveUsersEvent.Invoke(false);
+               }
+               return;
+           }
+           if (ftf.State != TransferState.COMPLETE )
+           {
+               return;
+           }
+           if(OnSaveUsersEvent != null)
+           {
+               OnSaveUsersEvent.Invoke(true);
+           }
+       }
+
+       public UserProfile GetUser(string userName)
+       {
+           lock (_userGroups)
+           { 
+               foreach (var k in _userGroups.Groups)
+               {
+                   UserProfile user = k.Users.Where(u => u.Name.ToLowerInvariant() == userName.ToLowerInvariant()).FirstOrDefault();
+                   if (user != null)
+                   {
+                       return user; 
+                   }
+               }
+           }
+           return null; 
+       }
+       private Users CreateDefaultUsers()
+       {
+           //Create Administrator
+           Users users = new Users();
+           users.Groups = new List<XmlUserGroup>();
+           XmlUserGroup adminGroup= new XmlUserGroup();
+           adminGroup.Users = new List<UserProfile>();
+           adminGroup.Name = UserGroup.Administrator;
+           users.Groups.Add(adminGroup);
+           UserProfile adminUser = new UserProfile();
+           adminUser.Name = "Administrator";
+           adminUser.Password = "";
+           adminUser.Group = UserGroup.Administrator;
+           adminGroup.Users.Add(adminUser);
+           //Create Operator
+           XmlUserGroup operatorGroup = new XmlUserGroup();
+           operatorGroup.Users = new List<UserProfile>();
+           operatorGroup.Name = UserGroup.Operator;
+           users.Groups.Add(operatorGroup);
+           UserProfile operUser = new UserProfile();
+           operUser.Name = "Operator";
+           operUser.Password = "";
+           operUser.Group = UserGroup.Operator;
+           operatorGroup.Users.Add(operUser);
+           return users;
+       }
+    }
+}
