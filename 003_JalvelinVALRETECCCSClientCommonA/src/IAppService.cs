@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace Jalvelin.VALRETEC.CCS.Client.Common.AppInterfaces

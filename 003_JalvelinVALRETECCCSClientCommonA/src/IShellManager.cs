@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace Jalvelin.VALRETEC.CCS.Client.Common.AppInterfaces

@@ -8,10 +8,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Common.AppInterfaces
     /// </summary>
     public interface IVersionInformation
     {
-        IVersion UiVersion { get; }
-        IVersion RemoteUiVersion { get; }
-        IVersion ControllerVersion { get; }
-        IVersion DbVersion { get; }
+        IUiVersion UiVersion { get; }
+        IUiVersion RemoteUiVersion { get; }
+        IUiVersion ControllerVersion { get; }
+        IUiVersion DbVersion { get; }
 
         bool ShowBuild { get; }
         bool IsReady { get; }
