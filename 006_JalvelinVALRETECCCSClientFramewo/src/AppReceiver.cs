@@ -26,9 +26,30 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
         /// </summary>
         public bool Start(bool retry, string name)
         {
-            // Always returns false, so AppCommunicator.Initialize returns false before any sender
-            // is created.
+            // In retry mode the receiver listens under the name itself. Otherwise it listens as the
+            // first free of name_1 .. name_<MAX_RECEIVER_COUNT>, the names of the peer's sender pool,
+            // and its number becomes the instance id.
+            if (retry)
+            {
+                return Listen(name, OnMessageReceived);
+            }
+            for (int instanceId = 1; instanceId <= MAX_RECEIVER_COUNT; instanceId++)
+            {
+                if (Listen(String.Format("{0}_{1}", name, instanceId), OnMessageReceived))
+                {
+                    InstanceId = instanceId;
+                    return true;
+                }
+            }
             return false;
+        }
+
+        private void OnMessageReceived(object sender, System.Windows.Messaging.MessageReceivedEventArgs e)
+        {
+            if (OnReceiveReceiverMessage != null)
+            {
+                OnReceiveReceiverMessage(this, new AppCommunicator.AppCommunicationEventArgs(e.Message));
+            }
         }
         #endregion
     }

@@ -23,6 +23,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
             NGXShell        = 0x00000200
         }
 
+        // Local messaging names: the log server listens as ServerName, a client's command receiver
+        // as ClientName followed by its instance id.
+        public static readonly string ServerName = "LogServer";
+        public static readonly string ClientName = "LogClient_";
+
         // Parameter Keys
         public static class Command
         {

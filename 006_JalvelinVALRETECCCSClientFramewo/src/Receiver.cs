@@ -27,9 +27,25 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
         /// </summary>
         public bool Start()
         {
-            // Always returns false, so Log.Initialize stops right after this call and no sender is
-            // created.
+            // Listens as the first free name of LogClient_1 .. LogClient_<MAX_RECEIVER_COUNT>; its
+            // number becomes the instance id, which the log server sends its commands back to.
+            for (int instanceId = 1; instanceId <= MAX_RECEIVER_COUNT; instanceId++)
+            {
+                if (Listen(LogDictionary.ClientName + instanceId, OnMessageReceived))
+                {
+                    InstanceId = instanceId;
+                    return true;
+                }
+            }
             return false;
+        }
+
+        private void OnMessageReceived(object sender, System.Windows.Messaging.MessageReceivedEventArgs e)
+        {
+            if (ProcessLogCommand != null)
+            {
+                ProcessLogCommand(e.Message);
+            }
         }
         #endregion
     }

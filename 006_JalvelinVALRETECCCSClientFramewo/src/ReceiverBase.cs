@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Messaging;
 
 namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
 {
@@ -8,6 +9,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
         #region Fields
         //--------------------------------------------------------------
         protected string _webUri = "";
+
+        private LocalMessageReceiver _localReceiver;
         #endregion
 
         #region Properties
@@ -25,6 +28,27 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
         }
         #endregion
 
+        #region Listen
+        /// <summary>
+        /// Listens for messages under the given name; false when another receiver holds it.
+        /// </summary>
+        protected bool Listen(string receiverName, EventHandler<MessageReceivedEventArgs> onMessage)
+        {
+            LocalMessageReceiver receiver = new LocalMessageReceiver(receiverName);
+            receiver.MessageReceived += onMessage;
+            try
+            {
+                receiver.Listen();
+            }
+            catch (ListenFailedException)
+            {
+                return false;
+            }
+            _localReceiver = receiver;
+            return true;
+        }
+        #endregion
+
         #region Dispose
         /// <summary>
         /// Close connection
@@ -35,10 +59,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
         }
 
         /// <summary>
-        /// Performs no work at present. Derived classes that override Dispose can call it.
+        /// Stops listening. Derived classes that override Dispose can call it.
         /// </summary>
         protected void DisposeReceiver()
         {
+            if (_localReceiver != null)
+            {
+                _localReceiver.Dispose();
+                _localReceiver = null;
+            }
         }
         #endregion
     }
