@@ -88,9 +88,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 return;
             }
 
-            if (Log.CanWrite(LogDictionary.Category.SERVICE_AGENT))
+            if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
             {
-                Log.Write(LogDictionary.Category.SERVICE_AGENT, string.Format("CcsFtpAdapter:Request()-> Type [{0}] Uri [{1}]", rc.Argument.RequestType.ToString(), rc.Argument.Uri));
+                Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("CcsFtpAdapter:Request()-> Type [{0}] Uri [{1}]", rc.Argument.RequestType.ToString(), rc.Argument.Uri));
             }
 
             if (string.IsNullOrEmpty(rc.Argument.Uri))
@@ -237,9 +237,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                         SendResponse(rc, response, rc.UserToken);
                         // For connect and disconnect, only these states end the request. Any other
                         // state is passed to the caller while the request stays queued.
-                        if (response.State == TransferState.DONE_ERROR ||
-                            response.State == TransferState.CONNECTED ||
-                            response.State == TransferState.DISCONNECTED)
+                        if (response.State == TransferState.Error ||
+                            response.State == TransferState.Failed ||
+                            response.State == TransferState.Completed ||
+                            response.State == TransferState.Disconnected)
                         {
                             _requestMap.Remove(requestId);
                             _executingRequest = false;
@@ -270,14 +271,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     SendResponse(rc, reqArg, rc.UserToken);
                     // These states are final, so the entry is removed and the next request can
                     // run. Any other state is a progress report, and the entry stays.
-                    if (reqArg.State == TransferState.DONE_COMPLETED ||
-                        reqArg.State == TransferState.DONE_NULL ||
-                        reqArg.State == TransferState.DONE_ERROR)
+                    if (reqArg.State == TransferState.Ended ||
+                        reqArg.State == TransferState.NotRead ||
+                        reqArg.State == TransferState.Error ||
+                        reqArg.State == TransferState.Failed)
                     {
                         _requestMap.Remove(requestId);
                         _executingRequest = false;
                     }
-                    else if (reqArg.State == TransferState.DONE_CANCELED)
+                    else if (reqArg.State == TransferState.Cancelled)
                     {
                         // Removes the first queued entry whose user token matches by reference. If
                         // several requests share a token, that entry might not be this one.

@@ -677,8 +677,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 _transferRequestArgs.TransferMessage = "Failed to connect to server.";
 
                 // Send log to server 
-                if (Log.CanWrite(LogDictionary.Category.Ccs))
-                    Log.Write(LogDictionary.Category.Ccs, string.Format("Failed to connect to server: {0}:{1}", _uri, _port));
+                if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
+                    Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("Failed to connect to server: {0}:{1}", _uri, _port));
 
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);
@@ -796,8 +796,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 _transferRequestArgs.TransferMessage = "Failed to send request.";
                 // Send log to server 
-                if (Log.CanWrite(LogDictionary.Category.Ccs))
-                    Log.Write(LogDictionary.Category.Ccs, string.Format("Failed to send request to server: {0}:{1}", _uri, _port));
+                if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
+                    Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("Failed to send request to server: {0}:{1}", _uri, _port));
 
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);
@@ -816,8 +816,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             {
                 _transferRequestArgs.State = TransferState.Cancelled;
                 _transferRequestArgs.TransferMessage = "Send request cancelled";
-                if (Log.CanWrite(LogDictionary.Category.Ccs))
-                    Log.Write(LogDictionary.Category.Ccs, string.Format("send request to server: {0}:{1} cancelled", _uri, _port));
+                if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
+                    Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("send request to server: {0}:{1} cancelled", _uri, _port));
 
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);
@@ -954,8 +954,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             {
                 _transferRequestArgs.State = TransferState.Cancelled;
                 _transferRequestArgs.TransferMessage = "Data transfer cancelled";
-                if (Log.CanWrite(LogDictionary.Category.Ccs))
-                    Log.Write(LogDictionary.Category.Ccs, string.Format("Data transfer from server: {0}:{1} cancelled", _uri, _port));
+                if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
+                    Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("Data transfer from server: {0}:{1} cancelled", _uri, _port));
 
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);
@@ -984,8 +984,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 _transferRequestArgs.TransferMessage = "Failed to receive response.";
 
                 // Send log to server 
-                if (Log.CanWrite(LogDictionary.Category.Ccs))
-                    Log.Write(LogDictionary.Category.Ccs, string.Format("Failed to receive response from server: {0}:{1}", _uri, _port));
+                if (Log.CanWrite(LogDictionary.Category.CcsFtpAdapter))
+                    Log.Write(LogDictionary.Category.CcsFtpAdapter, string.Format("Failed to receive response from server: {0}:{1}", _uri, _port));
 
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);

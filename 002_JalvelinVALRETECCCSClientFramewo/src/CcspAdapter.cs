@@ -31,13 +31,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
                 _dataModel.DumpData(sb);
             }
-            Log.Write(LogDictionary.Category.Client, sb.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, sb.ToString());
         }
 
         public void Dump()
         {
             DumpData();
-            Log.Write(LogDictionary.Category.Client, _ccspClient.Dump());
+            Log.Write(LogDictionary.Category.CcspAdapter, _ccspClient.Dump());
             _systemDiscoveryHelper.Dump();
             _deviceDiscoveryHelper.Dump();
             _parameterTreeBuildHelper.Dump();
@@ -70,7 +70,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             _methodCallHelper = new CcspMethodCallHelper(_dataModel, _ccspClient, OnMethodCallCompleted);
 
             //register probe to allow runtime check of some information
-            Log.AddProbe(LogDictionary.Category.Client.ToString(), this);
+            Log.AddProbe(LogDictionary.Category.CcspAdapter.ToString(), this);
         }
 
         public IRequestSession CreateRequestSession(ResponseCallback2 callback, ResponseErrorCallback onError)
@@ -203,7 +203,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             if (device != null && device.QueryCompleted)   // return the existing device model if available
             {
                 // A completed device that is inactive is reported as null rather than as a device.
-                SendResponse(rc, device.State == DeviceState.Inactive ? null : device, rc.UserToken);
+                SendResponse(rc, device.State == DeviceState.InActive ? null : device, rc.UserToken);
             }
             else if (QueueRequest(rc))     // deferr the processing of request if its response not ready yet.
             {
@@ -226,7 +226,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (device.State == DeviceState.Inactive)
+            else if (device.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -261,7 +261,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (device.State == DeviceState.Inactive)
+            else if (device.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -319,7 +319,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (device.State == DeviceState.Inactive)
+            else if (device.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -353,7 +353,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 {
                     SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
                 }
-                else if (device.State == DeviceState.Inactive)
+                else if (device.State == DeviceState.InActive)
                 {
                     SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
                 }
@@ -398,7 +398,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 {
                     SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
                 }
-                else if (device.State == DeviceState.Inactive)
+                else if (device.State == DeviceState.InActive)
                 {
                     SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
                 }
@@ -435,7 +435,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (device.State == DeviceState.Inactive)
+            else if (device.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -471,7 +471,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (device.State == DeviceState.Inactive)
+            else if (device.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -511,7 +511,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (deviceModel.State == DeviceState.Inactive)
+            else if (deviceModel.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -569,7 +569,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceNotFound), rc.UserToken);
             }
-            else if (deviceModel.State == DeviceState.Inactive)
+            else if (deviceModel.State == DeviceState.InActive)
             {
                 SendResponse(rc, new CcspError(ErrorMessage.DeviceInactive), rc.UserToken);
             }
@@ -831,9 +831,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 propType = CcspDictionary.StrToProp(propertyName);
             }
 
-            if (Log.CanWrite(LogDictionary.Category.Client))
+            if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
             {
-                Log.Write(LogDictionary.Category.Client, string.Format("Assign()-> Uri = [{0}], Value = [{1}]", uri, value.ToString()));
+                Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Assign()-> Uri = [{0}], Value = [{1}]", uri, value.ToString()));
             }
             string[] uriArray = CcspUriParser.ToArray(uri);
             CmdType cmdType = isRelativeValueChange ? CmdType.Adjust : CmdType.Assign;
@@ -877,7 +877,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             ObjectIdTree sysTree = _dataModel.Retrieve<ObjectIdTree>(string.Empty);
             if (sysTree == null)
             {
-                Log.Write(LogDictionary.Category.Client, "QuerySubtreeTopology()-> : 1 System tree is null");
+                Log.Write(LogDictionary.Category.CcspAdapter, "QuerySubtreeTopology()-> : 1 System tree is null");
                 return false;
             }
 
@@ -982,7 +982,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
                 else
                 {
-                    if (device.State == DeviceState.Inactive)
+                    if (device.State == DeviceState.InActive)
                     {
                         tree.Remove(deviceQuery.AbsoluteObjectId);
                     }
@@ -1004,7 +1004,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             // existing tree on the dispatcher and answers nobody.
             if (tree.Root.AbsoluteObjectId.Length == 1)
             {
-                _dataModel.Update(uri, tree);
+                _dataModel.Update<ObjectIdTree>(uri, tree);
                 IObjectIdTree sysTree = _dataModel.Retrieve<ObjectIdTree>(string.Empty);
                 SendResponse(RequestType.SystemTopology, uri, sysTree);
             }
@@ -1127,7 +1127,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 ObjectIdTree sysTree = _dataModel.Retrieve<ObjectIdTree>(string.Empty);
                 if (sysTree == null)
                 {
-                    Log.Write(LogDictionary.Category.Client, "UpdatePropertyInformation()-> : 1 System tree is null");
+                    Log.Write(LogDictionary.Category.CcspAdapter, "UpdatePropertyInformation()-> : 1 System tree is null");
                     return;
                 }
 
@@ -1155,7 +1155,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             else
             {
                 DeviceState deviceState;
-                if (properties.TryGetValue<DeviceState>(BindingDictionary.Device.State, out deviceState) && deviceState == DeviceState.Inactive)
+                if (properties.TryGetValue<DeviceState>(BindingDictionary.Device.State, out deviceState) && deviceState == DeviceState.InActive)
                 {
                     // The top level object (1.0.0) becoming inactive means the server is inactive.
                     if (oidArr.Length == 3 && oidArr[0] == 1 && oidArr[1] == 0 && oidArr[2] == 0)
@@ -1166,7 +1166,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     ObjectIdTree sysTree = _dataModel.Retrieve<ObjectIdTree>(string.Empty);
                     if (sysTree == null)
                     {
-                        Log.Write(LogDictionary.Category.Client, "UpdatePropertyInformation()-> : 2 System tree is null");
+                        Log.Write(LogDictionary.Category.CcspAdapter, "UpdatePropertyInformation()-> : 2 System tree is null");
                         return;
                     }
 
@@ -1177,7 +1177,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         {
                             sysTree.Remove(oidArr);
                             PropertyDictionary prop = new PropertyDictionary();
-                            prop.Add(BindingDictionary.Device.State, DeviceState.Inactive);
+                            prop.Add(BindingDictionary.Device.State, DeviceState.InActive);
                             ProcessInactiveTree(deviceTreeNode, prop);
                             _pendingDeleteObjectIdTreeNode.Remove(oidArr);
                         }
@@ -1200,9 +1200,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     // value and is judged by IsActiveState.
                     if (IsActiveState(deviceState))
                     {
-                        if (Log.CanWrite(LogDictionary.Category.Client))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
-                            Log.Write(LogDictionary.Category.Client, string.Format("CcspAdapter:UpdatePropertyInformation()-> Detect device uri = <{0}> becomes active", uri));
+                            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAdapter:UpdatePropertyInformation()-> Detect device uri = <{0}> becomes active", uri));
                         }
                         _deviceDiscoveryHelper.Execute(uri);
                     }
@@ -1213,9 +1213,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 // runs after the pending deleteAction rather than before it.
                 if (!IsActiveState(device.State) && IsActiveState(deviceState) && _pendingDeleteObjectIdTreeNode.Contains(oidArr))
                 {
-                    if (Log.CanWrite(LogDictionary.Category.Client)) 
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter)) 
                     {
-                        Log.Write(LogDictionary.Category.Client, string.Format("CcspAdapter:UpdatePropertyInformation()-> Detect device uri = <{0}> becomes active from inactive and deleting is still in progress.", uri));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAdapter:UpdatePropertyInformation()-> Detect device uri = <{0}> becomes active from inactive and deleting is still in progress.", uri));
                     }
                     Action discoverAction = delegate
                     {
@@ -1228,7 +1228,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 if (uri == device.Uri)
                 {
                     _deviceDiscoveryHelper.Update(uri, properties);
-                    _dataModel.Update(uri, properties);
+                    _dataModel.Update<Ccsp.Devices.Device>(uri, properties);
                     return;
                 }
 
@@ -1329,9 +1329,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                                                 table.AddPendingDeleteRowIdList(rowId);
                                                 break;
                                             default:
-                                                if (Log.CanWrite(LogDictionary.Category.Client))
+                                                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                                                 {
-                                                    Log.Write(LogDictionary.Category.Client, string.Format("CcspAdapter:UpdatePropertyInformation()-> Error: wrong table state<{0}> while deleting rowid<{1}> from uri<{2}>.", table.TableQueryStatus, rowId, uri));
+                                                    Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAdapter:UpdatePropertyInformation()-> Error: wrong table state<{0}> while deleting rowid<{1}> from uri<{2}>.", table.TableQueryStatus, rowId, uri));
                                                 }
                                                 break;
                                         }
@@ -1370,7 +1370,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     Ccsp.Alarms.Alarm alarm = _dataModel.Retrieve<Ccsp.Alarms.Alarm>(uri);
                     if (alarm == null)
                     {
-                        Log.Write(LogDictionary.Category.Client, string.Format("UpdatePropertyInformation() -> Error: Didn't find alarm-object {0}", uri));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("UpdatePropertyInformation() -> Error: Didn't find alarm-object {0}", uri));
                         return;
                     }
 
@@ -1410,13 +1410,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         properties.Add(BindingDictionary.Alarm.ReferenceParamUri, refParamName);
                     }
 
-                    _dataModel.Update(uri, properties);
+                    _dataModel.Update<Ccsp.Alarms.Alarm>(uri, properties);
                     if (alarm != null && _alarmMonitor.OnObjectChanged != null)
                     {
                         ObjectIdTree sysTree = _dataModel.Retrieve<ObjectIdTree>(string.Empty);
                         if (sysTree == null)
                         {
-                            Log.Write(LogDictionary.Category.Client, "UpdatePropertyInformation()-> : 3 System tree is null");
+                            Log.Write(LogDictionary.Category.CcspAdapter, "UpdatePropertyInformation()-> : 3 System tree is null");
                             return;
                         }
 
@@ -1437,12 +1437,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
         private bool IsActiveState(DeviceState state)
         {
-            if ((state == DeviceState.NoConnection) ||
-                (state == DeviceState.NoResponse) ||
-                (state == DeviceState.NotInSync) ||
-                (state == DeviceState.Spare) ||
-                (state == DeviceState.Redundant) ||
-                (state == DeviceState.InSync))
+            if ((state == DeviceState.Active) ||
+                (state == DeviceState.LocalActive) ||
+                (state == DeviceState.FailSafe) ||
+                (state == DeviceState.Activating) ||
+                (state == DeviceState.FailoverRequired) ||
+                (state == DeviceState.LoadingPreset))
             {
                 return true;
             }
@@ -1515,10 +1515,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         System.Threading.Thread.Sleep(250);
                         _dataModel.Update<Ccsp.Parameters.Parameter>(uri, properties);
 
-                        if (Log.CanWrite(LogDictionary.Category.Client))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
                             string msg = string.Format("Simulated XcStatus from Mute to Ready. Old-value: {0}, New-value: {1}.", oldValue, newValue);
-                            Log.Write(LogDictionary.Category.Client, msg);
+                            Log.Write(LogDictionary.Category.CcspAdapter, msg);
                         }
                         return true;
                     }

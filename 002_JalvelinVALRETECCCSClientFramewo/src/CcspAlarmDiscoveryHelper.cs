@@ -98,7 +98,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         }
       }
 
-      Log.Write(LogDictionary.Category.Trace, sb.ToString());
+      Log.Write(LogDictionary.Category.CcspAdapter, sb.ToString());
     }
 
     private int NewTransactionId(string uri)
@@ -157,9 +157,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       {
         if (_queryContextMap.TryGetValue(alarmUri, out qctx))
         {
-          if (Log.CanWrite(LogDictionary.Category.Trace))
+          if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
           {
-            Log.Write(LogDictionary.Category.Trace, string.Format("CcspAlarmDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", alarmUri));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", alarmUri));
           }
           return false;
         }
@@ -218,9 +218,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       {
         if (!_queryContextMap.TryGetValue(alarmUri, out qctx) || qctx == null)
         {
-          if (Log.CanWrite(LogDictionary.Category.Trace))
+          if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
           {
-            Log.Write(LogDictionary.Category.Trace, string.Format("CcspAlarmDiscoveryHelper:AlarmQueryResponseHandler()-> Failed to get query context for alarm uri [{0}]", alarmUri));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmDiscoveryHelper:AlarmQueryResponseHandler()-> Failed to get query context for alarm uri [{0}]", alarmUri));
           }
 
           NotifyError(alarmUri, new CcspError(ErrorMessage.NullQueryContext));

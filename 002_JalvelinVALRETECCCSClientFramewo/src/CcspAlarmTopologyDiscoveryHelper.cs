@@ -79,7 +79,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         }
       }
 
-      Log.Write(LogDictionary.Category.Trace, sb.ToString());
+      Log.Write(LogDictionary.Category.CcspAdapter, sb.ToString());
     }
 
     private int NewTransactionId(string uri)
@@ -134,9 +134,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       {
         if (_queryContextMap.TryGetValue(uri, out qctx))
         {
-          if (Log.CanWrite(LogDictionary.Category.Trace))
+          if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
           {
-            Log.Write(LogDictionary.Category.Trace, string.Format("CcspAlarmTopologyDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", uri));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmTopologyDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", uri));
           }
           return false;
         }
@@ -185,9 +185,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       {
         if (!_queryContextMap.TryGetValue(uri, out qctx) || qctx == null)
         {
-          if (Log.CanWrite(LogDictionary.Category.Trace))
+          if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
           {
-            Log.Write(LogDictionary.Category.Trace, string.Format("CcspAlarmTopologyDiscoveryHelper:AlarmTopologyResponseHandler()-> Failed to get query context [{0}]", uri));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmTopologyDiscoveryHelper:AlarmTopologyResponseHandler()-> Failed to get query context [{0}]", uri));
           }
 
           NotifyError(uri, new CcspError(ErrorMessage.NullQueryContext));
@@ -234,9 +234,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       }
       else
       {
-        if (Log.CanWrite(LogDictionary.Category.Trace))
+        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
         {
-          Log.Write(LogDictionary.Category.Trace, string.Format("CcspAlarmTopologyDiscoveryHelper:AlarmTopologyResponseHandler()-> Wrong uri format [{0}]", uri));
+          Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmTopologyDiscoveryHelper:AlarmTopologyResponseHandler()-> Wrong uri format [{0}]", uri));
         }
 
         NotifyError(uri, new CcspError(ErrorMessage.QueryUriWrongFormat));

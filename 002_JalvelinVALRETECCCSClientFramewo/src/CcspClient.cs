@@ -152,8 +152,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			string[] parts = uri[1].Split('.');
 			if (parts.Length == 0)
 			{
-				if (Log.CanWrite(LogDictionary.Category.Device))
-					Log.Write(LogDictionary.Category.Device, string.Format("CcspClient:Send()-> Invalide Uri = {0}", uri));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspClient:Send()-> Invalide Uri = {0}", uri));
 
 				return false;
 			}
@@ -255,13 +255,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				// deliberate shutdown raises no status change.
 				_canCloseAndNotify = false;
 
-				if (Log.CanWrite(LogDictionary.Category.Device))
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
 				{
 					// Quotes become apostrophes and CRLF becomes a literal \n, so each log entry
 					// stays on one line.
 					string message = ex.Message + ex.StackTrace;
 					message = message.Replace('"', '\'').Replace("\r\n", "\\n");
-					Log.Write(LogDictionary.Category.Device, string.Format("CcspClient:CloseAndNotify()-> Error: {0}", message));
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspClient:CloseAndNotify()-> Error: {0}", message));
 				}
 
 				try { _socket.Close(); }
@@ -293,8 +293,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			if (hostname == null || string.IsNullOrEmpty(hostname))
 				return;
 
-			if (Log.CanWrite(LogDictionary.Category.Device))
-				Log.Write(LogDictionary.Category.Device, "Keep-alive check");
+			if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+				Log.Write(LogDictionary.Category.CcspAdapter, "Keep-alive check");
 
 			// This builds the same host:dotted-id form that OnUpdate produces for replies.
 			string uri = hostname + ":1.0.0";
@@ -305,14 +305,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			// or logged.
 			if (Send(txnId, uriArray, CmdType.Query, PropType.DEVSTATE, null, OnKeepAliveResponseCallback))
 			{
-				if (Log.CanWrite(LogDictionary.Category.Device))
-					Log.Write(LogDictionary.Category.Device, string.Format("Keep-alive check sent. TxnId: {0}", txnId));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Keep-alive check sent. TxnId: {0}", txnId));
 			}
 		}
 		private void OnKeepAliveResponseCallback(string uri, PropertyDictionary properties, int transactionId)
 		{
-			if (Log.CanWrite(LogDictionary.Category.Device))
-				Log.Write(LogDictionary.Category.Device, string.Format("Keep-alive reponse. TxnId: {0}", transactionId));
+			if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+				Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Keep-alive reponse. TxnId: {0}", transactionId));
 		}
 
 		private void OnConnected(object sender, SocketAsyncEventArgs e)
@@ -452,7 +452,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			// Bit 0 set hides the object, bit 1 set enables it, bit 2 set makes it writable, bit 4
 			// requires a sync set, and bit 5 marks it noisy. For example, 0x06 gives visible,
 			// enabled and not read-only.
-			if (properties.TryGetValue(PropType.UIMVISIBILITY, out uimoutput) && uimoutput is int)
+			if (properties.TryGetValue(PropType.PARAMFLAGS, out uimoutput) && uimoutput is int)
 			{
 				int uim = (int)uimoutput;
 				dynamicProperties.Add(BindingDictionary.Parameter.IsVisible, (uim & 0x01) == 0);
@@ -461,7 +461,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				dynamicProperties.Add(BindingDictionary.Parameter.RequiresSyncSet, (uim & 0x10) != 0);
 				dynamicProperties.Add(BindingDictionary.Parameter.IsNoisy, (uim & 0x20) != 0);
 
-				properties.Remove(PropType.UIMVISIBILITY);
+				properties.Remove(PropType.PARAMFLAGS);
 			}
 
 			// Handle device state (convert state values to device states)
@@ -471,26 +471,26 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				// Values without a mapping, such as 8 or 12, add no state entry, but DEVSTATE is
 				// still removed.
 				if (state == 0)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Inactive);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.InActive);
 				else if (state == 9)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Marked);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.LoadingPreset);
 				else if (state == 11)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Routing);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.FailoverRequired);
 				else if (state == 10)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Releasing);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Activating);
 				else if (state == 1)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Available);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.LocalActive);
 				else if(state == 2 || state == 3 || state == 4 ||
 						state == 5 || state == 6)
 					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Active);
 				else if(state == 7)
-					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Unavailable);
+					dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.FailSafe);
 
 				properties.Remove(PropType.DEVSTATE);
 			}
 
             // Handle device state incase of CCSP state == 0
-            else if (properties.TryGetValue(PropType.STATE, out uimoutput) && uimoutput is int && ((int?)uimoutput).GetValueOrDefault() == 0)
+            else if (properties.TryGetValue(PropType.DEVSTATE, out uimoutput) && uimoutput is int && ((int?)uimoutput).GetValueOrDefault() == 0)
             {
                 dynamicProperties.Add(BindingDictionary.Device.State, DeviceState.Active);
             }
@@ -526,7 +526,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 if ((error = Utility.CheckForError(responseProperties)) != 0)
                 {
                     string temp = string.Format("TxnId({0}), Uri({1}), Received error({2})", td.Id, uri, error);
-                    Log.Write(LogDictionary.Category.Device, temp);
+                    Log.Write(LogDictionary.Category.CcspAdapter, temp);
                 }
 
                 lock (_ccspQueryResponseQueue)

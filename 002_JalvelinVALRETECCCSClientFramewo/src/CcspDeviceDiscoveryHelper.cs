@@ -91,7 +91,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 					str.AppendFormat("\n\tDevice-Uri: {0}", item.Key);
 				}
 			}
-			Log.Write(LogDictionary.Category.CCSP, str.ToString());
+			Log.Write(LogDictionary.Category.CcspAdapter, str.ToString());
 		}
 		private void RemoveQueryContext(string uri)
 		{
@@ -156,7 +156,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 		private void NotifyError(string uri, Exception error)
 		{
 			if (OnDeviceQueryError != null)
-				OnDeviceQueryError(uri, RequestType.Query, null, error);
+				OnDeviceQueryError(uri, RequestType.Device, null, error);
 		}
 		/// <summary>
 		/// Starts discovery for one URI. Returns false if a query for that URI is already running,
@@ -171,8 +171,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				//Check for duplicate execute call
 				if (_deviceUriToQueryContextMap.ContainsKey(uri))
 				{
-					if (Log.CanWrite(LogDictionary.Category.CCSP))
-						Log.Write(LogDictionary.Category.CCSP, string.Format("CcspDeviceDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", uri));
+					if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+						Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspDeviceDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", uri));
 
 					return false;
 				}
@@ -188,8 +188,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			if (!_ccspClient.Send(tc.TransactionId, ccspRoute, tc.Command, tc.Property, null,this.ResponseHandler))
 			{
 				RemoveQueryContext(uri);
-				if (Log.CanWrite(LogDictionary.Category.CCSP))
-					Log.Write(LogDictionary.Category.CCSP, string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send device properties query [{0}]", uri));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send device properties query [{0}]", uri));
 				return false;
 			}
 			return true;
@@ -213,8 +213,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			var tc = RemoveTransaction(transactionId);
 			if (tc == null)
 			{
-				if (Log.CanWrite(LogDictionary.Category.CCSP))
-					Log.Write(LogDictionary.Category.CCSP, string.Format("Error, transaction context not found. TxnId: {0}, Uri:{1}", transactionId, uri));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Error, transaction context not found. TxnId: {0}, Uri:{1}", transactionId, uri));
 				NotifyError(uri, new CcspError(ErrorMessage.NullQueryContext));
 				return;
 			}
@@ -224,8 +224,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			// rejected without touching the query context.
 			if (qc.Uri != uri)
 			{
-				if (Log.CanWrite(LogDictionary.Category.CCSP))
-					Log.Write(LogDictionary.Category.CCSP, string.Format("Error, query transaction and uri mismatch. TxnId: {0}, Received Uri:{1}, Expected Uri: {2}", transactionId, uri, qc.Uri));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Error, query transaction and uri mismatch. TxnId: {0}, Received Uri:{1}, Expected Uri: {2}", transactionId, uri, qc.Uri));
 				NotifyError(uri, new CcspError(ErrorMessage.QueryUriMismatch));
 				return;
 			}
@@ -239,7 +239,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				if (properties.TryGetValue<int>(PropType.OBJTYPE.ToString(), out oType))
 				{
 					//NOT A DEVICE
-					if (oType != (int)ObjType.DEV)
+					if (oType != (int)ObjType.Device)
 					{
 						//Remove query context
 						RemoveQueryContext(uri);
@@ -250,11 +250,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 					{
 						//IS a DEVICE
 						// check if OK to discover
-						DeviceState state = DeviceState.Inactive;
+						DeviceState state = DeviceState.InActive;
 						// If the state property is missing, the state stays Inactive and the
 						// device is rejected the same way as a reported inactive device.
 						properties.TryGetValue<DeviceState>(BindingDictionary.Device.State, out state);
-						if(state == DeviceState.Inactive)
+						if(state == DeviceState.InActive)
 						{
 							//Remove query context
 							RemoveQueryContext(uri);
@@ -279,8 +279,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 								{
 									//Something went wrong, continue gracefully
 									RemoveTransaction(tcFeatures.TransactionId);
-									if (Log.CanWrite(LogDictionary.Category.CCSP))
-										Log.Write(LogDictionary.Category.CCSP,string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send query device feature [{0}]", uri));
+									if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+										Log.Write(LogDictionary.Category.CcspAdapter,string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send query device feature [{0}]", uri));
 								}
 							}
 						}
@@ -290,8 +290,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 						{
 							//Something went wrong, continue gracefully
 							RemoveTransaction(tcInfo.TransactionId);
-							if (Log.CanWrite(LogDictionary.Category.CCSP))
-								Log.Write(LogDictionary.Category.CCSP,string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send query device info [{0}]", uri));
+							if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+								Log.Write(LogDictionary.Category.CcspAdapter,string.Format("CcspDeviceDiscoveryHelper:ResponseHandler()-> Fail to send query device info [{0}]", uri));
 						}
 					}
 				}

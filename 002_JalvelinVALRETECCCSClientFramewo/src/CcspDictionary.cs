@@ -20,36 +20,35 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         static CcspDictionary()
         {
             Add(PropType.CUSTOMNAME, BindingDictionary.Device.CustomName);
-            propToStr.Add(PropType.STATUS, BindingDictionary.Device.State);
-            propToStr.Add(PropType.HWVERSION, BindingDictionary.Device.Version);
-            propToStr.Add(PropType.FAMILYTYPE, BindingDictionary.Device.ProductFamily);
-            propToStr.Add(PropType.FAMILYID, BindingDictionary.Device.ProductId);
-            propToStr.Add(PropType.HWSERIALNUMBER, BindingDictionary.Device.SerialNumber);
-            propToStr.Add(PropType.HWLICENSE, BindingDictionary.Device.LicenseKey);
-            propToStr.Add(PropType.FAMILYPROFILE, BindingDictionary.Device.Options);
-            propToStr.Add(PropType.FWIMAGE, BindingDictionary.Device.FirmwareVersion);
-            propToStr.Add(PropType.BROWSEINFO, BindingDictionary.Device.DeviceInfo);
-            propToStr.Add(PropType.EVENTNOTIFY, BindingDictionary.Device.EventNotify);
-            propToStr.Add(PropType.PHYSICALCHANNELS, BindingDictionary.Device.ActiveChannels);
+            propToStr.Add(PropType.DEVSTATE, BindingDictionary.Device.State);
+            propToStr.Add(PropType.VERSION, BindingDictionary.Device.Version);
+            propToStr.Add(PropType.PRODUCTFAMILY, BindingDictionary.Device.ProductFamily);
+            propToStr.Add(PropType.PRODUCTID, BindingDictionary.Device.ProductId);
+            propToStr.Add(PropType.SERIALNUM, BindingDictionary.Device.SerialNumber);
+            propToStr.Add(PropType.LICENSEKEY, BindingDictionary.Device.LicenseKey);
+            propToStr.Add(PropType.OPTIONS, BindingDictionary.Device.Options);
+            propToStr.Add(PropType.DEVICE_INFO, BindingDictionary.Device.DeviceInfo);
+            propToStr.Add(PropType.EVENT_NOTIFY, BindingDictionary.Device.EventNotify);
+            propToStr.Add(PropType.ACTIVECHANNELS, BindingDictionary.Device.ActiveChannels);
 
             propToStr.Add(PropType.NAME, BindingDictionary.Parameter.Name);
             propToStr.Add(PropType.DESCRIPTION, BindingDictionary.Parameter.Description);
             propToStr.Add(PropType.INTVALUE, BindingDictionary.Parameter.Value);
             propToStr.Add(PropType.STRVALUE, BindingDictionary.Parameter.Value);
             
-            propToStr.Add(PropType.UNIT, BindingDictionary.ParameterRange.Units);
-            propToStr.Add(PropType.MIN, BindingDictionary.ParameterRange.Minimum);
-            propToStr.Add(PropType.MAX, BindingDictionary.ParameterRange.Maximum);
-            propToStr.Add(PropType.DECIMAL, BindingDictionary.ParameterRange.Decimal);
+            propToStr.Add(PropType.UNITS, BindingDictionary.ParameterRange.Units);
+            propToStr.Add(PropType.RANGELOW, BindingDictionary.ParameterRange.Minimum);
+            propToStr.Add(PropType.RANGEHIGH, BindingDictionary.ParameterRange.Maximum);
+            propToStr.Add(PropType.PRECISION, BindingDictionary.ParameterRange.Decimal);
 
-            propToStr.Add(PropType.ENUMENABLE, BindingDictionary.ParameterEnum.EnumEnable);
-            propToStr.Add(PropType.ENUMLABEL, BindingDictionary.ParameterEnum.EnumLabels);
+            propToStr.Add(PropType.ENUMENABLELIST, BindingDictionary.ParameterEnum.EnumEnable);
+            propToStr.Add(PropType.ENUMLABELS, BindingDictionary.ParameterEnum.EnumLabels);
 
-            propToStr.Add(PropType.KEYNAMES, BindingDictionary.ParameterTable.KeyNames);
-            propToStr.Add(PropType.KEYVALUES, BindingDictionary.ParameterTable.KeyValues);
-            propToStr.Add(PropType.MAXKEYS, BindingDictionary.ParameterTable.MaxTableEntries);
-            propToStr.Add(PropType.CHILD, BindingDictionary.ParameterTable.ChildTableIds);
-            propToStr.Add(PropType.PARENT, BindingDictionary.ParameterTable.ParentTableId);
+            propToStr.Add(PropType.KEY_NAMES, BindingDictionary.ParameterTable.KeyNames);
+            propToStr.Add(PropType.KEY_VALUES, BindingDictionary.ParameterTable.KeyValues);
+            propToStr.Add(PropType.MAX_TABLE_ENTRIES, BindingDictionary.ParameterTable.MaxTableEntries);
+            propToStr.Add(PropType.CHILD_TABLE_IDS, BindingDictionary.ParameterTable.ChildTableIds);
+            propToStr.Add(PropType.PARENT_TABLE_ID, BindingDictionary.ParameterTable.ParentTableId);
 
             Add(PropType.FACTORYRECALL_METHOD, BindingDictionary.Device.FactoryRecall);
 
@@ -61,12 +60,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             Add(PropType.EVENTPRIORITY, BindingDictionary.Alarm.Priority);
             Add(PropType.ALARMACK, BindingDictionary.Alarm.Acknowledge);
             Add(PropType.DISABLEALARM, BindingDictionary.Alarm.Disable);
-            propToStr.Add(PropType.ENABLESTATE, BindingDictionary.Alarm.Flags);
-            propToStr.Add(PropType.EVENTDATA, BindingDictionary.Alarm.Data);
+            propToStr.Add(PropType.ALARMFLAGS, BindingDictionary.Alarm.Flags);
+            propToStr.Add(PropType.ALARMDATA, BindingDictionary.Alarm.Data);
 
             Add(PropType.MUTEOBJECT, BindingDictionary.Alarm.Mute);
-            propToStr.Add(PropType.ISACTIVE, BindingDictionary.Alarm.Active);
-            propToStr.Add(PropType.ERRORCOUNT, BindingDictionary.Alarm.Count);
+            propToStr.Add(PropType.ALARMACTIVE, BindingDictionary.Alarm.Active);
+            propToStr.Add(PropType.ALARMCOUNT, BindingDictionary.Alarm.Count);
         }
 
         private static void Add(PropType prop, string str)

@@ -267,10 +267,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
             }
 
-            Log.Write(LogDictionary.Category.ccsp, sb.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, sb.ToString());
             foreach (string str in dbgList)
             {
-                Log.Write(LogDictionary.Category.ccsp, str);
+                Log.Write(LogDictionary.Category.CcspAdapter, str);
             }
         }
 
@@ -316,9 +316,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (String.IsNullOrEmpty(parameterUri))
             {
-                if (Log.CanWrite(LogDictionary.Category.ccsp))
+                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:Execute()-> Bad arguments Uri = [{0}]", parameterUri));
+                    Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:Execute()-> Bad arguments Uri = [{0}]", parameterUri));
                 }
                 return false;
             }
@@ -329,9 +329,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             {
                 if (_queryContextMap.ContainsKey(parameterUri))
                 {
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", parameterUri));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:Execute()-> Duplicate execute on Uri = [{0}]", parameterUri));
                     }
                     return false; 
                 }
@@ -366,9 +366,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (String.IsNullOrEmpty(parameterTableUri))
             {
-                if (Log.CanWrite(LogDictionary.Category.ccsp))
+                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:Execute()-> Bad arguments Uri = [{0}]", parameterTableUri));
+                    Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:Execute()-> Bad arguments Uri = [{0}]", parameterTableUri));
                 }
                 return false;
             }
@@ -380,18 +380,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 {
                     if (qc == null || !(qc.Parameter is ParameterTable))
                     {
-                        if (Log.CanWrite(LogDictionary.Category.ccsp))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
-                            Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTable()-> Invalid query context for Uri = [{0}]", parameterTableUri));
+                            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTable()-> Invalid query context for Uri = [{0}]", parameterTableUri));
                         }
                         return false;
                     }
                 }
                 else
                 {
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTable()-> Invalid parameter table = [{0}]", parameterTableUri));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTable()-> Invalid parameter table = [{0}]", parameterTableUri));
                     }
                     return false;
                 }
@@ -503,7 +503,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             ParameterTable pt = tqc.Parameter as ParameterTable;
 
             // Rows are only fetched after the header phase has moved the status past Initial.
-            if (pt.TableQueryStatus <= ParameterTable.QueryStatus.Initial)
+            if (pt.TableQueryStatus <= ParameterTable.QueryStatus.NotStarted)
             {
                 return false;
             }
@@ -515,9 +515,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 // A row that is already pending is not queried again.
                 if (tqc.TableRowQueryMap.ContainsKey(rowId))
                 {
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTableRow()-> ParameterTable [{0}] Row Query [{1}] exists", parameterTableUri, rowId));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ExecuteParameterTableRow()-> ParameterTable [{0}] Row Query [{1}] exists", parameterTableUri, rowId));
                     }
                     pt.TableQueryStatus = ParameterTable.QueryStatus.Complete;
                     return false;
@@ -590,7 +590,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         int objectType;
                         // Key cells also get the table's key names, the same as when they are
                         // first built.
-                        if (properties.TryGetValue(PropType.OBJTYPE.ToString(), out objectType) && objectType == (int)CcspObjectType.parameterTableKey)
+                        if (properties.TryGetValue(PropType.OBJTYPE.ToString(), out objectType) && objectType == (int)ObjType.KeyColumnElem)
                         {
                             ParameterTable table = tqc.Parameter as ParameterTable;
                             if (table.GetColumn(int.Parse(colId)) != null)
@@ -605,18 +605,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         return;
                     }
 
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ccsp,
+                        Log.Write(LogDictionary.Category.CcspAdapter,
                                 string.Format("CcspParameterDiscoveryHelper:Update()-> Receive property update notification while the parameter in the cell is not being queried yet. Uri = [{0}], Properties = [{1}]",
                                     uri, properties.ToString()));
                     }
                 }
                 else
                 {
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ccsp,
+                        Log.Write(LogDictionary.Category.CcspAdapter,
                                 string.Format("CcspParameterDiscoveryHelper:Update()-> Fail to find the cell. Uri = [{0}], Properties = [{1}]",
                                     uri, properties.ToString()));
                     }
@@ -632,7 +632,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (_OnParameterQueryError != null)
             {
-                _OnParameterQueryError(uri, RequestType.QUERY, null, err);
+                _OnParameterQueryError(uri, RequestType.Parameter, null, err);
             }
         }
 
@@ -677,11 +677,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 switch (objectType)
                 {
-                    case (int)CcspObjectType.parameterRange:
+                    case (int)ObjType.Integer:
                         cp = new ParameterRange();
                         bPutInCache = true;
                         break;
-                    case (int)CcspObjectType.parameterEnum:
+                    case (int)ObjType.Enum:
                         cp = new ParameterEnum();
                         // Without an ENUMREF, bPutInCache stays false and the parameter is only
                         // kept on its context.
@@ -736,8 +736,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             }
                         }
                         break;
-                    case (int)CcspObjectType.parameterString:
-                        if (prefCtrlType == ControlType.DynamicStringListControl || prefCtrlType == ControlType.DynamicStringListComboControl)
+                    case (int)ObjType.String:
+                        if (prefCtrlType == ControlType.DynamicStringListControl || prefCtrlType == ControlType.DynamicStringComboBox)
                         {
                             cp = new ParameterDynamicStringList();
                         }
@@ -747,7 +747,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         }
                         bPutInCache = true;
                         break;
-                    case (int)CcspObjectType.parameterTable:
+                    case (int)ObjType.ParamTable:
                         // The plain context is replaced by a TableQueryContext for the same
                         // device. Every table handler looks the URI up and casts with "as
                         // TableQueryContext", so they depend on this swap.
@@ -790,7 +790,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                                     }
                                     catch
                                     {
-                                        Log.Write(LogDictionary.Category.ccsp, "Wrong format for L2Gui hints - hidden columns");
+                                        Log.Write(LogDictionary.Category.CcspAdapter, "Wrong format for L2Gui hints - hidden columns");
                                     }
                                 }
                             }
@@ -815,7 +815,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 properties.Add(BindingDictionary.Parameter.PreferControlType, prefCtrlType);
 
-                if (prefCtrlType == ControlType.ComboTextLinkControl)
+                if (prefCtrlType == ControlType.HyperlinkButton)
                 {
                     string webLinkInfo = GetWebLinkInfo(hintCtrl, uri);
                     properties.Add(BindingDictionary.ParameterString.WebLinkInfo, webLinkInfo);
@@ -849,9 +849,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     }
                     catch (ArgumentException)
                     {
-                        if (Log.CanWrite(LogDictionary.Category.ccsp))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
-                            Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> IParameter Uri [{0}] exists", uri));
+                            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> IParameter Uri [{0}] exists", uri));
                         }
                     }
                     RemoveFromQueryContextMap(uri);
@@ -903,9 +903,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     EnumItems enums = _dataModel.Retrieve<EnumItems>(enumUri);
                     if (enums != null)
                     {
-                        if (Log.CanWrite(LogDictionary.Category.ccsp))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
-                            Log.Write(LogDictionary.Category.ccsp, string.Format("EnumResponseHandler: Enum is already cached in the device {0}", enumUri));
+                            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("EnumResponseHandler: Enum is already cached in the device {0}", enumUri));
                         }
                     }
                     else
@@ -928,9 +928,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             }
                             catch (ArgumentException)
                             {
-                                if (Log.CanWrite(LogDictionary.Category.ccsp))
+                                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                                 {
-                                    Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> Parameter Uri [{0}] exists", qc.Parameter.Uri));
+                                    Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> Parameter Uri [{0}] exists", qc.Parameter.Uri));
                                 }
                             }
                            
@@ -1003,9 +1003,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
             catch (ArgumentException)
             {
-                if (Log.CanWrite(LogDictionary.Category.ccsp))
+                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(LogDictionary.Category.ccsp, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> IParameter Uri [{0}] exists", paramUri));
+                    Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspParameterDiscoveryHelper:ResponseHandler()-> IParameter Uri [{0}] exists", paramUri));
                 }
             }
             
@@ -1183,7 +1183,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             string webLinkInfo = null;
 
-            if (prefCtrlType == ControlType.ComboTextLinkControl)
+            if (prefCtrlType == ControlType.HyperlinkButton)
             {
                 webLinkInfo = GetWebLinkInfo(hintCtrl, uri);
             }
@@ -1205,7 +1205,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             switch (objectType)
             {
-                case (int)CcspObjectType.parameterTableKeyColumn:
+                case (int)ObjType.KeyColumn:
                     ParameterTableKeyColumn keyCol = new ParameterTableKeyColumn();
                     if (parentTable.KeyNames.Length != 0)
                     {
@@ -1224,7 +1224,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     }
                     tqc.TableColumnOrderList.Add(new ParameterTableColumnZNumber {ZNumber = zOrderingNum, ColumnId = colId, Column = keyCol});
                     break;
-                case (int)CcspObjectType.parameterStringColumn:
+                case (int)ObjType.IntColumn:
                     string colName = "";
                     if (!properties.TryGetValue(BindingDictionary.Parameter.Name, out colName))
                     {
@@ -1247,7 +1247,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     }
                     tqc.TableColumnOrderList.Add(new ParameterTableColumnZNumber { ZNumber = zOrderingNum, ColumnId = colId, Column = stringCol });
                     break;
-                case (int)CcspObjectType.parameterStringList:
+                case (int)ObjType.StrColumn:
                     string colNameStr = "";
                     if (!properties.TryGetValue(BindingDictionary.Parameter.Name, out colNameStr))
                     {
@@ -1269,7 +1269,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     }
                     tqc.TableColumnOrderList.Add(new ParameterTableColumnZNumber { ZNumber = zOrderingNum, ColumnId = colId, Column = tableStringCol });
                     break;
-                case (int)CcspObjectType.parameterEnumColumn:
+                case (int)ObjType.EnumColumn:
                     ParameterTableEnumColumn enumCol = null;
                     string colNameEnm = "";
                     // An unnamed enum column is not added, but its enum reference is still tracked
@@ -1367,10 +1367,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     break;
                 default:
                     String dbgStr;
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
                         dbgStr = string.Format("TableColumnResponseHandler() -> Unprocessed Column: {0}, Object-Type: {1}", uri, objectType);
-                        Log.Write(LogDictionary.Category.ccsp, dbgStr);
+                        Log.Write(LogDictionary.Category.CcspAdapter, dbgStr);
                     }
                     break;
             }
@@ -1488,10 +1488,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 EnumItems enums = _dataModel.Retrieve<EnumItems>(enumRefColPair.Key);
                 if (enums == null)
                 {
-                    if (Log.CanWrite(LogDictionary.Category.ccsp))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
                         string s = string.Format("TableRowCollectionTopologyResponseHandler() -> Error: can't find enum {0}", enumRefColPair.Key);
-                        Log.Write(LogDictionary.Category.ccsp, s);
+                        Log.Write(LogDictionary.Category.CcspAdapter, s);
                     }
                     continue;
                 }
@@ -1620,7 +1620,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     ParameterTableColumn col = null;
                     switch (objectType)
                     {
-                        case (int)CcspObjectType.parameterRangeCell:
+                        case (int)ObjType.IntColumnElem:
                             param = new ParameterRange();
                             col = pt.GetColumn(colId);
                             if (col != null)
@@ -1636,7 +1636,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             tableRow._dbg_ValidParameterCount++;
 
                             break;
-                        case (int)CcspObjectType.parameterEnumCell:
+                        case (int)ObjType.EnumColumnElem:
                             param = new ParameterEnum();
                             col = pt.GetColumn(colId);
                             if (col != null)
@@ -1655,9 +1655,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             tableRow.UpdateRowValue(colId, param);
                             tableRow._dbg_ValidParameterCount++;
                             break;
-                        case (int)CcspObjectType.parameterStringCell:
+                        case (int)ObjType.StrColumnElem:
                             col = pt.GetColumn(colId);
-                            if (col != null && (col.PreferControlType == ControlType.DynamicStringListControl || col.PreferControlType == ControlType.DynamicStringListComboControl))
+                            if (col != null && (col.PreferControlType == ControlType.DynamicStringListControl || col.PreferControlType == ControlType.DynamicStringComboBox))
                             {
                                 param = new ParameterDynamicStringList();
                             }
@@ -1678,7 +1678,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             tableRow.UpdateRowValue(colId, param);
                             tableRow._dbg_ValidParameterCount++;
                             break;
-                        case (int)CcspObjectType.parameterTableKey:
+                        case (int)ObjType.KeyColumnElem:
                             param = new ParameterTableKey();
                             col = pt.GetColumn(colId);
                             if (col != null)
@@ -1692,10 +1692,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             break;
                         default:
                             String dbgStr;
-                            if (Log.CanWrite(LogDictionary.Category.ccsp))
+                            if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                             {
                                 dbgStr = string.Format("TableRowCellsResponseHandler() -> Unprocessed Column: {0}, Object-Type: {1}", uri, objectType);
-                                Log.Write(LogDictionary.Category.ccsp, dbgStr);
+                                Log.Write(LogDictionary.Category.CcspAdapter, dbgStr);
                             }
                             tableRow._dbg_InvalidParameterCount++;
                             break;
@@ -1751,27 +1751,27 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             if (string.Equals(upperStr, "EB"))
             {
-                return ControlType.EditBoxControl;
+                return ControlType.EditBox;
             }
 
             if (string.Equals(upperStr, "BT"))
             {
-                return ControlType.ButtonControl;
+                return ControlType.Button;
             }
 
             if (string.Equals(upperStr, "IP"))
             {
-                return ControlType.IpTextBoxControl;
+                return ControlType.IpEditBox;
             }
 
             if (string.Equals(upperStr, "PW"))
             {
-                return ControlType.PasswordControl;
+                return ControlType.PasswordBox;
             }
 
             if (upperStr.Contains("LNK"))
             {
-                return ControlType.ComboTextLinkControl;
+                return ControlType.HyperlinkButton;
             }
 
             if (upperStr.Contains("SA"))
@@ -1781,7 +1781,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             
             if (upperStr.Contains("SD"))
             {
-                return ControlType.DynamicStringListComboControl;
+                return ControlType.DynamicStringComboBox;
             }    
 
             return ControlType.None;

@@ -60,9 +60,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (value == null || String.IsNullOrEmpty(paramUri))
             {
-                if (Log.CanWrite(LogDictionary.Category.CCSP))
+                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(LogDictionary.Category.CCSP, String.Format("CcspParameterSyncSetHelper:Execute()-> Bad arguments Parameter Uri or Value = [{0}]", paramUri));
+                    Log.Write(LogDictionary.Category.CcspAdapter, String.Format("CcspParameterSyncSetHelper:Execute()-> Bad arguments Parameter Uri or Value = [{0}]", paramUri));
                 }
 
                 return false;
@@ -88,9 +88,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 throw new ArgumentException("Type of value not supported", "value");
             }
 
-            if (Log.CanWrite(LogDictionary.Category.CCSP))
+            if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
             {
-                Log.Write(LogDictionary.Category.CCSP, String.Format("Assign()-> Uri = [{0}], Value = [{1}]", paramUri, value.ToString()));
+                Log.Write(LogDictionary.Category.CcspAdapter, String.Format("Assign()-> Uri = [{0}], Value = [{1}]", paramUri, value.ToString()));
             }
             string[] identifier = CcspUriParser.ToArray(paramUri);
 
@@ -185,7 +185,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (_OnParamSyncSetError != null)
             {
-                _OnParamSyncSetError.Invoke(uri, RequestType.Assign, null, error);
+                _OnParamSyncSetError.Invoke(uri, RequestType.ParameterSyncSet, null, error);
             }
         }
 
@@ -206,7 +206,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
             }
 
-            Log.Write(LogDictionary.Category.CCSP, dump.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, dump.ToString());
         }
 
         #endregion

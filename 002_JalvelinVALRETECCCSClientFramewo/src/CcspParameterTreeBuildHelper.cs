@@ -81,7 +81,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 					sb.AppendFormat("\n\tDevice-Uri: {0}", kvp.Key);
 				}
 			}
-			Log.Write(LogDictionary.Category.Ccsp, sb.ToString());
+			Log.Write(LogDictionary.Category.CcspAdapter, sb.ToString());
 		}
 
 		/// <summary>
@@ -124,7 +124,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 		{
 			if (_OnParameterTreeQueryError != null)
 			{
-				_OnParameterTreeQueryError(uri, RequestType.QueryParameterTree, null, error);
+				_OnParameterTreeQueryError(uri, RequestType.ParameterTree, null, error);
 			}
 		}
 
@@ -138,8 +138,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			// Argument check
 			if (string.IsNullOrEmpty(uri) || string.IsNullOrEmpty(deviceName))
 			{
-				if (Log.CanWrite(LogDictionary.Category.Ccsp))
-					Log.Write(LogDictionary.Category.Ccsp,
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter,
 						string.Format("CcspParameterTreeBuildHelper:Execute()-> " +
 						"Bad arguments Uri = [{0}] DeviceName = [{1}]", uri, deviceName));
 				return false;
@@ -151,8 +151,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				// first completes or the device goes inactive.
 				if (_queryContextMap.ContainsKey(uri))
 				{
-					if (Log.CanWrite(LogDictionary.Category.Ccsp))
-						Log.Write(LogDictionary.Category.Ccsp,
+					if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+						Log.Write(LogDictionary.Category.CcspAdapter,
 							string.Format("CcspParameterTreeBuildHelper:Execute()-> " +
 							"Duplicate execute on Uri = [{0}] DeviceName = [{1}]", uri, deviceName));
 					return false;

@@ -138,8 +138,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
                 break;
             case MsgType.Error:
-                properties[PropType.ErrorType] = buffer[2];
-                properties[PropType.ErrorString] = value;
+                properties[PropType.ERROR] = buffer[2];
+                properties[PropType.ERRORDATA] = value;
                 break;
             // Any other message type clears the transaction and the object context, so later
             // payloads are ignored until a new Object message arrives.

@@ -5,9 +5,6 @@ using System.Linq;
 using Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices;
 using Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel;
 using Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement;
-using Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel.Config;
-using Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.ApplicationLogicManagement;
-using Jalvelin.VALRETEC.CCS.Client.Framework.Utilities;
 using Jalvelin.VALRETEC.CCS.Client.Framework.LogService;
 namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 {
@@ -32,9 +29,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             if (string.IsNullOrEmpty(deviceUri) || string.IsNullOrEmpty(presetUri)
                 || string.IsNullOrEmpty(command))
             {
-                if (Log.CanWrite(LogDictionary.Category.UserInterface))
+                if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(LogDictionary.Category.UserInterface,
+                    Log.Write(LogDictionary.Category.CcspAdapter,
                         string.Format("CcspPresetDiscoveryHelper:Execute()-> Bad arguments Preset Uri = [{0}] Query Type = [{1}]",
                         presetUri, command));
                 }
@@ -211,8 +208,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 else
                 {
 #if DEBUG
-                    if (Log.CanWrite(LogDictionary.Category.UserInterface))
-                        Log.Write(LogDictionary.Category.UserInterface, "PresetDiscoveryHelper:Execute():WeSend() failed");
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+                        Log.Write(LogDictionary.Category.CcspAdapter, "PresetDiscoveryHelper:Execute():WeSend() failed");
 #endif
                     return false;
                 }
@@ -539,7 +536,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (_OnPresetQueryError != null)
             {
-                _OnPresetQueryError(uri, RequestType.Executed, command, error);
+                _OnPresetQueryError(uri, RequestType.Preset, command, error);
             }
         }
 
@@ -690,7 +687,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
             }
 
-            Log.Write(LogDictionary.Category.UserInterface, message.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, message.ToString());
         }             
     }
 
@@ -721,9 +718,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (string.IsNullOrEmpty(uri) || string.IsNullOrEmpty(command))
             {
-                if (Log.CanWrite(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.UserInterface))
+                if (Log.CanWrite(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.CcspAdapter))
                 {
-                    Log.Write(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.UserInterface,
+                    Log.Write(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.CcspAdapter,
                         string.Format("CcspMethodCallHelper:Execute()-> Bad arguments Device Uri = [{0}], Method name = [{1}]",
                         uri, command));
                 }
@@ -762,8 +759,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 else
                 {
 #if DEBUG
-                    if (Log.CanWrite(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.UserInterface))
-                        Log.Write(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.UserInterface, "MethodCallHelper:Execute():WeSend() failed");
+                    if (Log.CanWrite(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.CcspAdapter))
+                        Log.Write(Jalvelin.VALRETEC.CCS.Client.Framework.LogService.LogDictionary.Category.CcspAdapter, "MethodCallHelper:Execute():WeSend() failed");
 #endif
                     return false;
                 }
@@ -841,7 +838,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
             }
 
-            Log.Write(LogDictionary.Category.UserInterface, message.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, message.ToString());
         }
     }
 

@@ -284,7 +284,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 queueSize = _requestQueue.Count;
             }
 
-            Log.Write(LogDictionary.Category.Application, string.Format("CcspSystemDiscoveryHelper::Execute() -> Queue size {0}", queueSize));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspSystemDiscoveryHelper::Execute() -> Queue size {0}", queueSize));
 
             // Only the caller whose item made the queue non-empty starts it. Later items are
             // started from the completion handler.
@@ -323,7 +323,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             // queue lock.
             if (context != null) context.Task.Run();
 
-            Log.Write(LogDictionary.Category.Application, string.Format("CcspSystemDiscoveryHelper::OnSystemDiscoveryTaskCompleted() -> Queue size {0}", queueSize));
+            Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspSystemDiscoveryHelper::OnSystemDiscoveryTaskCompleted() -> Queue size {0}", queueSize));
         }
 
         public void Dump()
@@ -336,7 +336,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 buffer.AppendFormat("\n\tQueue size {0}", _requestQueue.Count);
             }
 
-            Log.Write(LogDictionary.Category.Application, buffer.ToString());
+            Log.Write(LogDictionary.Category.CcspAdapter, buffer.ToString());
         }
         #endregion
     }

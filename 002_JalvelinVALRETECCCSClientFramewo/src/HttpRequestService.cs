@@ -6,9 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using System.IO;
 using System.IO.Compression;
 using Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement;
@@ -252,9 +249,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                     /// Log forensics
                     /// 
-                    if (Log.CanWrite(LogDictionary.Category.ExpectedError))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.ExpectedError, string.Format("(HttpRequestService::OnDownloadResourceCompleted):\nFailed to download web resource: {0}\nReason: {1}", requestUri, message));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("(HttpRequestService::OnDownloadResourceCompleted):\nFailed to download web resource: {0}\nReason: {1}", requestUri, message));
                     }
                 }
             }

@@ -426,8 +426,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
             _device = null;
             this.QueryCompleted = false;
             _priorityOrErrorLevelChanged = false;
-            _previousErrorLevel = AlarmLevel.Inactive;
-            _errorLevel = AlarmLevel.Inactive;
+            _previousErrorLevel = AlarmLevel.None;
+            _errorLevel = AlarmLevel.None;
             _priority = -1;
             _trigger = -1.0;
             _clear = -1.0;
@@ -568,12 +568,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
                         if ((_priority >= 1) && (_priority <= 5))
                         {
                             _previousErrorLevel = _errorLevel;
-                            _errorLevel = AlarmLevel.Warning;
+                            _errorLevel = AlarmLevel.Minor;
                         }
                         else if ((_priority > 5) && (_priority <= 10))
                         {
                             _previousErrorLevel = _errorLevel;
-                            _errorLevel = AlarmLevel.Error;
+                            _errorLevel = AlarmLevel.Major;
                         }
                     }
                     // ErrorLevel is notified and the row colour recomputed whenever a priority is
@@ -722,12 +722,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
                         {
                             switch (this.ErrorLevel)
                             {
-                                case AlarmLevel.Error:
+                                case AlarmLevel.Major:
                                     {
                                         this.SetAlarmRowColor(new SolidColorBrush(Colors.Red));
                                         break;
                                     }
-                                case AlarmLevel.Warning:
+                                case AlarmLevel.Minor:
                                     {
                                         this.SetAlarmRowColor(new SolidColorBrush(Colors.Yellow));
                                         break;

@@ -308,9 +308,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
                     }
                     else
                     {
-                        if (Log.CanWrite(LogDictionary.Category.ERR))
+                        if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                         {
-                            Log.Write(LogDictionary.Category.ERR, String.Format("FindDevice()-> Error: uri = {0} uri in loop = {1} ", uri, devUri));
+                            Log.Write(LogDictionary.Category.CcspAdapter, String.Format("FindDevice()-> Error: uri = {0} uri in loop = {1} ", uri, devUri));
                         }
                         // A uri with no '.' left cannot be shortened, so the search gives up
                         // instead of looping forever.

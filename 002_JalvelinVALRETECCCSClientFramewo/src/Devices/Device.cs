@@ -328,7 +328,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
             : base()
         {
             _objectId = -1;
-            _state = DeviceState.Unavailable;
+            _state = DeviceState.FailSafe;
             QueryCompleted = false;
         }
 
@@ -340,7 +340,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
         {
             lock (Access)
             {
-                return (_objectId == 0) ? DeviceType.FrameController : DeviceType.Module;
+                return (_objectId == 0) ? DeviceType.Frame : DeviceType.Module;
             }
         }
 
@@ -467,7 +467,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
                     NotifyPropertyChanged(BindingDictionary.Device.SelfReference);
                     // When a device becomes unavailable, any pending synchronous set flags are
                     // cleared so parameters do not stay stuck in progress.
-                    if (_state == DeviceState.Unavailable)
+                    if (_state == DeviceState.FailSafe)
                     {
                         ResetParameters();
                     }
@@ -740,7 +740,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
         {
             lock (Access)
             {
-                _state = DeviceState.Unavailable;
+                _state = DeviceState.FailSafe;
                 _licenseKey = null;
                 _options = null;
                 _latestEvent = null;

@@ -467,7 +467,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
             // set.
             IsSyncSetInProgress = true;
             // START TO WAIT FROM AN ASYNCHRONOUS MESSAGE to set parameter.
-            var rqType = RequestType.AttrSet;
+            var rqType = RequestType.ParameterSyncSet;
             RequestContext context = new RequestContext(new RequestArguments(Uri,
                                                                                 rqType,
                                                                                 userValue,
@@ -480,7 +480,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 
         private void OnParameterSyncSetCallback(RequestArguments ra, Object obj, Object token)
         {
-            if (ra.RequestType == RequestType.AttrSet)
+            if (ra.RequestType == RequestType.ParameterSyncSet)
             {
                 IsSyncSetInProgress = false;
             }
@@ -612,7 +612,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                     itemsUpdateCounter != _itemsUpdateCounter)
                 {
                     // Write to log the app detected an item count change
-                    Log.Write(LogDictionary.Category.Domain, $"Query items list for dynamic string parameter: {uri}. Items count changed from {_itemsUpdateCounter} to {itemsUpdateCounter}");
+                    Log.Write(LogDictionary.Category.DeviceManagement, $"Query items list for dynamic string parameter: {uri}. Items count changed from {_itemsUpdateCounter} to {itemsUpdateCounter}");
                     _itemsUpdateCounter = itemsUpdateCounter;
 
                     // Issue a request to update the list only
@@ -629,7 +629,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
             lock (Access)
             {
                 RequestContext context = new RequestContext(new RequestArguments(Uri,
-                                                                                RequestType.GetParameterNames,
+                                                                                RequestType.Method,
                                                                                 BindingDictionary.ParameterDynamicStringList.Items,
                                                                                 null,
                                                                                 null),
@@ -641,7 +641,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 
         private void OnQueryItemsCallback(RequestArguments ra, Object obj, Object token)
         {
-            if (ra.RequestType != RequestType.GetParameterNames ||
+            if (ra.RequestType != RequestType.Method ||
                 ra.Command != BindingDictionary.ParameterDynamicStringList.Items)
             {
                 return;

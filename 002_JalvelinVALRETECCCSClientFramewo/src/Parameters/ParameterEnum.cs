@@ -87,7 +87,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 								DeviceManager.Instance.Assign(_uri, keyedString.Key);
 						}
 						break;
-					case ControlType.Toggle:
+					case ControlType.CheckBox:
 						// A toggle always sends the key of the last built item, and only when at
 						// least two indices are enabled.
 						if (_enumEnable.Length > 1)
@@ -99,8 +99,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 						}
 						break;
 					default:
-						if (Log.CanWrite(LogDictionary.Category.ERROR))
-							Log.Write(LogDictionary.Category.ERROR, string.Format("ParameterEnum:OnChangeValueCommand()-> Wrong control type {0}", _preferControlType.ToString()));
+						if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+							Log.Write(LogDictionary.Category.CcspAdapter, string.Format("ParameterEnum:OnChangeValueCommand()-> Wrong control type {0}", _preferControlType.ToString()));
 						break;
 				}
 			}
@@ -260,8 +260,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 			}
 			catch (Exception ex)
 			{
-				if (Log.CanWrite(LogDictionary.Category.MONIT))
-					Log.Write(LogDictionary.Category.MONIT, string.Format("ParameterEnum:BuildItemsAndUpdate()-> Creating items: Parameter({0}), {1}", _uri, ex.Message));
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
+					Log.Write(LogDictionary.Category.CcspAdapter, string.Format("ParameterEnum:BuildItemsAndUpdate()-> Creating items: Parameter({0}), {1}", _uri, ex.Message));
 
 				// A bad index leaves the list empty instead of showing stale items.
 				if (_items != null)

@@ -185,7 +185,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 						{
 							// Any other inversion is logged and swapped. For example, min 10 and
 							// max 5 become 5 and 10.
-							Log.Write(LogDictionary.Category.ERROR, string.Format("Invalid min-max range, swapping min-max values. Uri({0}), Min({1}), Max({2}), Value({3})", uri, new_min, new_max, _value));
+							Log.Write(LogDictionary.Category.CcspAdapter, string.Format("Invalid min-max range, swapping min-max values. Uri({0}), Min({1}), Max({2}), Value({3})", uri, new_min, new_max, _value));
 							int swap = new_min;
 							new_min = new_max;
 							new_max = swap;

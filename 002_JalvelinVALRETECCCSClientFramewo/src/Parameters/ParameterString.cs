@@ -161,10 +161,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 			}
 			catch(Exception ex)
 			{
-				if (Log.CanWrite(LogDictionary.Category.ERROR))
+				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
 				{
 					string s = string.Format("ParameterString:OnClickHyperlinkButtonCommand() -> Error: {0}", ex.Message);
-					Log.Write(LogDictionary.Category.ERROR, s);
+					Log.Write(LogDictionary.Category.CcspAdapter, s);
 				}
 			}
 		}

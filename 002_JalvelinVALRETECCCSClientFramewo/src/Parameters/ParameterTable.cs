@@ -161,9 +161,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                 // Check duplicate row id entry
                 if (_rowIdInstanceMap.ContainsKey(rowId))
                 {
-                    if (Log.CanWrite(LogDictionary.Category.CcspError))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
-                        Log.Write(LogDictionary.Category.CcspError, string.Format("ParameterTable::DispatchAddRow()-> ParameterTable [{0}] contains duplicated row id = [{1}]", _uri, rowId));
+                        Log.Write(LogDictionary.Category.CcspAdapter, string.Format("ParameterTable::DispatchAddRow()-> ParameterTable [{0}] contains duplicated row id = [{1}]", _uri, rowId));
                     }
                 }
                 else
@@ -226,10 +226,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                 }
                 catch (Exception e)
                 {
-                    if (Log.CanWrite(LogDictionary.Category.CcspError))
+                    if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
                     {
                         string logText = string.Format("ParameterTable.DispatchDeleteRow() -> Row{0}, Error: {1}", rowItem.RowId, e.Message);
-                        Log.Write(LogDictionary.Category.CcspError, logText);
+                        Log.Write(LogDictionary.Category.CcspAdapter, logText);
                     }
                 }
             };

@@ -49,7 +49,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                     if ((keyValues.Count() != keyList.Count() ) || (keyNames is not null && keyNames.Count() != keyList.Count()))
                     {
                         // keys between old value and new value are not match. drop it.
-                        Log.Write(LogDictionary.Category.CcspDebug, $"UpdateParameterTableKeyProperties() -> key update not match");
+                        Log.Write(LogDictionary.Category.CcspAdapter, $"UpdateParameterTableKeyProperties() -> key update not match");
                         return;
                     }
                 }

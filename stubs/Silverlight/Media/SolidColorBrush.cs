@@ -16,6 +16,7 @@ namespace System.Windows.Media
         public static Color Orange { get { return Color.FromArgb(0xFF, 0xFF, 0xA5, 0x00); } }
         public static Color Red { get { return Color.FromArgb(0xFF, 0xFF, 0x00, 0x00); } }
         public static Color Yellow { get { return Color.FromArgb(0xFF, 0xFF, 0xFF, 0x00); } }
+        public static Color Transparent { get { return Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF); } }
     }
 
     public abstract class Brush

@@ -1,0 +1,84 @@
+// Stand-in for Silverlight's System.Windows.Application: the one application object of the process,
+// with its UI dispatcher. An exception that a dispatched delegate throws is raised as
+// UnhandledException, as in Silverlight.
+using System.IO;
+using System.IO.Compression;
+using System.Windows.Resources;
+using System.Windows.Threading;
+
+namespace System.Windows
+{
+    public class ApplicationUnhandledExceptionEventArgs : EventArgs
+    {
+        public Exception ExceptionObject { get; private set; }
+        public bool Handled { get; set; }
+
+        public ApplicationUnhandledExceptionEventArgs(Exception exception)
+        {
+            ExceptionObject = exception;
+        }
+    }
+
+    public class Application
+    {
+        public static Application Current { get; private set; }
+
+        public Dispatcher Dispatcher { get; private set; }
+
+        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        public Application()
+        {
+            Dispatcher = new Dispatcher(OnUnhandledException);
+            Current = this;
+        }
+
+        /// <summary>
+        /// A file of the application's own package: here, a file beside the program; null when
+        /// there is none.
+        /// </summary>
+        public static StreamResourceInfo GetResourceStream(Uri uriResource)
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, uriResource.OriginalString);
+            return File.Exists(path) ? new StreamResourceInfo(File.OpenRead(path), null) : null;
+        }
+
+        /// <summary>
+        /// A part of a zip package (such as a downloaded XAP); null when the package has no such
+        /// part.
+        /// </summary>
+        public static StreamResourceInfo GetResourceStream(StreamResourceInfo zipPackageStreamResourceInfo, Uri uriResource)
+        {
+            Stream package = zipPackageStreamResourceInfo.Stream;
+            package.Position = 0;
+            using (ZipArchive archive = new ZipArchive(package, ZipArchiveMode.Read, true))
+            {
+                ZipArchiveEntry entry = archive.GetEntry(uriResource.OriginalString.TrimStart('/'));
+                if (entry == null)
+                {
+                    return null;
+                }
+                MemoryStream part = new MemoryStream();
+                using (Stream stream = entry.Open())
+                {
+                    stream.CopyTo(part);
+                }
+                part.Position = 0;
+                return new StreamResourceInfo(part, null);
+            }
+        }
+
+        private void OnUnhandledException(Exception exception)
+        {
+            EventHandler<ApplicationUnhandledExceptionEventArgs> handler = UnhandledException;
+            if (handler != null)
+            {
+                handler(this, new ApplicationUnhandledExceptionEventArgs(exception));
+            }
+            else
+            {
+                Console.Error.WriteLine("Unhandled exception on the dispatcher: " + exception);
+            }
+        }
+    }
+}
