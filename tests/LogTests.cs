@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Windows.Messaging;
 using Jalvelin.VALRETEC.CCS.Client.Framework.LogService;
@@ -59,19 +61,27 @@ namespace Tests
         [Fact]
         public void WriteReachesTheServerOnlyWhenEnabledAndTheCategoryPasses()
         {
-            Log.Write(LogDictionary.Category.CcspAdapter, "a");
-            Log.OnReceiveCommand("Filter@4");
-            Log.Write(LogDictionary.Category.CcspAdapter, "b");
-            Log.Write(LogDictionary.Category.CcsFtpAdapter, "c");
+            Log.Write(LogDictionary.Category.FlexShell, "test a");
+            Log.OnReceiveCommand("Filter@32");
+            Log.Write(LogDictionary.Category.FlexShell, "test b");
+            Log.Write(LogDictionary.Category.LogonShell, "test c");
             Log.OnReceiveCommand("Stop");
-            Log.Write(LogDictionary.Category.CcsFtpAdapter, "d");
+            Log.Write(LogDictionary.Category.LogonShell, "test d");
             Log.OnReceiveCommand("Start");
-            Log.Write(LogDictionary.Category.CcsFtpAdapter, "e");
+            Log.Write(LogDictionary.Category.LogonShell, "test e");
 
-            string[] first = _server.Next();
-            Assert.Equal(new[] { _server.ClientId, "127.0.0.1", "CcspAdapter", "a" }, new[] { first[0], first[2], first[3], first[4] });
-            Assert.Equal("c", _server.Next()[4]);
-            Assert.Equal("e", _server.Next()[4]);
+            // Other parts of the process log too: only this test's lines count.
+            List<string[]> lines = new List<string[]>();
+            while (lines.Count == 0 || lines[lines.Count - 1][4] != "test e")
+            {
+                string[] line = _server.Next();
+                if (line[4].StartsWith("test "))
+                {
+                    lines.Add(line);
+                }
+            }
+            Assert.Equal(new[] { _server.ClientId, "127.0.0.1", "FlexShell", "test a" }, new[] { lines[0][0], lines[0][2], lines[0][3], lines[0][4] });
+            Assert.Equal(new[] { "test a", "test c", "test e" }, lines.Select(l => l[4]));
         }
 
         private class Probe : IProbe
@@ -93,8 +103,13 @@ namespace Tests
             Assert.False(Log.CanWrite(LogDictionary.Category.CcspAdapter));
             _server.SendCommand("Start");
             Assert.True(Log.CanWrite(LogDictionary.Category.CcspAdapter));
+            Assert.NotNull(TestApp.Current);
+            new Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.CcspAdapter(0);
             _server.SendCommand("Dump");
             Assert.True(probe.Dumped.IsSet);
+            while (!_server.Next()[4].StartsWith("Dumping CcspAdapter"))
+            {
+            }
             _server.SendCommand("Turn Probe On");
             Assert.True(Log.DebugProbe);
             _server.SendCommand("Turn Probe Off");

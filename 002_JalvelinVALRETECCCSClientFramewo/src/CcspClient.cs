@@ -326,7 +326,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 					if (e.SocketError != SocketError.Success)
 					{
 						if (ConnectionStatusChanged != null)
-							ConnectionStatusChanged(_host, false, null);
+							ConnectionStatusChanged(_host, false, e.SocketError.ToString());
 
 						// Clearing the flag lets a later Connect call try again.
 						_initialized = false;
