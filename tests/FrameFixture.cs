@@ -46,6 +46,7 @@ namespace Tests
         public readonly FrameData Data;
         public readonly CcspServer Server;
         public readonly IConnection Connection;
+        public readonly FileServer Files;
         public const string Host = "127.0.0.1";
 
         public FrameFixture()
@@ -54,6 +55,8 @@ namespace Tests
             Data = FrameData.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "frame.json")));
             Server = new CcspServer(Data);
             Server.Start(0);
+            Files = new FileServer(Path.Combine(Path.GetTempPath(), "frame-files-" + Guid.NewGuid().ToString("N")));
+            Files.Start(4518, 4519);
             DeviceManager.CcspPort = Server.Port;
             Connection = (IConnection)Ask(DeviceManager.Instance, Host, RequestType.Connect);
         }
@@ -82,6 +85,7 @@ namespace Tests
         public void Dispose()
         {
             Server.Stop();
+            Files.Stop();
         }
     }
 

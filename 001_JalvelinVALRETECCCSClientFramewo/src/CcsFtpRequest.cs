@@ -590,7 +590,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                         _Socket = null;
                     }
 
-                    Connect(_id, _port);
+                    Connect(_id, _port, _connectCallback);
                 }
             }));
         }
@@ -741,7 +741,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             _SocketSendAsync.UserToken = pkv.Key;
 
             if (!_Socket.SendAsync(_SocketSendAsync))
-                ProcessSend(_SocketSendAsync);
+                SocketTransferAsync_Completed(null, _SocketSendAsync);
         }
 
         private void ProcessSend(System.Net.Sockets.SocketAsyncEventArgs e)
@@ -848,7 +848,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             }
 
             if (!_Socket.ReceiveAsync(_SocketReceiveAsync))
-                ProcessReceive(_SocketReceiveAsync);
+                SocketTransferAsync_Completed(null, _SocketReceiveAsync);
         }
 
         private void ProcessReceive(System.Net.Sockets.SocketAsyncEventArgs e)

@@ -37,7 +37,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
            {
                FileTransferObject obj = new FileTransferObject();
                obj.Filename = "/user/users.xml";
-               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.PLA_LOADFILE, obj), OnLoadUsersCallback, this);
+               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.REQUESTTYPE_FILE_GET, obj), OnLoadUsersCallback, this);
                DeviceManager.Instance.Request(rc);
            }
            catch
@@ -53,7 +53,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                return;
            }
            FileTransferObject ftf = obj as FileTransferObject;
-           if(ftf.State == TransferState.FAIL)
+           if(ftf.State == TransferState.Error)
            {
                if(OnLoadUsersEvent != null)
                {
@@ -62,7 +62,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                return;
            }
            Users usr =  null;
-           if (ftf.State == TransferState.COMPLETE )
+           if (ftf.State == TransferState.Ended )
            {
                if(ftf.FileData != null )
                {
@@ -78,7 +78,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                        }
                    }
                }
-           }else if(ftf.State == TransferState.NOT_READ)
+           }else if(ftf.State == TransferState.NotRead)
            { 
            }
            else
@@ -122,7 +122,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                obj.Filename = "/user/users.xml";
                obj.FileData = serializedData;
                obj.FileSize = serializedData.Length;
-               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.PLA_SAVEFILE, obj), OnSaveUsersCallback, this);
+               RequestContext rc = new RequestContext(new RequestArguments(HostFrameInfo.Instance.FrameUri, RequestType.REQUESTTYPE_FILE_PUT, obj), OnSaveUsersCallback, this);
                DeviceManager.Instance.Request(rc);
            }
            catch
@@ -136,7 +136,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                return;
            }
            FileTransferObject ftf = obj as FileTransferObject;
-           if (ftf.State == TransferState.NOT_READ || ftf.State == TransferState.FAIL)
+           if (ftf.State == TransferState.NotRead || ftf.State == TransferState.Error)
            {
                if (OnSaveUsersEvent != null)
                {
@@ -144,7 +144,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                }
                return;
            }
-           if (ftf.State != TransferState.COMPLETE )
+           if (ftf.State != TransferState.Ended )
            {
                return;
            }
@@ -176,22 +176,22 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
            users.Groups = new List<XmlUserGroup>();
            XmlUserGroup adminGroup= new XmlUserGroup();
            adminGroup.Users = new List<UserProfile>();
-           adminGroup.Name = UserGroup.Administrator;
+           adminGroup.Name = UserGroup.Administrators;
            users.Groups.Add(adminGroup);
            UserProfile adminUser = new UserProfile();
            adminUser.Name = "Administrator";
            adminUser.Password = "";
-           adminUser.Group = UserGroup.Administrator;
+           adminUser.Group = UserGroup.Administrators;
            adminGroup.Users.Add(adminUser);
            //Create Operator
            XmlUserGroup operatorGroup = new XmlUserGroup();
            operatorGroup.Users = new List<UserProfile>();
-           operatorGroup.Name = UserGroup.Operator;
+           operatorGroup.Name = UserGroup.Operators;
            users.Groups.Add(operatorGroup);
            UserProfile operUser = new UserProfile();
            operUser.Name = "Operator";
            operUser.Password = "";
-           operUser.Group = UserGroup.Operator;
+           operUser.Group = UserGroup.Operators;
            operatorGroup.Users.Add(operUser);
            return users;
        }
