@@ -53,7 +53,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Serialization
                             // to the dark theme below.
                             if ((settingsObject.TryGetValue("DefaultTheme", out curTheme)) && (curTheme == 1))
                             {
-                              FlexInfo.Instance.Theme = HostAppTheme.Jalvelin;
+                              FlexInfo.Instance.Theme = HostAppTheme.White;
                               return new Uri("/Jalvelin.VALRETEC.CCS.Client.Style;component/Themes/Generic.xaml", UriKind.Relative);
                             }
                         }

@@ -1,7 +1,7 @@
 // Stand-in for a frame (the device). Usage: Device <ccsp-port> [data-file] [folder]
 // Serves CCS-P on 127.0.0.1:<ccsp-port> from the data file (frame.json beside the program by
-// default), and file transfer on 127.0.0.1:4518 and 4519 over the folder (frame-files in the
-// temp folder by default). Lines on standard input: "set <oid> <PROPERTY> <value>" changes a property and notifies
+// default), and file transfer on 127.0.0.1:4518 and 4519 over the folder (files beside the
+// program by default, which holds the frame's user/users.xml). Lines on standard input: "set <oid> <PROPERTY> <value>" changes a property and notifies
 // the clients; "close" drops the clients' connections. It serves until it is stopped.
 using System;
 using System.IO;
@@ -21,7 +21,7 @@ static class Program
         CcspServer ccsp = new CcspServer(data);
         ccsp.Start(int.Parse(args[0]));
         Console.WriteLine("CCS-P on 127.0.0.1:{0}, {1} objects from {2}", ccsp.Port, data.Objects.Count, dataFile);
-        string folder = args.Length > 2 ? args[2] : Path.Combine(Path.GetTempPath(), "frame-files");
+        string folder = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "files");
         new FileServer(folder).Start(4518, 4519);
         Console.WriteLine("file transfer on 127.0.0.1:4518 and 4519 over {0}", folder);
         string line;

@@ -1,6 +1,7 @@
 // Stand-in for Silverlight's System.Windows.Application: the one application object of the process,
 // with its UI dispatcher. An exception that a dispatched delegate throws is raised as
 // UnhandledException, as in Silverlight.
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Windows.Resources;
@@ -19,18 +20,40 @@ namespace System.Windows
         }
     }
 
+    public delegate void StartupEventHandler(object sender, StartupEventArgs e);
+
     public class Application
     {
         public static Application Current { get; private set; }
 
         public Dispatcher Dispatcher { get; private set; }
 
+        public ResourceDictionary Resources { get; private set; }
+
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        public event StartupEventHandler Startup;
 
         public Application()
         {
             Dispatcher = new Dispatcher(OnUnhandledException);
+            Resources = new ResourceDictionary();
             Current = this;
+        }
+
+        /// <summary>
+        /// The host's part: raises Startup on the dispatcher with the page's init parameters.
+        /// </summary>
+        public void RaiseStartup(IDictionary<string, string> initParams)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                StartupEventHandler handler = Startup;
+                if (handler != null)
+                {
+                    handler(this, new StartupEventArgs(initParams));
+                }
+            });
         }
 
         /// <summary>

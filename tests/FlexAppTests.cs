@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using Jalvelin.VALRETEC.CCS.Client.FlexAppSettings;
+using Jalvelin.VALRETEC.CCS.Client.Framework.DeviceContracts;
+using Jalvelin.VALRETEC.CCS.Client.Framework.Serialization;
+using Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure;
+using Xunit;
+
+namespace Tests
+{
+    public class FlexAppTests
+    {
+        [Fact]
+        public void TheEnvironmentFollowsTheAddressAndCarriesTheUiVersion()
+        {
+            FlexAppEnvironment environment = FlexAppEnvironment.Instance;
+            environment.Initialize("127.0.0.1");
+            Assert.Equal("127.0.0.1", environment.WebServiceComputerName);
+            Assert.Equal("http://127.0.0.1:80/", environment.WebSiteUri);
+            Assert.Equal("http://127.0.0.1:80/ClientBin/", environment.WebSiteBinUri);
+            Assert.Equal(new object[] { 1, 2, 0, "4" }, new object[] { environment.UiVersion.Major, environment.UiVersion.Minor, environment.UiVersion.Patch, environment.UiVersion.Build });
+
+            // localhost, or no address, stands for the fixed address of the frame
+            environment.Initialize("");
+            Assert.Equal("172.25.6.88", environment.WebServiceComputerName);
+            environment.Initialize("http://localhost:8080/");
+            Assert.Equal("http://172.25.6.88:8080/", environment.WebSiteUri);
+        }
+
+        [Fact]
+        public void TheStoredThemeSelectsTheStyle()
+        {
+            IsolatedStorageFile store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Domain | IsolatedStorageScope.Assembly, null, null);
+            if (store.FileExists("storagesettings"))
+            {
+                store.DeleteFile("storagesettings");
+            }
+            Assert.Equal(0, ThemeSerializer.ImportThemeSettings());
+
+            ThemeSerializer.ExportThemeSettings(1);
+            Assert.Equal(1, ThemeSerializer.ImportThemeSettings());
+            Assert.Equal("/Jalvelin.VALRETEC.CCS.Client.Style;component/Themes/Generic.xaml", ThemeSerializer.ImportStyleResources().Source.OriginalString);
+            Assert.Equal(HostAppTheme.White, FlexInfo.Instance.Theme);
+
+            ThemeSerializer.ExportThemeSettings(2);
+            Assert.Contains("DarkStyle", ThemeSerializer.ImportStyleResources().Source.OriginalString);
+            Assert.Equal(HostAppTheme.Dark, FlexInfo.Instance.Theme);
+        }
+
+        [Fact]
+        public void TheAddressHistoryIsSavedAndLoaded()
+        {
+            string file = FlexSettingsSerializer.GetApplicationDataPath();
+            if (File.Exists(file))
+            {
+                File.Delete(file);
+            }
+            Assert.Empty(FlexSettingsSerializer.Load());
+
+            FlexSettingsSerializer.Save(new List<string> { "127.0.0.1", "127.0.0.2" });
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, FlexSettingsSerializer.Load());
+            File.Delete(file);
+        }
+    }
+}
