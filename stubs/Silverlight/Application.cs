@@ -3,6 +3,7 @@
 // UnhandledException, as in Silverlight.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.Compression;
 using System.Windows.Resources;
 using System.Windows.Threading;
@@ -89,6 +90,19 @@ namespace System.Windows
                 part.Position = 0;
                 return new StreamResourceInfo(part, null);
             }
+        }
+
+        /// <summary>
+        /// Loads the XAML at "/Assembly;component/Path.xaml" onto the component, as the generated
+        /// InitializeComponent of a XAML class does.
+        /// </summary>
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            string[] parts = resourceLocator.OriginalString.TrimStart('/').Split(";component/");
+            System.Reflection.Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == parts[0]);
+            Dictionary<string, object> names = new Dictionary<string, object>();
+            XamlLoader.Fill(component, XamlLoader.Load(assembly, parts[1]), names);
+            ((FrameworkElement)component).NameScope = names;
         }
 
         private void OnUnhandledException(Exception exception)
