@@ -683,6 +683,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         break;
                     case (int)ObjType.Enum:
                         cp = new ParameterEnum();
+                        // An enum without a control hint is chosen from a combo box.
+                        if (prefCtrlType == ControlType.None)
+                            prefCtrlType = ControlType.ComboBox;
                         // Without an ENUMREF, bPutInCache stays false and the parameter is only
                         // kept on its context.
                         Int32 enmRef = -1;
@@ -1542,7 +1545,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 if (_dataModel.Retrieve<Parameter>(pt.Uri) == null)
                 {
-                    _dataModel.Add(pt.Uri, pt);
+                    _dataModel.Add<Parameter>(pt.Uri, pt);
                 }
                 pt._dbg_CompleteSentContext = "Discovery completed in TableRowCollectionTopologyResponseHandler";
                 RemoveFromQueryContextMap(pt.Uri);
@@ -1727,7 +1730,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 if (_dataModel.Retrieve<Parameter>(pt.Uri) == null)
                 {
-                    _dataModel.Add(pt.Uri, pt);
+                    _dataModel.Add<Parameter>(pt.Uri, pt);
                 }
 
                 RemoveFromQueryContextMap(parameterUri);

@@ -190,6 +190,10 @@ namespace DeviceStandIn
                 else if (cmd == Invoke && Methods != null && (values = Methods(oid, property, argument)) != null)
                 {
                 }
+                else if (cmd == Assign && argument is int && obj.ContainsKey(0x2A) && ((int)argument < (int)obj[0x2A] || (int)argument > (int)obj[0x2B]))
+                {
+                    error = string.Format("{0} is out of range {1}..{2}", argument, obj[0x2A], obj[0x2B]);
+                }
                 else if (cmd == Assign && argument != null)
                 {
                     obj[property] = argument;

@@ -463,8 +463,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
         protected void StartParameterSyncSet(Object userValue)
         {
             // The flag is raised before the request is sent, so the UI can block further edits. It
-            // is cleared only by an AttrSet callback, so a request that never calls back leaves it
-            // set.
+            // is cleared only by a ParameterSyncSet callback, so a request that never calls back
+            // leaves it set.
             IsSyncSetInProgress = true;
             // START TO WAIT FROM AN ASYNCHRONOUS MESSAGE to set parameter.
             var rqType = RequestType.ParameterSyncSet;

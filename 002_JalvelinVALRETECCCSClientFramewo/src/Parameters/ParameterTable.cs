@@ -51,7 +51,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
         /// </summary>
         public string[] KeyNames { get { lock (Access) { return _keyNames; } } }
         /// <summary>
-        /// Gets the table description. This description is not currently available in the current object model.
+        /// Gets the table description.
         /// </summary>
         public string Description { get { lock (Access) { return _description; } } }
         /// <summary>
@@ -401,7 +401,6 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
         #region Protected and Private
         protected int _maxSize;                                                                                                                 // Maximum number of table rows
         protected string[] _keyNames;                                                                                                           // Key column names
-        protected string _description;                                                                                                          // Table description
         protected string _functionName;                                                                                                         // Table function name
         protected ObservableCollection<IParameterTableColumn> _columns;                                                                         // Table columns
         protected ObservableCollection<IParameterTableRow> _rows;                                                                               // Table rows
