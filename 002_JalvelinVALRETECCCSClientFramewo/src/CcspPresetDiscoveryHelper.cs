@@ -364,7 +364,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 preset.Id = Convert.ToInt32(pid);
                 preset.Name = name;
                 preset.Metadata = pid + ",\n" + name + ",\n" + desc + ",\n" + time;
-                preset.Uri = presetUri + "." + pid;
+                preset.Uri = presetUri;
                 presetList.Add(preset);
 
                 _OnPresetQueryCompleted(presetUri, command, presetList);

@@ -21,12 +21,6 @@ namespace DeviceStandIn
         private readonly List<Stream> _clients = new List<Stream>();
         private TcpListener _listener;
 
-        /// <summary>
-        /// Called for an Invoke the data does not answer: (object id, property, argument) to the
-        /// reply's properties, or null for an error.
-        /// </summary>
-        public Func<string, byte, object, Dictionary<byte, object>> Methods;
-
         public int Port { get; private set; }
 
         /// <summary>
@@ -187,7 +181,7 @@ namespace DeviceStandIn
                 {
                     values[property] = obj[property];
                 }
-                else if (cmd == Invoke && Methods != null && (values = Methods(oid, property, argument)) != null)
+                else if (cmd == Invoke && (values = _data.Presets.Invoke(obj, property, argument)) != null)
                 {
                 }
                 else if (cmd == Assign && argument is int && obj.ContainsKey(0x2A) && ((int)argument < (int)obj[0x2A] || (int)argument > (int)obj[0x2B]))

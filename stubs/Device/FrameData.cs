@@ -15,6 +15,7 @@ namespace DeviceStandIn
     public class FrameData
     {
         public readonly Dictionary<string, Dictionary<byte, object>> Objects = new Dictionary<string, Dictionary<byte, object>>();
+        public readonly Presets Presets = new Presets();
 
         public static readonly Dictionary<string, byte> Codes = new Dictionary<string, byte>
         {
@@ -37,7 +38,7 @@ namespace DeviceStandIn
         };
 
         /// <summary>
-        /// Reads { "objects": { "oid": { "PROPNAME": value, ... }, ... } }. Numbers are ints,
+        /// Reads { "objects": { "oid": { "PROPNAME": value, ... }, ... }, "presets": { ... } }. Numbers are ints,
         /// strings strings, arrays of numbers int lists, arrays of strings string lists; a string
         /// "hex:0102.." in a string list is raw bytes.
         /// </summary>
@@ -54,6 +55,11 @@ namespace DeviceStandIn
                         properties[Codes[property.Name]] = ToValue(property.Value);
                     }
                     data.Objects[obj.Name] = properties;
+                }
+                JsonElement presets;
+                if (document.RootElement.TryGetProperty("presets", out presets))
+                {
+                    data.Presets.Parse(presets);
                 }
             }
             return data;
