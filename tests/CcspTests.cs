@@ -24,21 +24,12 @@ namespace Tests
             _frame = frame;
         }
 
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void ConnectAnswersTheConnectionAndAFrameNotListeningAnswersNotConnected()
         {
             Assert.True(_frame.Connection.IsConnected);
 
-            IConnection refused = (IConnection)FrameFixture.Ask(new CcspAdapter(FreePort()), FrameFixture.Host, RequestType.Connect);
+            IConnection refused = (IConnection)FrameFixture.Ask(new CcspAdapter(FrameFixture.FreePort()), FrameFixture.Host, RequestType.Connect);
             Assert.False(refused.IsConnected);
             Assert.Equal("ConnectionRefused", refused.Message);
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using DeviceStandIn;
@@ -47,6 +49,9 @@ namespace Tests
         public readonly CcspServer Server;
         public readonly IConnection Connection;
         public readonly FileServer Files;
+        public readonly WebServer Web;
+        public readonly string WebFolder = Path.Combine(Path.GetTempPath(), "frame-web-" + Guid.NewGuid().ToString("N"));
+        public readonly int WebPort;
         public const string Host = "127.0.0.1";
 
         public FrameFixture()
@@ -57,6 +62,11 @@ namespace Tests
             Server.Start(0);
             Files = new FileServer(Path.Combine(Path.GetTempPath(), "frame-files-" + Guid.NewGuid().ToString("N")));
             Files.Start(4518, 4519);
+            WebPort = FreePort();
+            Web = new WebServer(WebFolder);
+            Web.Start(WebPort);
+            byte[][] features = (byte[][])Data.Objects["1.1.1"][FrameData.Codes["DEVFEATURE_INFO"]];
+            Data.Objects["1.1.1"][FrameData.Codes["DEVFEATURE_INFO"]] = features.Select(f => FrameData.Bytes(Encoding.UTF8.GetString(f).Replace("8080", WebPort.ToString()))).ToArray();
             DeviceManager.CcspPort = Server.Port;
             Connection = (IConnection)Ask(DeviceManager.Instance, Host, RequestType.Connect);
         }
@@ -65,6 +75,15 @@ namespace Tests
         /// Sends a request as the program does and returns the answer, which must arrive on the
         /// dispatcher.
         /// </summary>
+        public static int FreePort()
+        {
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public static object Ask(IProtocalAdapter adapter, string uri, RequestType type, object arg1 = null, string command = null)
         {
             BlockingCollection<object> answers = new BlockingCollection<object>();
@@ -86,6 +105,7 @@ namespace Tests
         {
             Server.Stop();
             Files.Stop();
+            Web.Stop();
         }
     }
 

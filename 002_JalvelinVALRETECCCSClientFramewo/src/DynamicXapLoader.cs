@@ -77,9 +77,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     }
 
                     StreamResourceInfo xab = new StreamResourceInfo(e.Result, "application/xap");
-                    // The manifest and the assembly parts are read from the application's
-                    // resources, not from the downloaded stream.
-                    StreamResourceInfo xapAppManifestStream = Application.GetResourceStream(new Uri(BindingDictionary.Device.XapAppManifestFileName, UriKind.Relative));
+                    // The manifest and the assembly parts are read from the downloaded package.
+                    StreamResourceInfo xapAppManifestStream = Application.GetResourceStream(xab, new Uri(BindingDictionary.Device.XapAppManifestFileName, UriKind.Relative));
                     if (xapAppManifestStream == null)
                     {
                         NotifyError(resourceKey, new Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement.HttpError(ErrorMessage.FailToGetAppManifest));
@@ -129,7 +128,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         {
                             string dllName = assemblyPartNode.Attribute(nsApp + BindingDictionary.Device.XapAssemblyPartNameAttribute).Value;
                             string dllUri = assemblyPartNode.Attribute(BindingDictionary.Device.XapAssemblyPartSourceAttribute).Value;
-                            streamResourceInfo = Application.GetResourceStream(new Uri(dllUri, UriKind.Relative));
+                            streamResourceInfo = Application.GetResourceStream(xab, new Uri(dllUri, UriKind.Relative));
 
                             byte[] asm = new byte[streamResourceInfo.Stream.Length];
                             // A single Read call is assumed to fill the whole buffer.

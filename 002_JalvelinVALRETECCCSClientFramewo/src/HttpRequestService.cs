@@ -189,9 +189,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     // Call on http get resource response even content length is zero, so that window enter close action can be executed
                     if (OnHttpGetResourceResponsed != null)
                     {
-                        // Plain replies are reported under the request URI, not under each waiting
-                        // key.
-                        OnHttpGetResourceResponsed(requestUri, content);
+                        // A plain reply is the content of every resource key waiting on it.
+                        foreach (string query in queryContext)
+                        {
+                            OnHttpGetResourceResponsed(query, content);
+                        }
                     }
                 }
 

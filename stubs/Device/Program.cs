@@ -1,7 +1,8 @@
-// Stand-in for a frame (the device). Usage: Device <ccsp-port> [data-file] [folder]
+// Stand-in for a frame (the device). Usage: Device <ccsp-port> [data-file] [folder] [web-folder]
 // Serves CCS-P on 127.0.0.1:<ccsp-port> from the data file (frame.json beside the program by
 // default), and file transfer on 127.0.0.1:4518 and 4519 over the folder (files beside the
-// program by default, which holds the frame's user/users.xml). Lines on standard input: "set <oid> <PROPERTY> <value>" changes a property and notifies
+// program by default, which holds the frame's user/users.xml), and its web service on
+// 127.0.0.1:8080 over the web folder (web beside the program by default). Lines on standard input: "set <oid> <PROPERTY> <value>" changes a property and notifies
 // the clients; "close" drops the clients' connections. It serves until it is stopped.
 using System;
 using System.IO;
@@ -24,6 +25,9 @@ static class Program
         string folder = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "files");
         new FileServer(folder).Start(4518, 4519);
         Console.WriteLine("file transfer on 127.0.0.1:4518 and 4519 over {0}", folder);
+        string web = args.Length > 3 ? args[3] : Path.Combine(AppContext.BaseDirectory, "web");
+        new WebServer(web).Start(8080);
+        Console.WriteLine("web service on 127.0.0.1:8080 over {0}", web);
         string line;
         while ((line = Console.ReadLine()) != null)
         {

@@ -74,6 +74,13 @@ namespace System.Windows
         public static StreamResourceInfo GetResourceStream(StreamResourceInfo zipPackageStreamResourceInfo, Uri uriResource)
         {
             Stream package = zipPackageStreamResourceInfo.Stream;
+            if (!package.CanSeek)
+            {
+                // a download: kept in memory, so that each part can be read
+                MemoryStream buffer = new MemoryStream();
+                package.CopyTo(buffer);
+                package = zipPackageStreamResourceInfo.Stream = buffer;
+            }
             package.Position = 0;
             using (ZipArchive archive = new ZipArchive(package, ZipArchiveMode.Read, true))
             {

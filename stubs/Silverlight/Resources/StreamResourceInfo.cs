@@ -6,7 +6,7 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public Stream Stream { get; private set; }
+        public Stream Stream { get; internal set; }
         public string ContentType { get; private set; }
 
         public StreamResourceInfo(Stream stream, string contentType)
