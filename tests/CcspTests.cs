@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using DeviceStandIn;
 using Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp;

@@ -16,6 +16,7 @@ namespace DeviceStandIn
         private const byte Query = 0x04, Invoke = 0x08, Assign = 0x40, Adjust = 0x41;
         private const byte Status = 0x12, Response = 0x13;
         private const byte SystemTopology = 0x60, FrameTopology = 0x61;
+        private const byte RangeLow = 0x2A, RangeHigh = 0x2B;
 
         private readonly FrameData _data;
         private readonly List<Stream> _clients = new List<Stream>();
@@ -181,22 +182,21 @@ namespace DeviceStandIn
                 {
                     values[property] = obj[property];
                 }
-                else if (cmd == Invoke && (values = _data.Presets.Invoke(obj, property, argument)) != null)
+                else if (cmd == Invoke && _data.Presets.Invoke(obj, property, argument) is Dictionary<byte, object> answer)
                 {
+                    values = answer;
                 }
-                else if (cmd == Assign && argument is int && obj.ContainsKey(0x2A) && ((int)argument < (int)obj[0x2A] || (int)argument > (int)obj[0x2B]))
+                else if (cmd == Assign && argument is int && obj.ContainsKey(RangeLow) && ((int)argument < (int)obj[RangeLow] || (int)argument > (int)obj[RangeHigh]))
                 {
-                    error = string.Format("{0} is out of range {1}..{2}", argument, obj[0x2A], obj[0x2B]);
+                    error = string.Format("{0} is out of range {1}..{2}", argument, obj[RangeLow], obj[RangeHigh]);
                 }
                 else if (cmd == Assign && argument != null)
                 {
-                    obj[property] = argument;
-                    values = new Dictionary<byte, object> { [property] = obj[property] };
+                    values[property] = obj[property] = argument;
                 }
                 else if (cmd == Adjust && argument is int && obj.ContainsKey(property))
                 {
-                    obj[property] = (int)obj[property] + (int)argument;
-                    values = new Dictionary<byte, object> { [property] = obj[property] };
+                    values[property] = obj[property] = (int)obj[property] + (int)argument;
                 }
                 else
                 {

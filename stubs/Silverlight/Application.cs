@@ -58,16 +58,6 @@ namespace System.Windows
         }
 
         /// <summary>
-        /// A file of the application's own package: here, a file beside the program; null when
-        /// there is none.
-        /// </summary>
-        public static StreamResourceInfo GetResourceStream(Uri uriResource)
-        {
-            string path = Path.Combine(AppContext.BaseDirectory, uriResource.OriginalString);
-            return File.Exists(path) ? new StreamResourceInfo(File.OpenRead(path), null) : null;
-        }
-
-        /// <summary>
         /// A part of a zip package (such as a downloaded XAP); null when the package has no such
         /// part.
         /// </summary>

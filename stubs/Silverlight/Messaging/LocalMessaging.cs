@@ -12,13 +12,11 @@ namespace System.Windows.Messaging
     public class MessageReceivedEventArgs : EventArgs
     {
         public string Message { get; private set; }
-        public string ReceiverName { get; private set; }
         public string Response { get; set; }
 
-        internal MessageReceivedEventArgs(string message, string receiverName)
+        internal MessageReceivedEventArgs(string message)
         {
             Message = message;
-            ReceiverName = receiverName;
         }
     }
 
@@ -27,7 +25,6 @@ namespace System.Windows.Messaging
         public string Message { get; internal set; }
         public string Response { get; internal set; }
         public Exception Error { get; internal set; }
-        public object UserState { get; internal set; }
     }
 
     public class ListenFailedException : InvalidOperationException
@@ -127,7 +124,7 @@ namespace System.Windows.Messaging
                     {
                         try
                         {
-                            MessageReceivedEventArgs args = new MessageReceivedEventArgs(LocalMessageChannel.Read(stream), ReceiverName);
+                            MessageReceivedEventArgs args = new MessageReceivedEventArgs(LocalMessageChannel.Read(stream));
                             EventHandler<MessageReceivedEventArgs> handler = MessageReceived;
                             if (handler != null)
                             {
@@ -169,25 +166,20 @@ namespace System.Windows.Messaging
             ReceiverName = receiverName;
         }
 
-        public void SendAsync(string message)
-        {
-            SendAsync(message, null);
-        }
-
         /// <summary>
         /// Sends in the order of the calls; SendCompleted tells the response or the error.
         /// </summary>
-        public void SendAsync(string message, object userState)
+        public void SendAsync(string message)
         {
             lock (this)
             {
-                _last = _last.ContinueWith(_ => Send(message, userState));
+                _last = _last.ContinueWith(_ => Send(message));
             }
         }
 
-        private void Send(string message, object userState)
+        private void Send(string message)
         {
-            SendCompletedEventArgs args = new SendCompletedEventArgs { Message = message, UserState = userState };
+            SendCompletedEventArgs args = new SendCompletedEventArgs { Message = message };
             try
             {
                 using (Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
