@@ -55,6 +55,7 @@ namespace Tests
         [Fact]
         public void AnAlarmBeforeItsDevicesTopologyIsRefused()
         {
+            FrameFixture.Ask("127.0.0.1:1.2.3", RequestType.Device);
             object answer = FrameFixture.Ask("127.0.0.1:1.2.3.1.0", RequestType.Alarm);
             Assert.Equal("The alarm topology of the device has not been queried.", Assert.IsType<CcspError>(answer).Message);
         }

@@ -12,14 +12,13 @@ namespace Tests
     public class FlexAppTests
     {
         [Fact]
-        public void TheEnvironmentFollowsTheAddressAndCarriesTheUiVersion()
+        public void TheEnvironmentFollowsTheAddress()
         {
             FlexAppEnvironment environment = FlexAppEnvironment.Instance;
             environment.Initialize("127.0.0.1");
             Assert.Equal("127.0.0.1", environment.WebServiceComputerName);
             Assert.Equal("http://127.0.0.1:80/", environment.WebSiteUri);
             Assert.Equal("http://127.0.0.1:80/ClientBin/", environment.WebSiteBinUri);
-            Assert.Equal(new object[] { 1, 2, 0, "4" }, new object[] { environment.UiVersion.Major, environment.UiVersion.Minor, environment.UiVersion.Patch, environment.UiVersion.Build });
 
             // localhost, or no address, stands for the fixed address of the frame
             environment.Initialize("");

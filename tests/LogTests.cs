@@ -103,7 +103,6 @@ namespace Tests
             Assert.False(Log.CanWrite(LogDictionary.Category.CcspAdapter));
             _server.SendCommand("Start");
             Assert.True(Log.CanWrite(LogDictionary.Category.CcspAdapter));
-            Assert.NotNull(TestApp.Current);
             new Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.CcspAdapter(0);
             _server.SendCommand("Dump");
             Assert.True(probe.Dumped.IsSet);

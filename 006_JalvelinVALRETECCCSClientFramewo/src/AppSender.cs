@@ -12,17 +12,24 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
     /// </summary>
     public class AppSender : SenderBase
     {
+        #region Fields
         private const int RETRY_INTERVAL = 500;
 
         private LocalMessageSender _localSender;
         private bool _retry;
+        #endregion
 
+        #region Events
         public event EventHandler<AppCommunicator.AppCommunicationEventArgs> OnReceiveSenderMessage;
+        #endregion
 
+        #region Constructor/Destructor
         public AppSender(string webUri, string frameUri) : base(webUri, frameUri)
         {
         }
+        #endregion
 
+        #region SendTask
         public void Start(string name, bool retry)
         {
             _retry = retry;
@@ -55,10 +62,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
                 OnReceiveSenderMessage(this, new AppCommunicator.AppCommunicationEventArgs(e.Response));
             }
         }
+        #endregion
 
+        #region Dispose
         public override void Dispose()
         {
             _localSender = null;
         }
+        #endregion
     }
 }

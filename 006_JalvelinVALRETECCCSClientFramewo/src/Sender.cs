@@ -12,14 +12,21 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
     /// </summary>
     public class Sender : SenderBase
     {
+        #region Fields
         private LocalMessageSender _localSender;
+        #endregion
 
+        #region Log Command
         public LogCommandCallback ProcessLogCommand;
+        #endregion
 
+        #region Constructor/Destructor
         public Sender(string webUri, string frameUri) : base(webUri, frameUri)
         {
         }
+        #endregion
 
+        #region SendTask
         public void Start()
         {
             _localSender = new LocalMessageSender(LogDictionary.ServerName);
@@ -42,10 +49,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
                 ProcessLogCommand(e.Response);
             }
         }
+        #endregion
 
+        #region Dispose
         public override void Dispose()
         {
             _localSender = null;
         }
+        #endregion
     }
 }
