@@ -59,6 +59,8 @@ namespace Tests
             Assert.Equal(10, device.ProductId);
             Assert.Equal(DeviceState.Active, device.State);
             Assert.Equal(new[] { 1, 2 }, device.ActiveChannels);
+            Assert.Equal("1.4.2", device.SWVersion);
+            Assert.Equal("", ((Device)FrameFixture.Ask("127.0.0.1:1.1.2", RequestType.Device)).SWVersion);
 
             int queries = 0;
             System.Action<string> count = r => { if (r.Contains("1.1.1")) Interlocked.Increment(ref queries); };

@@ -70,6 +70,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         EVENT_NOTIFY = 0x14,
         SERIALNUM = 0x15,
         LICENSEKEY = 0x16,
+        FWIMAGE = 0x17,
         ACTIVECHANNELS = 0x18,
 
         PARAMOBSOLETE = 0x1F,

@@ -27,6 +27,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             propToStr.Add(PropType.SERIALNUM, BindingDictionary.Device.SerialNumber);
             propToStr.Add(PropType.LICENSEKEY, BindingDictionary.Device.LicenseKey);
             propToStr.Add(PropType.OPTIONS, BindingDictionary.Device.Options);
+            propToStr.Add(PropType.FWIMAGE, BindingDictionary.Device.FirmwareVersion);
             propToStr.Add(PropType.DEVICE_INFO, BindingDictionary.Device.DeviceInfo);
             propToStr.Add(PropType.EVENT_NOTIFY, BindingDictionary.Device.EventNotify);
             propToStr.Add(PropType.ACTIVECHANNELS, BindingDictionary.Device.ActiveChannels);

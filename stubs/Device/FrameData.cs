@@ -22,7 +22,7 @@ namespace DeviceStandIn
             ["OBJTYPE"] = 0x01, ["NAME"] = 0x02, ["NUMOBJ"] = 0x03, ["DESCRIPTION"] = 0x04, ["PRODUCTID"] = 0x05,
             ["PRODUCTFAMILY"] = 0x06, ["VERSION"] = 0x08, ["OPTIONS"] = 0x0A, ["CUSTOMNAME"] = 0x0C,
             ["DEVSTATE"] = 0x0F, ["DEVFEATURES"] = 0x11, ["EVENT_NOTIFY"] = 0x14, ["SERIALNUM"] = 0x15,
-            ["LICENSEKEY"] = 0x16, ["ACTIVECHANNELS"] = 0x18, ["GUIHINT1"] = 0x20, ["GUIHINT2"] = 0x21,
+            ["LICENSEKEY"] = 0x16, ["FWIMAGE"] = 0x17, ["ACTIVECHANNELS"] = 0x18, ["GUIHINT1"] = 0x20, ["GUIHINT2"] = 0x21,
             ["PARAMFLAGS"] = 0x22, ["INTVALUE"] = 0x24, ["STRVALUE"] = 0x26, ["PRECISION"] = 0x28, ["UNITS"] = 0x29,
             ["RANGELOW"] = 0x2A, ["RANGEHIGH"] = 0x2B, ["ENUMREF"] = 0x2D, ["ENUMENABLELIST"] = 0x2E,
             ["ENUMLABELS"] = 0x2F, ["HYSTRIGGER"] = 0x30, ["HYSCLEAR"] = 0x31, ["EVENTPRIORITY"] = 0x32,
