@@ -101,6 +101,14 @@ namespace Tests
             _frame.Server.Notify("1.1.1.1.2", FrameData.Codes["ALARMACTIVE"], FrameData.Codes["ALARMDATA"]);
             TestApp.WaitUntil(() => temperature.Active && temperature.Data == "72 C" && heard.Contains("Frame Controller: Temperature high"), "the monitor hears the change");
             Assert.NotEqual("", temperature.TimeIssued);
+            TestApp.WaitUntil(() => temperature.AlarmRowColor.Color.Equals(Colors.Yellow), "an alarm turning active takes its colour");
+
+            lock (_frame.Data)
+            {
+                _frame.Data.Objects["1.1.1.1.2"][FrameData.Codes["ALARMACTIVE"]] = 0;
+            }
+            _frame.Server.Notify("1.1.1.1.2", FrameData.Codes["ALARMACTIVE"]);
+            TestApp.WaitUntil(() => !temperature.Active && temperature.AlarmRowColor.Color.Equals(Colors.Transparent), "a cleared alarm turns transparent");
         }
     }
 }

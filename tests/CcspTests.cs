@@ -130,6 +130,14 @@ namespace Tests
 
             server.CloseConnections();
             TestApp.WaitUntil(() => !connection.IsConnected, "the closed connection is reported");
+
+            // a new connection starts afresh, and its loss is reported again
+            Assert.True(((IConnection)FrameFixture.Ask(adapter, FrameFixture.Host, RequestType.Connect)).IsConnected);
+            Assert.True(received.TryTake(out keepAlive, 5000));
+            Assert.Equal("Query 1.0.0 0F", keepAlive);
+            Assert.Equal(1, server.ClientCount);
+            server.CloseConnections();
+            TestApp.WaitUntil(() => !connection.IsConnected, "the second loss is reported");
             server.Stop();
         }
 
@@ -139,7 +147,8 @@ namespace Tests
             CcspServer server = new CcspServer(_frame.Data);
             server.Start(0);
             CcspAdapter adapter = new CcspAdapter(server.Port);
-            Assert.True(((IConnection)FrameFixture.Ask(adapter, FrameFixture.Host, RequestType.Connect)).IsConnected);
+            IConnection connection = (IConnection)FrameFixture.Ask(adapter, FrameFixture.Host, RequestType.Connect);
+            Assert.True(connection.IsConnected);
 
             server.Answering.Reset();
             object cancelled = new object(), kept = new object();
@@ -155,6 +164,9 @@ namespace Tests
 
             adapter.Terminate();
             TestApp.WaitUntil(() => server.ClientCount == 0, "the frame sees the connection closed");
+            Assert.False(connection.IsConnected);
+            Assert.True(((IConnection)FrameFixture.Ask(adapter, FrameFixture.Host, RequestType.Connect)).IsConnected);
+            TestApp.WaitUntil(() => server.ClientCount == 1, "the frame sees the new connection");
             server.Stop();
         }
     }

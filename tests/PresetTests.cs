@@ -62,6 +62,7 @@ namespace Tests
             Assert.Equal("Factory settings recalled", Encoding.UTF8.GetString(answer[0]));
             Assert.True(((PropertyDictionary)FrameFixture.Ask(Device, RequestType.Method, null, "VALUE_METHOD")).ContainsKey(BindingDictionary.ParameterDynamicStringList.Items));
 
+            Assert.Equal("Method call failed: PREVIEW_METHOD.", FrameFixture.Ask(Device, RequestType.Method, null, "PREVIEW_METHOD"));
             Assert.Equal("The method name is missing.", ((CcspError)FrameFixture.Ask(Device, RequestType.Method)).Message);
         }
     }

@@ -865,6 +865,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         public void Terminate()
         {
             _ccspClient.Terminate();
+            _connection.SetConnection(false);
         }
 
         /// <summary>

@@ -98,6 +98,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				_initialized = true;
 				_host = uri;
 
+				// A new connection starts afresh: the frame has no object context and no
+				// transaction of the previous one, and a later loss is reported again.
+				_canCloseAndNotify = true;
+				_lastSentObjIdentifier = null;
+				lock (_transactionLock)
+					_transactionQueue.Clear();
+
 
 				socketEventArg = new SocketAsyncEventArgs();
 				socketEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(OnConnected);
@@ -229,6 +236,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				_canCloseAndNotify = false;
 				_initialized = false;
 
+				// The pending receive of the socket closed here completes on its own event args,
+				// which no longer reach OnReceived, so it cannot close the next connection.
+				_receiveEventArgs.Completed -= OnReceived;
+				_receiveEventArgs = new SocketAsyncEventArgs();
+				_receiveEventArgs.Completed += OnReceived;
+
 				// Close errors are ignored. Disposing the timer stops further keep-alive sends.
 				try { _socket.Close(); }
 				catch { }
@@ -251,9 +264,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				// Already called
 				if (_canCloseAndNotify == false)
 					return;
-				// Close and notify run at most once. Terminate clears this flag first, so a
-				// deliberate shutdown raises no status change.
+				// Close and notify run at most once per connection. Terminate clears this flag
+				// first, so a deliberate shutdown raises no status change. A later Connect may
+				// open a new connection.
 				_canCloseAndNotify = false;
+				_initialized = false;
 
 				if (Log.CanWrite(LogDictionary.Category.CcspAdapter))
 				{

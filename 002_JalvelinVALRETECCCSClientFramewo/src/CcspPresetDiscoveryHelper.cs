@@ -794,8 +794,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 return;
             }
           
-            byte[][] value;
-            if (properties.TryGetValue<byte[][]>(PropType.ERROR.ToString(), out value))
+            if (Utility.CheckForError(properties) != 0)
             {
                 _OnMethodCallComplete(uri, queryContext.Command, 
                     CcspMethodCallHelper.ErrorMethodCall.Format(queryContext.Command));

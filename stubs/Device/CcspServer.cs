@@ -109,7 +109,7 @@ namespace DeviceStandIn
                     new Thread(() => Serve(stream)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
                 // stopped
             }

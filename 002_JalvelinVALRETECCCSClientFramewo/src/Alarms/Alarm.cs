@@ -534,6 +534,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
                     {
                         _active = val32;
                         this.NotifyPropertyChanged(BindingDictionary.Alarm.Active);
+                        this.UpdateActiveAlarmRowColor();
                     }
                 }
                 if (properties.TryGetValue<int>(BindingDictionary.Alarm.Id, out val32))
