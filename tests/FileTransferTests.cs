@@ -66,6 +66,9 @@ namespace Tests
 
             Assert.Equal(TransferState.Ended, Transfer(RequestType.REQUESTTYPE_UPGRADE_PUT, File("/upgrade/image.bin", data)).Last());
             Assert.Equal(data, System.IO.File.ReadAllBytes(_frame.Files.PathOf("/upgrade/image.bin")));
+
+            Assert.Equal(TransferState.Ended, Transfer(RequestType.REQUESTTYPE_FILE_PUT, File("/notes/grüße.txt", data)).Last());
+            Assert.Equal(data, System.IO.File.ReadAllBytes(_frame.Files.PathOf("/notes/grüße.txt")));
         }
 
         [Fact]
@@ -87,6 +90,12 @@ namespace Tests
                 (a, response, token) => output = (FileTransferObject)response, null));
             TestApp.WaitUntil(() => output != null && output.State == TransferState.Ended, "the command ends");
             Assert.Equal("sub", Encoding.UTF8.GetString(output.FileData));
+
+            FileTransferObject echo = null;
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_COMMAND, "echo Grüße aus Köln", null, null),
+                (a, response, token) => echo = (FileTransferObject)response, null));
+            TestApp.WaitUntil(() => echo != null && echo.State == TransferState.Ended, "the command outside ASCII ends");
+            Assert.Equal("Grüße aus Köln", Encoding.UTF8.GetString(echo.FileData));
         }
 
         [Fact]
@@ -168,6 +177,16 @@ namespace Tests
             string written = System.IO.File.ReadAllText(usersFile);
             Assert.Contains("Administrator", written);
             Assert.Contains("Operator", written);
+
+            // no file service at the frame's address
+            HostFrameInfo.Instance.FrameUri = "127.0.0.2";
+            UserProfileManager.Instance.LoadUsers();
+            Assert.True(events.TryTake(out string unreached, 10000));
+            Assert.Equal("load False", unreached);
+            UserProfileManager.Instance.SaveUsers();
+            Assert.True(events.TryTake(out unreached, 10000));
+            Assert.Equal("save False", unreached);
+            HostFrameInfo.Instance.FrameUri = FrameFixture.Host;
         }
     }
 }

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using System.IO.IsolatedStorage;
 using Jalvelin.VALRETEC.CCS.Client.FlexAppSettings;
 using Jalvelin.VALRETEC.CCS.Client.Framework.DeviceContracts;
@@ -25,6 +28,52 @@ namespace Tests
             Assert.Equal("172.25.6.88", environment.WebServiceComputerName);
             environment.Initialize("http://localhost:8080/");
             Assert.Equal("http://172.25.6.88:8080/", environment.WebSiteUri);
+        }
+
+        /// <summary>
+        /// Starts a program of this checkout as built beside the tests, with a temp folder of its
+        /// own, so that its local messages stay apart from this process's.
+        /// </summary>
+        private static Process Run(string project, string temp)
+        {
+            string bin = AppContext.BaseDirectory;
+            string dll = Path.Combine(bin, "../../../..", project, "bin", new DirectoryInfo(bin).Parent.Name, "net10.0", Path.GetFileName(project) + ".dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.GetFullPath(dll) + "\"") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.Environment["TMPDIR"] = temp;
+            return Process.Start(start);
+        }
+
+        private static string Line(Process process)
+        {
+            Task<string> line = process.StandardOutput.ReadLineAsync();
+            Assert.True(line.Wait(10000), "no line from " + process.StartInfo.Arguments);
+            return line.Result;
+        }
+
+        [Fact]
+        public void TheStartWithNoFrameAddressOnlyLogsThat()
+        {
+            string file = FlexSettingsSerializer.GetApplicationDataPath();
+            if (File.Exists(file))
+            {
+                File.Delete(file);
+            }
+            string temp = Directory.CreateTempSubdirectory().FullName;
+            Process logServer = Run("stubs/LogServer", temp), host = null;
+            try
+            {
+                Assert.Equal("log server listening", Line(logServer));
+                host = Run("examples/FlexHost", temp);
+                Assert.Equal("Started; press Enter to stop.", Line(host));
+                Assert.Equal("client 1 connected (frame )", Line(logServer));
+                Assert.Equal("[1] #1 FlexShell: No frame address: give ControllerIP in the init parameters", Line(logServer));
+            }
+            finally
+            {
+                host?.Kill();
+                logServer.Kill();
+            }
+            Assert.Equal("", host.StandardError.ReadToEnd());
         }
 
         [Fact]

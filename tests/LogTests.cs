@@ -150,8 +150,11 @@ namespace Tests
 
             Assert.True(first.Initialize("web", "frame", a, b, true));
             first.Send("sent before the peer listens");
+            first.Send("and the next one");
+            Thread.Sleep(200); // the first try finds no receiver
             Assert.True(second.Initialize("web", "frame", b, a, true));
             Assert.Equal("sent before the peer listens", Received(inbox));
+            Assert.Equal("and the next one", Received(inbox));
         }
 
         [Fact]

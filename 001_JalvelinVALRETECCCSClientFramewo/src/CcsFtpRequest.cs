@@ -127,17 +127,16 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 kvData.Value = null;
                 _sendData.Add(kvData);
 
-                // For point all string, must set length =  length ot string-s
-                // Then set Value to to Byte[]
+                // A string is sent as its UTF-8 bytes, and its length is their count
                 KeyLengthValue kvFile = new KeyLengthValue();
                 kvFile.Key = "Name";
-                kvFile.Length = _transferRequestArgs.Filename.Length;
                 kvFile.Value = System.Text.Encoding.UTF8.GetBytes(_transferRequestArgs.Filename);
+                kvFile.Length = kvFile.Value.Length;
                 _sendData.Add(kvFile);
 
                 buffSize += KeySize;
                 buffSize += LengthSize;
-                buffSize += _transferRequestArgs.Filename.Length;
+                buffSize += kvFile.Length;
 
                 // Size 4 =length size 
                 KeyLengthValue kvSize = new KeyLengthValue();
@@ -213,8 +212,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 KeyLengthValue kvFile = new KeyLengthValue();
                 kvFile.Key = "FGet";
-                kvFile.Length = _transferRequestArgs.Filename.Length;
                 kvFile.Value = System.Text.Encoding.UTF8.GetBytes(_transferRequestArgs.Filename);
+                kvFile.Length = kvFile.Value.Length;
                 _sendData.Add(kvFile);
             }
 
@@ -252,8 +251,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 KeyLengthValue kvCmd = new KeyLengthValue();
                 kvCmd.Key = "Cmd";
-                kvCmd.Length = _cmdRequest.Length;
                 kvCmd.Value = System.Text.Encoding.UTF8.GetBytes(_cmdRequest);
+                kvCmd.Length = kvCmd.Value.Length;
                 _sendData.Add(kvCmd);
             }
 
@@ -289,8 +288,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 KeyLengthValue kvCmd = new KeyLengthValue();
                 kvCmd.Key = "List";
-                kvCmd.Length = _transferRequestArgs.Filename.Length;
                 kvCmd.Value = System.Text.Encoding.UTF8.GetBytes(_transferRequestArgs.Filename);
+                kvCmd.Length = kvCmd.Value.Length;
                 _sendData.Add(kvCmd);
             }
 
@@ -326,8 +325,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 KeyLengthValue kvCmd = new KeyLengthValue();
                 kvCmd.Key = "Dele";
-                kvCmd.Length = _transferRequestArgs.Filename.Length;
                 kvCmd.Value = System.Text.Encoding.UTF8.GetBytes(_transferRequestArgs.Filename);
+                kvCmd.Length = kvCmd.Value.Length;
                 _sendData.Add(kvCmd);
             }
 
@@ -363,8 +362,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 KeyLengthValue kvCmd = new KeyLengthValue();
                 kvCmd.Key = "MDir";
-                kvCmd.Length = _transferRequestArgs.Filename.Length;
                 kvCmd.Value = System.Text.Encoding.UTF8.GetBytes(_transferRequestArgs.Filename);
+                kvCmd.Length = kvCmd.Value.Length;
                 _sendData.Add(kvCmd);
             }
 

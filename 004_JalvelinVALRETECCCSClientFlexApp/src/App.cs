@@ -13,7 +13,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
     /// <summary>
     /// The Flex application, as its host starts it: on Startup it sets up the environment of the
     /// frame named in the init parameters (else the last one used), the theme, the log, the
-    /// connection and system discovery of the frame, and the user profiles.
+    /// connection and system discovery of the frame, and the user profiles. With no address it
+    /// only logs that.
     /// </summary>
     public class App : Application
     {
@@ -35,11 +36,17 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
                 history.Remove(address);
                 history.Insert(0, address);
                 FlexSettingsSerializer.Save(history);
+                // only here: for no address the environment would name the fixed one of "localhost"
+                FlexAppEnvironment.Instance.Initialize(address);
             }
 
-            FlexAppEnvironment.Instance.Initialize(address);
             Resources.MergedDictionaries.Add(ThemeSerializer.ImportStyleResources());
             Log.Initialize(FlexAppEnvironment.Instance.WebSiteUri, address);
+            if (string.IsNullOrEmpty(address))
+            {
+                Log.Write(LogDictionary.Category.FlexShell, "No frame address: give ControllerIP in the init parameters");
+                return;
+            }
             Log.Write(LogDictionary.Category.FlexShell, string.Format("Starting with frame {0}, theme {1}", address, FlexInfo.Instance.Theme));
 
             HostFrameInfo.Instance.FrameUri = address;

@@ -53,7 +53,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                return;
            }
            FileTransferObject ftf = obj as FileTransferObject;
-           if(ftf.State == TransferState.Error)
+           if(ftf.State == TransferState.Error || ftf.State == TransferState.Failed)
            {
                if(OnLoadUsersEvent != null)
                {
@@ -136,7 +136,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                return;
            }
            FileTransferObject ftf = obj as FileTransferObject;
-           if (ftf.State == TransferState.NotRead || ftf.State == TransferState.Error)
+           if (ftf.State == TransferState.NotRead || ftf.State == TransferState.Error || ftf.State == TransferState.Failed)
            {
                if (OnSaveUsersEvent != null)
                {
