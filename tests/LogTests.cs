@@ -20,6 +20,7 @@ namespace Tests
 
         public LogServerFixture()
         {
+            _ = TestApp.Current; // the program's application, whose dispatcher the adapters use
             _receiver.MessageReceived += (s, e) => Messages.Add(e.Message.Split('|', 5));
             _receiver.Listen();
             Log.Initialize("http://127.0.0.1/", "127.0.0.1");
