@@ -9,6 +9,7 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Xml.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Windows.Resources;
 using Jalvelin.VALRETEC.CCS.Client.Framework.LogService;
 
@@ -88,7 +89,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     /// Load XAB file and get all element in the AppManifest.xml file
                     /// 
                     XDocument appManifest = XDocument.Load(xapAppManifestStream.Stream);
-                    string entryPoint = appManifest.Root.Attribute(BindingDictionary.Device.XapEntryPointAssemblyAttribute).Value;
+                    string entryPoint = (string)appManifest.Root.Attribute(BindingDictionary.Device.XapEntryPointAssemblyAttribute);
                     if (entryPoint == null)
                     {
                         NotifyError(resourceKey, new Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement.HttpError(ErrorMessage.FailToGetEntryPoint));
@@ -122,6 +123,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                                                     select appNode).ToList<XElement>();
                     List<string> loadedDlls = new List<string>();
                     String entryDllName = null;
+                    // The parts of one package share a load context, so that they resolve each
+                    // other; another package gets its own, and may carry the same assemblies.
+                    AssemblyLoadContext packageContext = new AssemblyLoadContext(resourceKey);
                     try
                     {
                         foreach (XElement assemblyPartNode in assemblyParts)
@@ -133,7 +137,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             byte[] asm = new byte[streamResourceInfo.Stream.Length];
                             // A single Read call is assumed to fill the whole buffer.
                             streamResourceInfo.Stream.Read(asm, 0, asm.Length);
-                            if (Assembly.Load(asm) == null)
+                            if (packageContext.LoadFromStream(new MemoryStream(asm)) == null)
                             {
                                 NotifyError(resourceKey, new Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement.LoadAssemblyError(String.Format(ErrorMessage.FailToLoadAssembly, dllUri)));
                                 return;

@@ -34,7 +34,6 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         /// share one download, and the entry is removed when the reply arrives.
         /// </summary>
         private Dictionary<String, List<String>> _queryContextMap = new Dictionary<string, List<String>>();
-        private String _postData = "";
         
 
         public HttpRequestService()
@@ -260,8 +259,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         }
 
         /// <summary>
-        /// Only one body is pending at a time. A second call before the first is written replaces
-        /// the text the first would send.
+        /// Each request carries its own body to the request-stream callback.
         /// </summary>
         public void UploadResource(string url, string postData,string contentType=null)
         {
@@ -269,14 +267,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             request.ContentType = contentType;
             request.Method = "POST";
 
-            _postData = postData;
-            request.BeginGetRequestStream(new AsyncCallback(WriteDataToStreamAsnc), request);
+            request.BeginGetRequestStream(result => WriteDataToStreamAsnc(result, postData), request);
         }
 
-        private void WriteDataToStreamAsnc(IAsyncResult asynchronousResult)
+        private void WriteDataToStreamAsnc(IAsyncResult asynchronousResult, string postData)
         {
-            // A null body means the upload has already completed, so nothing is sent.
-            if (_postData == null)
+            // A null body is not sent.
+            if (postData == null)
             {
                 return;
             }
@@ -284,7 +281,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             HttpWebRequest postRequest = (HttpWebRequest)asynchronousResult.AsyncState;
             Stream postStream = postRequest.EndGetRequestStream(asynchronousResult);
             
-            byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(_postData);
+            byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(postData);
             postStream.Write(byteArray, 0, byteArray.Length);
             postStream.Close();
 
@@ -324,19 +321,16 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 {
                     response.Close();
                 }
-
-                // Cleared only on success. After a failure the old body stays pending.
-                _postData = null;
             }
             catch (WebException e)
             {
                 HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+                string requestUri = request.RequestUri.OriginalString.Substring(0, request.RequestUri.OriginalString.IndexOf("?Cmd=IgnoreCache="));
 
-                if (OnHttpGetResourceResponsed != null)
+                if (OnHttpPostResourceResponsed != null)
                 {
-                    // Upload failures are reported through the get event, with the full URI
-                    // including the suffix.
-                    OnHttpGetResourceResponsed(request.RequestUri.OriginalString, new HttpError(e.Message));
+                    // Upload failures answer the POST under the URI it was asked for.
+                    OnHttpPostResourceResponsed(requestUri, new HttpError(e.Message));
                 }
             }
         }
