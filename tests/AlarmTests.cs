@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media;
@@ -50,6 +51,32 @@ namespace Tests
             Assert.Equal(AlarmLevel.Minor, temperature.ErrorLevel);
             TestApp.WaitUntil(() => fan.AlarmRowColor?.Color.Equals(Colors.Red) == true && temperature.AlarmRowColor?.Color.Equals(Colors.Transparent) == true,
                 "an active unacknowledged major alarm is red, an inactive one transparent");
+
+            // a device turning inactive ends its pending topology query at once
+            IObjectIdTree tree = (IObjectIdTree)FrameFixture.Ask("127.0.0.1:1", RequestType.SystemTopology);
+            object audio = FrameFixture.Ask("127.0.0.1:1.2.3", RequestType.Device);
+            TestApp.WaitUntil(() => tree.FindNode(new[] { 1, 2, 3 }).Value == audio, "the tree holds the discovered device");
+            BlockingCollection<string> received = new BlockingCollection<string>();
+            _frame.Server.Received += received.Add;
+            BlockingCollection<object> answers = new BlockingCollection<object>();
+            _frame.Server.Answering.Reset();
+            try
+            {
+                DeviceManager.Instance.Request(new RequestContext(new RequestArguments("127.0.0.1:1.2.3", RequestType.AlarmTopology, null), (a, r, t) => answers.Add(r), null));
+                while (received.TryTake(out string request, 5000) && !request.StartsWith("Query 1.2.3"))
+                {
+                }
+                _frame.SetState("1.2.3", 0);
+                Assert.True(answers.TryTake(out object answer, 4000), "the pending topology query is answered");
+                Assert.Equal("The device is inactive.", Assert.IsType<CcspError>(answer).Message);
+            }
+            finally
+            {
+                _frame.Server.Answering.Set();
+                _frame.Server.Received -= received.Add;
+            }
+            _frame.SetState("1.2.3", 2);
+            TestApp.WaitUntil(() => tree.FindNode(new[] { 1, 2, 3 })?.Value is IDevice found && found.State == DeviceState.Active, "the device is discovered again");
         }
 
         [Fact]

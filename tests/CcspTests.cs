@@ -78,15 +78,6 @@ namespace Tests
             Assert.Equal("The reply has no object type.", error.Message);
         }
 
-        private void SetState(string oid, int state)
-        {
-            lock (_frame.Data)
-            {
-                _frame.Data.Objects[oid][FrameData.Codes["DEVSTATE"]] = state;
-            }
-            _frame.Server.Notify(oid, FrameData.Codes["DEVSTATE"]);
-        }
-
         [Fact]
         public void DeviceStatesFollowTheFrameStateCodes()
         {
@@ -94,7 +85,7 @@ namespace Tests
             foreach (var (code, state) in new[] { (1, DeviceState.LocalActive), (7, DeviceState.FailSafe), (9, DeviceState.LoadingPreset),
                 (10, DeviceState.Activating), (11, DeviceState.FailoverRequired), (4, DeviceState.Active) })
             {
-                SetState("1.1.2", code);
+                _frame.SetState("1.1.2", code);
                 TestApp.WaitUntil(() => device.State == state, "state " + code + " reads " + state);
             }
         }
@@ -106,10 +97,10 @@ namespace Tests
             Device device = (Device)FrameFixture.Ask("127.0.0.1:1.2.3", RequestType.Device);
             TestApp.WaitUntil(() => tree.FindNode(new[] { 1, 2, 3 }).Value == device, "the tree holds the discovered device");
 
-            SetState("1.2.3", 0);
+            _frame.SetState("1.2.3", 0);
             TestApp.WaitUntil(() => device.State == DeviceState.InActive && tree.FindNode(new[] { 1, 2, 3 }) == null, "the device is inactive and out of the tree");
 
-            SetState("1.2.3", 2);
+            _frame.SetState("1.2.3", 2);
             TestApp.WaitUntil(() => tree.FindNode(new[] { 1, 2, 3 })?.Value is IDevice found && found.State == DeviceState.Active, "the device is discovered again");
             Assert.NotSame(device, FrameFixture.Ask("127.0.0.1:1.2.3", RequestType.Device));
         }

@@ -101,6 +101,18 @@ namespace Tests
             return Ask(DeviceManager.Instance, uri, type, arg1, command);
         }
 
+        /// <summary>
+        /// Sets a device's state in the frame's data and notifies the program of it.
+        /// </summary>
+        public void SetState(string oid, int state)
+        {
+            lock (Data)
+            {
+                Data.Objects[oid][FrameData.Codes["DEVSTATE"]] = state;
+            }
+            Server.Notify(oid, FrameData.Codes["DEVSTATE"]);
+        }
+
         public void Dispose()
         {
             Server.Stop();

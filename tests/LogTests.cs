@@ -107,9 +107,13 @@ namespace Tests
             new Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.CcspAdapter(0);
             _server.SendCommand("Dump");
             Assert.True(probe.Dumped.IsSet);
-            while (!_server.Next()[4].StartsWith("Dumping CcspAdapter"))
+            List<string> dumped = new List<string>();
+            while (!dumped.Contains("Dumping CcspParameterSyncSetHelper"))
             {
+                dumped.Add(_server.Next()[4].Split('\n')[0]);
             }
+            Assert.Contains("Dumping CcspAdapter", dumped);
+            Assert.Contains("Dumping CcspAlarmTopologyDiscoveryHelper", dumped);
             _server.SendCommand("Turn Probe On");
             Assert.True(Log.DebugProbe);
             _server.SendCommand("Turn Probe Off");

@@ -45,6 +45,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             _presetDiscoveryHelper.Dump();
             _alarmDiscoveryHelper.Dump();
             _methodCallHelper.Dump();
+            _alarmTopologyDiscoveryHelper.Dump();
+            _parameterSyncSetHelper.Dump();
         }
 
         //indicate Client port number 
@@ -1464,6 +1466,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 _parameterTreeBuildHelper.HandleDeviceInactive(device.Uri);
                 _alarmDiscoveryHelper.HandleDeviceInactive(device.Uri);
                 _parameterDiscoveryHelper.HandleDeviceInactive(device.Uri);
+                _alarmTopologyDiscoveryHelper.HandleDeviceInactive(device.Uri);
                 _dataModel.Update<Ccsp.Devices.Device>(device.Uri, properties);
                 _dataModel.Remove<Ccsp.Devices.Device>(device.Uri);
             }
