@@ -11,6 +11,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
     {
        private static UserProfileManager _instance;
         private Users _userGroups { get; set; }
+       private readonly object _userGroupsLock = new object();
        public static UserProfileManager Instance
        {
            get
@@ -85,7 +86,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
            {
                return;
            }
-           lock (_userGroups)
+           lock (_userGroupsLock)
            { 
                _userGroups = usr;
                if (_userGroups == null)
@@ -106,7 +107,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
            try
            {
                byte[] serializedData = null;
-               lock (_userGroups)
+               lock (_userGroupsLock)
                {
                    if (_userGroups == null)
                    {
@@ -156,7 +157,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
 
        public UserProfile GetUser(string userName)
        {
-           lock (_userGroups)
+           lock (_userGroupsLock)
            { 
                foreach (var k in _userGroups.Groups)
                {
