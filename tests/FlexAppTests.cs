@@ -23,11 +23,11 @@ namespace Tests
             Assert.Equal("http://127.0.0.1:80/", environment.WebSiteUri);
             Assert.Equal("http://127.0.0.1:80/ClientBin/", environment.WebSiteBinUri);
 
-            // localhost, or no address, stands for the fixed address of the frame
+            // localhost, or no address, stands for this machine
             environment.Initialize("");
-            Assert.Equal("172.25.6.88", environment.WebServiceComputerName);
+            Assert.Equal("127.0.0.1", environment.WebServiceComputerName);
             environment.Initialize("http://localhost:8080/");
-            Assert.Equal("http://172.25.6.88:8080/", environment.WebSiteUri);
+            Assert.Equal("http://127.0.0.1:8080/", environment.WebSiteUri);
         }
 
         /// <summary>

@@ -35,10 +35,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
             try
             {
                 string ipAddress = string.Empty;
-                // Any address containing "localhost", including the default, sends the fixed
+                // Any address containing "localhost", including the default, sends this machine's
                 // address as ipAddress, while url itself is still passed on unchanged.
                 if (url.Contains("localhost"))
-                    ipAddress = "172.25.6.88";
+                    ipAddress = "127.0.0.1";
                 else
                     ipAddress = url;
 

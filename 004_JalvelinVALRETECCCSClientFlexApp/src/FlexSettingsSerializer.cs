@@ -49,12 +49,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
                 selenioSettings.IPAddressHistory = ipList;
 
                 XmlSerializer xSerializer = new XmlSerializer(typeof(SelenioSettings));
-                // If Serialize throws, the writer is never closed and the error is swallowed by
-                // the empty catch.
-                TextWriter stream = new StreamWriter(settingsFilePath);
-
-                xSerializer.Serialize(stream, selenioSettings);
-                stream.Close();
+                // If Serialize throws, the error is swallowed by the empty catch.
+                using (TextWriter stream = new StreamWriter(settingsFilePath))
+                {
+                    xSerializer.Serialize(stream, selenioSettings);
+                }
             }
             catch
             {
@@ -77,12 +76,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
                 if (File.Exists(settingsFilePath))
                 {
                     XmlSerializer xSerializer = new XmlSerializer(typeof(SelenioSettings));
-                    StreamReader stream = new StreamReader(settingsFilePath);
-                    SelenioSettings deserializedSelenioSettings = (SelenioSettings)xSerializer.Deserialize(stream);
-                    // Can be null when the file has no IPAddressHistory element, so callers may
-                    // receive null rather than an empty list.
-                    ipList = deserializedSelenioSettings.IPAddressHistory;
-                    stream.Close();
+                    using (StreamReader stream = new StreamReader(settingsFilePath))
+                    {
+                        SelenioSettings deserializedSelenioSettings = (SelenioSettings)xSerializer.Deserialize(stream);
+                        // Can be null when the file has no IPAddressHistory element, so callers may
+                        // receive null rather than an empty list.
+                        ipList = deserializedSelenioSettings.IPAddressHistory;
+                    }
                 }
             }
             catch
