@@ -174,12 +174,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
             // Process Dump iteratively
             if (bDump)
             {
-                // Dump holds the registry lock, so AddProbe or RemoveProbe called from inside a
-                // probe's Dump wait until the dump ends. Removing an entry from another thread
-                // cannot break the loop.
+                // Dump holds the registry lock and walks a copy of it, so neither another thread
+                // nor a probe's Dump that adds or removes a probe can break the loop.
                 lock (_probeRegistry)
                 {
-                    foreach (KeyValuePair<string, IProbe> pair in _probeRegistry)
+                    foreach (KeyValuePair<string, IProbe> pair in new List<KeyValuePair<string, IProbe>>(_probeRegistry))
                     {
                         IProbe friend = pair.Value;
                         if (friend != null)
