@@ -23,11 +23,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement
                 throw new ArgumentException("Not Type ParameterTableKeyItemList");
             }
 
-            // This list's emptiness is checked first, so it returns -1 whatever the other list
-            // holds.
+            // An empty list sorts before any other; two empty lists compare as equal.
             if(Count == 0)
             {
-                return -1;
+                return other.Count == 0 ? 0 : -1;
             }
 
             if (other.Count == 0)
