@@ -62,7 +62,7 @@ namespace Jalvelin.VALRETEC.Toolkit.Silverlight.Controls
 		/// </summary>
 		public static readonly DependencyProperty QueryValueListCommandProperty =
 			DependencyProperty.Register("QueryValueListCommand",
-				typeof(ICommand), typeof(CcsDynamicStringListControl));
+				typeof(ICommand), typeof(CcsDynamicStringListControl), null);
 
 		
 		/// <summary>
@@ -112,7 +112,7 @@ namespace Jalvelin.VALRETEC.Toolkit.Silverlight.Controls
 			set { this.SetValue(ItemsSourceProperty, value); }
 		}
 
-		internal string SelectedValue
+		public string SelectedValue
 		{
 			get { return (string)GetValue(SelectedValueProperty); }
 			set { SetValue(SelectedValueProperty, value); }

@@ -44,11 +44,6 @@ namespace System.Windows
 
         private DependencyProperty() { }
 
-        public static DependencyProperty Register(string name, Type propertyType, Type ownerType)
-        {
-            return Register(name, propertyType, ownerType, null);
-        }
-
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata)
         {
             object defaultValue = propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null;

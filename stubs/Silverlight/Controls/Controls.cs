@@ -47,6 +47,11 @@ namespace System.Windows
         public void SetBinding(DependencyProperty dp, Binding binding)
         {
             DependencyObject source = (DependencyObject)binding.Source;
+            // as in Silverlight, a path that names no public property of the source binds nothing
+            if (source.GetType().GetProperty(binding.PathName) == null)
+            {
+                return;
+            }
             DependencyProperty sourceProperty = source.FindProperty(binding.PathName);
             SetValue(dp, source.GetValue(sourceProperty));
             source.PropertyValueChanged += p =>
@@ -187,7 +192,7 @@ namespace System.Windows.Controls
 
     public class ItemsControl : Control
     {
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(ItemsControl));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(ItemsControl), null);
 
         public IEnumerable ItemsSource
         {
@@ -240,7 +245,7 @@ namespace System.Windows.Controls
     /// </summary>
     public class AutoCompleteBox : Control
     {
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(AutoCompleteBox));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(AutoCompleteBox), null);
         public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem", typeof(object), typeof(AutoCompleteBox),
             new PropertyMetadata(null, (d, e) => ((AutoCompleteBox)d).OnSelectedItemChanged(e)));
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(AutoCompleteBox),
@@ -421,7 +426,7 @@ namespace System.Windows.Controls.Primitives
 
     public class Selector : ItemsControl
     {
-        public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem", typeof(object), typeof(Selector));
+        public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem", typeof(object), typeof(Selector), null);
 
         public object SelectedItem
         {
