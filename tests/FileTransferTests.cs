@@ -121,8 +121,19 @@ namespace Tests
             Assert.Equal(TransferState.Disconnected, Transfer(RequestType.REQUESTTYPE_FTP_DISCONNECT, connection).Last());
             Assert.Null(connection.Socket);
 
+            // the dispatcher stays free while a refused connect waits to retry
+            System.Threading.Tasks.Task<long> probe = System.Threading.Tasks.Task.Run(() =>
+            {
+                Thread.Sleep(1000);
+                System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+                ManualResetEventSlim ran = new ManualResetEventSlim();
+                TestApp.Current.Dispatcher.BeginInvoke(new Action(ran.Set));
+                ran.Wait(10000);
+                return watch.ElapsedMilliseconds;
+            });
             List<TransferState> refused = Transfer(RequestType.REQUESTTYPE_FTP_CONNECT, 4517);
             Assert.Equal(TransferState.Failed, refused.Last());
+            Assert.True(probe.Result < 500, "the dispatcher was held " + probe.Result + " ms");
         }
 
         [Fact]
@@ -134,6 +145,34 @@ namespace Tests
             FileTransferObject cancelled = File("/cancel.txt");
             cancelled.CancelManualEvent = new ManualResetEvent(true);
             Assert.Equal(TransferState.Cancelled, Transfer(RequestType.REQUESTTYPE_FILE_GET, cancelled).Last());
+
+            // a request of no type is dropped, and one its caller cancels while it runs frees the queue
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_NONE, (object)null), null, null));
+            object token = new object();
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, File("/cancel.txt")), null, token));
+            DeviceManager.Instance.CancelRequest(token);
+            Assert.Equal(TransferState.Ended, Transfer(RequestType.REQUESTTYPE_FILE_GET, File("/cancel.txt")).Last());
+
+            // a transfer that cancels itself ends itself, not a request queued behind it with the
+            // same (null) token: the last of three missing files queues it while the transfer runs
+            FileTransferObject self = File("/cancel.txt"), behind = File("/cancel.txt");
+            self.CancelManualEvent = new ManualResetEvent(true);
+            FileTransferObject[] missing = { File("/missing.bin"), File("/missing.bin"), File("/missing.bin") };
+            bool queued = false;
+            foreach (FileTransferObject m in missing)
+            {
+                DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, m), (x, r, t) =>
+                {
+                    if (m == missing[2] && m.State == TransferState.Error && !queued)
+                    {
+                        queued = true;
+                        DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, behind), null, null));
+                    }
+                }, null));
+            }
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, self), null, null));
+            TestApp.WaitUntil(() => behind.State == TransferState.Ended, "the request behind the cancelled one ends");
+            Assert.Equal(TransferState.Cancelled, self.State);
 
             ConcurrentQueue<string> order = new ConcurrentQueue<string>();
             FileTransferObject a = File("/queue/a.txt", Encoding.UTF8.GetBytes("first")), b = File("/queue/b.txt", Encoding.UTF8.GetBytes("second"));

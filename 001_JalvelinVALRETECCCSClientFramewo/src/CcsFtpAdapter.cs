@@ -62,13 +62,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
         {
             // Zero is skipped as a session id. Interlocked.Increment wraps from int.MaxValue to
             // int.MinValue, and the count reaches 0 only after passing -1.
-            Interlocked.Increment(ref _sessionIdCounter);
-            if (_sessionIdCounter == 0)
+            int sessionId = Interlocked.Increment(ref _sessionIdCounter);
+            if (sessionId == 0)
             {
-                _sessionIdCounter = 1;
+                sessionId = Interlocked.Increment(ref _sessionIdCounter);
             }
 
-            return new RequestSession(_sessionIdCounter, callback, onError);
+            return new RequestSession(sessionId, callback, onError);
         }
 
         public void Request(List<RequestContext> rcList)
@@ -142,7 +142,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     {
                         case RequestType.REQUESTTYPE_NONE:
                             //Should not be here
-                            break;
+                            goto default;
                         case RequestType.REQUESTTYPE_FILE_GET:
                             _executingRequest = true;
                             ftpRequest.BeginGetFile(keyPair.Key,
@@ -208,11 +208,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                                 OnCcsFtpConnectUpdate);
                             break;
                         default:
-                            //Unrecognized Type?
+                            //Unrecognized Type? Dropped, so the requests behind it can run.
+                            _requestMap.Remove(keyPair.Key);
+                            ExecuteNextRequest();
                             break;
                     }
 
-                    // Leaves the loop after the first entry, whether or not it was started.
+                    // Leaves the loop after the first entry, whether it was started or dropped.
                     break;
                 }
             }
@@ -235,17 +237,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     {
                         rc = item.RequestContext;
                         SendResponse(rc, response, rc.UserToken);
-                        // For connect and disconnect, only these states end the request. Any other
-                        // state is passed to the caller while the request stays queued.
-                        if (response.State == TransferState.Error ||
-                            response.State == TransferState.Failed ||
-                            response.State == TransferState.Completed ||
-                            response.State == TransferState.Disconnected)
-                        {
-                            _requestMap.Remove(requestId);
-                            _executingRequest = false;
-                        }
                     }
+                }
+                // For connect and disconnect, only these states end the request, cancelled by its
+                // caller or not. Any other state is passed to the caller while the request stays
+                // queued.
+                if (response.State == TransferState.Error ||
+                    response.State == TransferState.Failed ||
+                    response.State == TransferState.Completed ||
+                    response.State == TransferState.Disconnected)
+                {
+                    _requestMap.Remove(requestId);
+                    _executingRequest = false;
                 }
             }
 
@@ -269,23 +272,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 {
                     rc = item.RequestContext;
                     SendResponse(rc, reqArg, rc.UserToken);
-                    // These states are final, so the entry is removed and the next request can
-                    // run. Any other state is a progress report, and the entry stays.
-                    if (reqArg.State == TransferState.Ended ||
-                        reqArg.State == TransferState.NotRead ||
-                        reqArg.State == TransferState.Error ||
-                        reqArg.State == TransferState.Failed)
-                    {
-                        _requestMap.Remove(requestId);
-                        _executingRequest = false;
-                    }
-                    else if (reqArg.State == TransferState.Cancelled)
-                    {
-                        // Removes the first queued entry whose user token matches by reference. If
-                        // several requests share a token, that entry might not be this one.
-                        CancelRequest(rc.UserToken);
-                        _executingRequest = false;
-                    }
+                }
+                // These states are final, so the entry is removed (unless the caller cancelled it
+                // already) and the next request can run. Any other state is a progress report, and
+                // the entry stays.
+                if (reqArg.State == TransferState.Ended ||
+                    reqArg.State == TransferState.NotRead ||
+                    reqArg.State == TransferState.Error ||
+                    reqArg.State == TransferState.Failed ||
+                    reqArg.State == TransferState.Cancelled)
+                {
+                    _requestMap.Remove(requestId);
+                    _executingRequest = false;
                 }
             }
 

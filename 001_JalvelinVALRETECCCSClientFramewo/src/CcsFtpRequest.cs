@@ -111,6 +111,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     if (_callback != null)
                         _callback(_id, _transferRequestArgs);
                 }
+                if (_transferRequestArgs.Connection == null)
+                    _Socket.Close();
                 return;
             }
 
@@ -197,6 +199,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     if (_callback != null)
                         _callback(_id, _transferRequestArgs);
                 }
+                if (_transferRequestArgs.Connection == null)
+                    _Socket.Close();
                 return;
             }
 
@@ -273,6 +277,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     if (_callback != null)
                         _callback(_id, _transferRequestArgs);
                 }
+                _Socket.Close();
                 return;
             }
 
@@ -310,6 +315,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     if (_callback != null)
                         _callback(_id, _transferRequestArgs);
                 }
+                _Socket.Close();
                 return;
             }
 
@@ -347,6 +353,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     if (_callback != null)
                         _callback(_id, _transferRequestArgs);
                 }
+                _Socket.Close();
                 return;
             }
 
@@ -582,14 +589,17 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                                 _callback(_id, _transferRequestArgs);
                         }
                     }
-                    System.Threading.Thread.Sleep(ConnectRetryTime);
-                    if (_Socket != null)
+                    // Waits off the dispatcher, so the application stays responsive meanwhile
+                    System.Threading.Tasks.Task.Delay(ConnectRetryTime).ContinueWith(t => System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                     {
-                        _Socket.Close();
-                        _Socket = null;
-                    }
+                        if (_Socket != null)
+                        {
+                            _Socket.Close();
+                            _Socket = null;
+                        }
 
-                    Connect(_id, _port, _connectCallback);
+                        Connect(_id, _port, _connectCallback);
+                    })));
                 }
             }));
         }
@@ -770,7 +780,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             lock (_transferRequestArgs)
             {
                 _transferRequestArgs.State = TransferState.Sent;
-                _transferRequestArgs.Progress += e.BytesTransferred;
+                // The block was set from offset 0, so a block sent in pieces counts them all
+                _transferRequestArgs.Progress += e.Offset + e.BytesTransferred;
                 if (_callback != null)
                     _callback(_id, _transferRequestArgs);
             }
