@@ -46,6 +46,14 @@ namespace Tests
             Assert.Equal("127.0.0.1:1.1.1.0.1", fan.RefParamUri);
             Assert.Equal(AlarmLevel.Major, fan.ErrorLevel);
 
+            // a cached alarm is answered once; one the topology lacks is asked of the frame
+            BlockingCollection<object> again = new BlockingCollection<object>();
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(Device + ".1.0", RequestType.Alarm, null), (a, r, t) => again.Add(r), null));
+            Assert.True(again.TryTake(out object cached, 5000));
+            Assert.Same(fan, cached);
+            Assert.False(again.TryTake(out _, 1000), "the cached alarm is answered twice");
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(Device + ".1.5", RequestType.Alarm, null), null, null));
+
             Alarm temperature = (Alarm)FrameFixture.Ask(Device + ".1.2", RequestType.Alarm);
             Assert.False(temperature.Active);
             Assert.Equal(AlarmLevel.Minor, temperature.ErrorLevel);

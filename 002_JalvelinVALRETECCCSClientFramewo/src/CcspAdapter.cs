@@ -78,14 +78,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         public IRequestSession CreateRequestSession(ResponseCallback2 callback, ResponseErrorCallback onError)
         {
             // The counter is static, so session ids are unique across all adapter instances. The
-            // zero check keeps 0 out after int wraparound. The check and the read are not part of
-            // the Interlocked increment.
-            Interlocked.Increment(ref _sessionIdCounter);
-            if (_sessionIdCounter == 0)
+            // zero check keeps 0 out after int wraparound; it reads the increment's own result.
+            int sessionId = Interlocked.Increment(ref _sessionIdCounter);
+            if (sessionId == 0)
             {
-                _sessionIdCounter = 1;
+                sessionId = Interlocked.Increment(ref _sessionIdCounter);
             }
-            return new RequestSession(_sessionIdCounter, callback, onError);
+            return new RequestSession(sessionId, callback, onError);
         }
 
         // indicates the data source is requesting a list of request actions.
@@ -483,16 +482,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
             else
             {
-                // A cached alarm is answered here, and the request is then still queued for a
-                // fresh query. The caller can therefore receive two responses.
+                // A cached alarm is answered here; any other is queried.
                 if (alarm != null && alarm.QueryCompleted)
                 {
                     SendResponse(rc, alarm, rc.UserToken);
                 }
-
-                if (QueueRequest(rc))     // defer the processing of request if its response is not ready yet.
+                else if (QueueRequest(rc))     // defer the processing of request if its response is not ready yet.
                 {
-                    _alarmDiscoveryHelper.Execute(device.Uri, alarm.Uri);
+                    _alarmDiscoveryHelper.Execute(device.Uri, rc.Argument.Uri);
                 }
             }
         }
@@ -1182,14 +1179,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             PropertyDictionary prop = new PropertyDictionary();
                             prop.Add(BindingDictionary.Device.State, DeviceState.InActive);
                             ProcessInactiveTree(deviceTreeNode, prop);
-                            _pendingDeleteObjectIdTreeNode.Remove(oidArr);
                         }
+                        _pendingDeleteObjectIdTreeNode.Remove(oidArr);
                     };
 
                     // The oid is marked as pending before the delete is dispatched. That way a
                     // later notification for the same object can see that removal is still in
-                    // progress. The mark is cleared only inside deleteAction, and only when the
-                    // node was found.
+                    // progress. The mark is cleared inside deleteAction, whether or not the node was
+                    // found.
                     _pendingDeleteObjectIdTreeNode.Add(oidArr);
                     Application.Current.Dispatcher.BeginInvoke(deleteAction);
                 }

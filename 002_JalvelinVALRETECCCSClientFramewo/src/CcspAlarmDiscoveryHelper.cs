@@ -82,6 +82,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
           _queryContextMap.Remove(key);
         }
       }
+
+      // Their transactions are dropped too, so late replies find no id rather than no context.
+      lock (_txnIdUriMap)
+      {
+        foreach (int txnId in new List<int>(_txnIdUriMap.Keys))
+        {
+          if (remove_queries.Contains(_txnIdUriMap[txnId]))
+          {
+            _txnIdUriMap.Remove(txnId);
+          }
+        }
+      }
     }
 
     public void Dump()
@@ -175,11 +187,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
       qctx = new QueryContext(device, alarm);
 
-      // The context is added before sending so a fast reply already finds it; the check above and
-      // this add use separate locks.
+      // The context is added before sending so a fast reply already finds it; the add checks
+      // again, as another thread may have added the same alarm since the check above.
       lock (_queryContextMap)
       {
-        _queryContextMap.Add(alarm.Uri, qctx); 
+        if (!_queryContextMap.TryAdd(alarm.Uri, qctx))
+        {
+          return false;
+        }
       }
 
       int txnId = NewTransactionId(alarmUri);
@@ -202,8 +217,17 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       string saveUri;
       // The transaction id must map to this exact URI; otherwise the reply is rejected, and
       // saveUri may then be null in the error report.
-      if (!_txnIdUriMap.TryGetValue(transactionId, out saveUri) || saveUri != alarmUri)
+      bool known;
+      lock (_txnIdUriMap)
       {
+        known = _txnIdUriMap.TryGetValue(transactionId, out saveUri);
+      }
+      if (!known || saveUri != alarmUri)
+      {
+        if (known)
+        {
+          RemoveFromQueryContextTxnIdMap(saveUri, transactionId);
+        }
         NotifyError(saveUri, new CcspError(ErrorMessage.QueryUriMismatch));
         return;
       }

@@ -151,8 +151,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
       qctx = new QueryContext(device);
 
-      // This add is not under the map lock, unlike the other map accesses.
-      _queryContextMap.Add(device.Uri, qctx);
+      // The add checks again, as another thread may have added the same device since the check
+      // above.
+      lock (_queryContextMap)
+      {
+        if (!_queryContextMap.TryAdd(device.Uri, qctx))
+        {
+          return false;
+        }
+      }
 
       int txnId = NewTransactionId(uri);
 
@@ -171,8 +178,17 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
     private void AlarmTopologyResponseHandler(string uri, PropertyDictionary properties, int transactionId)
     {
       string saveUri;
-      if (!_txnIdUriMap.TryGetValue(transactionId, out saveUri) || saveUri != uri)
+      bool known;
+      lock (_txnIdUriMap)
       {
+        known = _txnIdUriMap.TryGetValue(transactionId, out saveUri);
+      }
+      if (!known || saveUri != uri)
+      {
+        if (known)
+        {
+          RemoveFromQueryContextTxnIdMap(saveUri, transactionId);
+        }
         NotifyError(saveUri, new CcspError(ErrorMessage.QueryUriMismatch));
         return;
       }
@@ -206,6 +222,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
       }
       else
       {
+        RemoveFromQueryContextMap(uri);
         NotifyError(uri, new CcspError(ErrorMessage.AlarmTopologyWrong));
         return;
       }
@@ -220,6 +237,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
       if (device == null)
       {
+        RemoveFromQueryContextMap(uri);
         NotifyError(uri, new CcspError(ErrorMessage.DeviceNotFound));
         return;
       }
@@ -239,6 +257,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
           Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspAlarmTopologyDiscoveryHelper:AlarmTopologyResponseHandler()-> Wrong uri format [{0}]", uri));
         }
 
+        RemoveFromQueryContextMap(uri);
         NotifyError(uri, new CcspError(ErrorMessage.QueryUriWrongFormat));
         return;
       }
@@ -325,8 +344,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         issued_alarms.Add(alarm);
       }
 
-      // Completion is flagged and the context removed only after all slots are parsed, so an error
-      // return above leaves the query pending.
+      // Completion is flagged and the context removed only after all slots are parsed; an error
+      // return above removes the context itself.
       device.QueryAlarmTopologyCompleted = true;
 
       RemoveFromQueryContextMap(device.Uri);
