@@ -297,7 +297,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     Application.Current.Dispatcher.BeginInvoke(new Action(() => { throw new LocalSocketException(ex.Message); }));
                 }
                 else
-					throw new Exception(Dump(), ex);
+                {
+                    // Any other error (a parser error, a reply out of order) is reported and
+                    // surfaces on the UI dispatcher too, with the trace, not on the socket thread.
+                    if (ConnectionStatusChanged != null)
+                        ConnectionStatusChanged(_host, false, ex.Message);
+                    Exception error = new Exception(Dump(), ex);
+                    Application.Current.Dispatcher.BeginInvoke(new Action(() => { throw error; }));
+                }
 			}
 		}
 
@@ -407,9 +414,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				_receiveEventArgs.UserToken = bufferEnd == 0 ? "ReadZeroByte" : null;
 				_receiveEventArgs.SetBuffer(bufferStart, bufferEnd);
 
-				// The same rule applies here: a synchronous completion does not raise Completed.
+				// The same rule applies here: a synchronous completion does not raise Completed. It
+				// is handled on the thread pool, so a run of them does not deepen the stack.
 				if (_socket.ReceiveAsync(_receiveEventArgs) == false)
-					OnReceived(null, _receiveEventArgs);
+					ThreadPool.QueueUserWorkItem(args => OnReceived(null, (SocketAsyncEventArgs)args), _receiveEventArgs);
 			}
 			catch (Exception ex)
 			{
@@ -453,10 +461,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 					_lastProcessedTxnId = transactionId;
 					_lastProcessedObjIdentifier = objId;
 
-					// A reply without a callback is dropped here. It raises no PropertyChanged and
-					// is not added to the trace.
+					// A reply without a callback goes on as a notification: it raises
+					// PropertyChanged.
 					if(td.OnComplete == null)
-						return;
+						td = null;
 				}
 			}
 

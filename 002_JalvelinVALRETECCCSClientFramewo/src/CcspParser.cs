@@ -101,6 +101,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             txn = 0;
             obj = null;
+            cmd = null;
+            properties = new Dictionary<PropType, object>();
             state = parseHeader;
             count = 4;
             lastOffset = 0;
