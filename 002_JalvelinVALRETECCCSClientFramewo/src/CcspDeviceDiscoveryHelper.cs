@@ -107,9 +107,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 						// Transaction IDs are mapped here only through this map's own entries.
 						// Entries in _txnContextMap for a removed context stay until their
 						// responses arrive.
-						foreach (var id in qd.PendingTransactionsIds)
+						lock (qd.PendingTransactionsIds)
 						{
-							_txnIdToQueryContextMap.Remove(id);
+							foreach (var id in qd.PendingTransactionsIds)
+							{
+								_txnIdToQueryContextMap.Remove(id);
+							}
 						}
 					}
 				}
@@ -220,6 +223,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			}
 
 			var qc = tc.QueryCtx;
+			// A response to a query dropped since (its device went inactive, or a new query for
+			// the uri started) is ignored, so it neither completes nor removes the newer query.
+			lock (_deviceUriToQueryContextMap)
+			{
+				QueryContext current;
+				if (!_deviceUriToQueryContextMap.TryGetValue(qc.Uri, out current) || current != qc)
+					return;
+			}
 			// A response whose URI does not match the one the transaction was issued for is
 			// rejected without touching the query context.
 			if (qc.Uri != uri)

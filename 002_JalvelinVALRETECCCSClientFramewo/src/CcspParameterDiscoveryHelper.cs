@@ -312,6 +312,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
         }
 
+        private bool TryGetSentUri(int txnId, out string uri)
+        {
+            lock (_txnIdUriMap)
+            {
+                return _txnIdUriMap.TryGetValue(txnId, out uri);
+            }
+        }
+
         public bool Execute(string parameterUri, string deviceUri)
         {
             if (String.IsNullOrEmpty(parameterUri))
@@ -653,7 +661,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 string uriInSentMap;
                 // A response whose transaction id is unknown, or whose URI differs from the one
                 // sent, is reported and dropped. The reported URI is null when the id was unknown.
-                if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+                if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
                 {
                     NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                     return;
@@ -876,7 +884,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != enumUri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != enumUri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -973,7 +981,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != paramUri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != paramUri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -1025,7 +1033,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
                         //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -1084,7 +1092,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
             {
                 _childTableQueryContextMap.Remove(uri);
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
@@ -1144,7 +1152,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         private void TableColumnResponseHandler(string uri, PropertyDictionary properties, int transactionId)
         {
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -1465,7 +1473,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -1557,7 +1565,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             //check whether received uri is same as what's in the map
             string uriInSentMap;
-            if (!_txnIdUriMap.TryGetValue(transactionId, out uriInSentMap) || uriInSentMap != uri)
+            if (!TryGetSentUri(transactionId, out uriInSentMap) || uriInSentMap != uri)
             {
                 NotifyError(uriInSentMap, new CcspError(ErrorMessage.QueryUriMismatch));
                 return;
@@ -1565,8 +1573,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             RemoveFromTxnIdUriMap(transactionId);
 
             PropertyDictionary pd = properties;
-            int objectType;
-            if (!pd.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
+            int objectType = 0;
+            if (pd != null && !pd.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
             {
                 NotifyError(uri, new CcspError(ErrorMessage.QueryNoObjectType));
                 return;
@@ -1674,7 +1682,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                                 properties.Add(BindingDictionary.Parameter.Name, col.Name);
                                 properties.Add(BindingDictionary.Parameter.Description, col.Description);
                                 properties.Add(BindingDictionary.Parameter.PreferControlType, col.PreferControlType);
-                                properties.Add(BindingDictionary.ParameterString.WebLinkInfo, (col as ParameterTableStringColumn).WebLinkInfo);
+                                properties.Add(BindingDictionary.ParameterString.WebLinkInfo, (col as ParameterTableStringColumn)?.WebLinkInfo);
                             }
                             param.Notify(uri, properties, false);
 

@@ -140,6 +140,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 properties.Add(BindingDictionary.Parameter.ErrorData, errorData);
             }
             IDevice device = _dataModel.Retrieve<Device>(paramUri);
+            if (device == null)
+            {
+                NotifyError(paramUri, new CcspError(ErrorMessage.DeviceNotFound));
+                return;
+            }
             string deviceUri = CcspUriParser.ToElements(device.Uri).Item2;
             string uri = CcspUriParser.ToElements(paramUri).Item2;
             string[] deviceIdentities = deviceUri.Split('.');

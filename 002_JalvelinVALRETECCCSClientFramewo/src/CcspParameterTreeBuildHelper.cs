@@ -102,6 +102,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 		{
 			RemoveFromQueryContextMap(uri);
 			RemoveFromTxnIdUriMap(txnId);
+			// The uri's context is gone, so the transactions sent for it before go too
+			lock (_txnIdUriMap)
+			{
+				foreach (int sentId in new List<int>(_txnIdUriMap.Keys))
+				{
+					if (_txnIdUriMap[sentId] == uri)
+						_txnIdUriMap.Remove(sentId);
+				}
+			}
 		}
 
 		private void RemoveFromQueryContextMap(string uri)
@@ -182,8 +191,6 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			}
 			else
 			{
-				// Only the transaction id of the send that failed is removed here, together with
-				// the uri's context.
 				RemoveFromQueryContextTxnIdMap(uri, transactionId);
 				return false;
 			}
@@ -215,9 +222,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			PropertyDictionary properties, int transactionId)
 		{
 			string cachedUri;
+			bool known;
+			lock (_txnIdUriMap)
+			{
+				known = _txnIdUriMap.TryGetValue(transactionId, out cachedUri);
+			}
 			// The response must come from a transaction this helper issued, for the same uri. When
 			// the id is unknown, cachedUri is null and the error is reported with that null uri.
-			if (!_txnIdUriMap.TryGetValue(transactionId, out cachedUri) || cachedUri != uri)
+			if (!known || cachedUri != uri)
 			{
 				RemoveFromTxnIdUriMap(transactionId);
 				this.NotifyError(cachedUri, new CcspError(ErrorMessage.QueryUriMismatch));
@@ -371,7 +383,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 								}
 								else
 								{
-									currentNode = currentNode.Parent;
+									// At the root there is no parent, and the cursor stays there.
+									if (currentNode.Parent != null)
+										currentNode = currentNode.Parent;
 									ldifLayout = 1;
 								}
 								break;

@@ -46,8 +46,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 var uriArray = CcspUriParser.ToArray(_uri);
                 // The URI must yield at least two parts. The second part is a dotted object id,
-                // for example "1.4.2" becomes [1, 4, 2]. A single part gives an empty tree, and
-                // int.Parse throws on a non-numeric part.
+                // for example "1.4.2" becomes [1, 4, 2]. A single part gives an empty tree, and a
+                // non-numeric part fails the run.
                 if (uriArray.Count() < 2) return false;
 
                 var array = uriArray[1].Split('.');
@@ -60,7 +60,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     int[] oidArray = new int[array.Length];
                     for (int i = 0; i < array.Length; i++)
                     {
-                        oidArray[i] = int.Parse(array[i]);
+                        if (!int.TryParse(array[i], out oidArray[i])) return false;
                     }
 
                     tree = new SystemTree.ObjectIdTree(oidArray, string.Empty);
@@ -83,9 +83,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         Interlocked.Increment(ref _queryCount);
                 }
 
-                // Send system topology request
+                // Send system topology request; when it cannot be sent, nothing answers the run
                 if (_ccspClient.Send(_ccspClient.NewTransactionId(), cmdUriArray, CmdType.Invoke, PropType.SYSTEM_TOPOLOGY, null, ProcessTopologyResponse))
                     Interlocked.Increment(ref _queryCount);
+                else
+                    return false;
 
                 return true;
             }
@@ -125,8 +127,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     // FRAME or SERIAL device is not attached, 
                     // Sequoia is not running, and so on ...
 
-                    // Send to caller without further processing.
-                    if (OnSystemDiscoveryCompleted != null) OnSystemDiscoveryCompleted(_uri, null);
+                    // Counted back like any reply, without further processing.
+                    Interlocked.Decrement(ref _queryCount);
+                    if (_queryCount == 0 && OnSystemDiscoveryCompleted != null)
+                        OnSystemDiscoveryCompleted(_uri, _discoveryResult);
                 }
             }
 
@@ -288,9 +292,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             // Only the caller whose item made the queue non-empty starts it. Later items are
             // started from the completion handler.
+            // A task that cannot run is completed at once, so the queue moves on.
             if (queueSize == 1 && context != null)
             {
-                context.Task.Run();
+                if (!context.Task.Run()) OnSystemDiscoveryTaskCompleted(uri, null);
             }
 
             return true;
@@ -321,7 +326,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             // The next task is started outside the lock, so its sends and replies never hold the
             // queue lock.
-            if (context != null) context.Task.Run();
+            if (context != null && !context.Task.Run()) OnSystemDiscoveryTaskCompleted(context.Uri, null);
 
             Log.Write(LogDictionary.Category.CcspAdapter, string.Format("CcspSystemDiscoveryHelper::OnSystemDiscoveryTaskCompleted() -> Queue size {0}", queueSize));
         }
