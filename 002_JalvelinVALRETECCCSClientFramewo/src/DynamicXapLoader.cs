@@ -77,7 +77,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         return;
                     }
 
-                    StreamResourceInfo xab = new StreamResourceInfo(e.Result, "application/xap");
+                    // The downloaded package and each stream read from it are closed when done with.
+                    using Stream package = e.Result;
+                    StreamResourceInfo xab = new StreamResourceInfo(package, "application/xap");
                     // The manifest and the assembly parts are read from the downloaded package.
                     StreamResourceInfo xapAppManifestStream = Application.GetResourceStream(xab, new Uri(BindingDictionary.Device.XapAppManifestFileName, UriKind.Relative));
                     if (xapAppManifestStream == null)
@@ -88,7 +90,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                     /// Load XAB file and get all element in the AppManifest.xml file
                     /// 
-                    XDocument appManifest = XDocument.Load(xapAppManifestStream.Stream);
+                    using Stream manifest = xapAppManifestStream.Stream;
+                    XDocument appManifest = XDocument.Load(manifest);
                     string entryPoint = (string)appManifest.Root.Attribute(BindingDictionary.Device.XapEntryPointAssemblyAttribute);
                     if (entryPoint == null)
                     {
@@ -133,10 +136,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                             string dllName = assemblyPartNode.Attribute(nsApp + BindingDictionary.Device.XapAssemblyPartNameAttribute).Value;
                             string dllUri = assemblyPartNode.Attribute(BindingDictionary.Device.XapAssemblyPartSourceAttribute).Value;
                             streamResourceInfo = Application.GetResourceStream(xab, new Uri(dllUri, UriKind.Relative));
+                            using Stream part = streamResourceInfo.Stream;
 
-                            byte[] asm = new byte[streamResourceInfo.Stream.Length];
-                            // A single Read call is assumed to fill the whole buffer.
-                            streamResourceInfo.Stream.Read(asm, 0, asm.Length);
+                            byte[] asm = new byte[part.Length];
+                            // Read until the whole buffer is filled, however the stream hands it out.
+                            part.ReadExactly(asm, 0, asm.Length);
                             if (packageContext.LoadFromStream(new MemoryStream(asm)) == null)
                             {
                                 NotifyError(resourceKey, new Jalvelin.VALRETEC.CCS.Client.Framework.DeviceManagement.LoadAssemblyError(String.Format(ErrorMessage.FailToLoadAssembly, dllUri)));

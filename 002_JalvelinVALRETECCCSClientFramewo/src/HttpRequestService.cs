@@ -245,8 +245,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 foreach(string query in queryContext)
                 {
-                    // Every waiting key gets the error. The handler is called with no null check.
-                    OnHttpGetResourceResponsed(query, new HttpError(message));
+                    // Every waiting key gets the error, when a handler listens.
+                    if (OnHttpGetResourceResponsed != null)
+                    {
+                        OnHttpGetResourceResponsed(query, new HttpError(message));
+                    }
 
                     /// Log forensics
                     /// 
@@ -279,7 +282,20 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
 
             HttpWebRequest postRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = postRequest.EndGetRequestStream(asynchronousResult);
+            Stream postStream;
+            try
+            {
+                postStream = postRequest.EndGetRequestStream(asynchronousResult);
+            }
+            catch (WebException e)
+            {
+                // A target that can't be reached answers the POST with the reason too.
+                if (OnHttpPostResourceResponsed != null)
+                {
+                    OnHttpPostResourceResponsed(postRequest.RequestUri.OriginalString.Substring(0, postRequest.RequestUri.OriginalString.IndexOf("?Cmd=IgnoreCache=")), new HttpError(e.Message));
+                }
+                return;
+            }
             
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(postData);
             postStream.Write(byteArray, 0, byteArray.Length);
