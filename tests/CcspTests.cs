@@ -43,6 +43,13 @@ namespace Tests
             Assert.Equal(ObjectType.Device, device.NodeObjectType);
             TestApp.WaitUntil(() => tree.Root.Children.SelectMany(u => u.Children).All(d => d.Value is IDevice),
                 "every device node holds its discovered device");
+
+            // a node set to another value and back keeps the last one
+            ObjectIdTreeNode node = (ObjectIdTreeNode)device;
+            object value = node.Value;
+            node.Value = null;
+            node.Value = value;
+            TestApp.WaitUntil(() => node.Value == value, "the node keeps the value set last");
         }
 
         [Fact]
@@ -68,6 +75,17 @@ namespace Tests
             Assert.Same(device, FrameFixture.Ask("127.0.0.1:1.1.1", RequestType.Device));
             _frame.Server.Received -= count;
             Assert.Equal(0, queries);
+
+            // a custom name the frame notifies renames the device
+            foreach (string customName in new[] { "Main controller", "Studio controller" })
+            {
+                lock (_frame.Data)
+                {
+                    _frame.Data.Objects["1.1.1"][FrameData.Codes["CUSTOMNAME"]] = customName;
+                }
+                _frame.Server.Notify("1.1.1", FrameData.Codes["CUSTOMNAME"]);
+                TestApp.WaitUntil(() => device.DisplayName == "Slot 01 - " + customName + " (Frame Controller)", "the display name shows " + customName);
+            }
         }
 
         [Fact]
@@ -130,6 +148,19 @@ namespace Tests
             server.CloseConnections();
             TestApp.WaitUntil(() => !connection.IsConnected, "the second loss is reported");
             server.Stop();
+
+            // a reply the client did not ask for ends the connection, reported as a loss
+            System.Net.Sockets.TcpListener frame = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            frame.Start();
+            CcspAdapter strayed = new CcspAdapter(((System.Net.IPEndPoint)frame.LocalEndpoint).Port);
+            IConnection stray = (IConnection)FrameFixture.Ask(strayed, FrameFixture.Host, RequestType.Connect);
+            using (System.Net.Sockets.TcpClient client = frame.AcceptTcpClient())
+            {
+                byte[] reply = CcspServer.Reply(4242, "1.0.0", 0x13, new System.Collections.Generic.Dictionary<byte, object> { [0x0F] = 2 }, null);
+                client.GetStream().Write(reply, 0, reply.Length);
+                TestApp.WaitUntil(() => !stray.IsConnected, "the stray reply is reported as a lost connection");
+            }
+            frame.Stop();
         }
 
         [Fact]
@@ -140,6 +171,10 @@ namespace Tests
             CcspAdapter adapter = new CcspAdapter(server.Port);
             IConnection connection = (IConnection)FrameFixture.Ask(adapter, FrameFixture.Host, RequestType.Connect);
             Assert.True(connection.IsConnected);
+
+            // a topology asked with an object id that is not a number doesn't hold up the next one
+            adapter.Request(new RequestContext(new RequestArguments("127.0.0.1:1.x", RequestType.SystemTopology, null), null, null));
+            Assert.IsAssignableFrom<IObjectIdTree>(FrameFixture.Ask(adapter, "127.0.0.1:1", RequestType.SystemTopology));
 
             server.Answering.Reset();
             object cancelled = new object(), kept = new object();

@@ -490,9 +490,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
 
             lock (_access)
             {
-                // Dictionary.Add throws if the uri is already present. Add<Device> avoids this by
-                // checking Find first, though another thread can add the same uri in between.
-                _deviceMap.Add(uri, device);
+                // Add<Device> checks Find first, and another thread can add the same uri in
+                // between: a duplicate returns false here.
+                if (!_deviceMap.TryAdd(uri, device))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -518,7 +521,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
 
             lock (device.Access)
             {
-                device.ParameterMap.Add(uri, parameter);
+                // A duplicate, added by another thread since the check, returns false.
+                if (!device.ParameterMap.TryAdd(uri, parameter))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -542,7 +549,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
 
             lock (device.Access)
             {
-                device.AlarmMap.Add(uri, alarm);
+                if (!device.AlarmMap.TryAdd(uri, alarm))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -846,7 +856,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
 
         internal void DumpData(StringBuilder sb)
         {
-            // The device maps are enumerated without taking each device's lock.
+            // Each device's maps are enumerated under that device's lock.
             lock (_access)
             {
                 sb.AppendFormat("\n\tDevice map: {0}", _deviceMap.Count);
@@ -862,23 +872,26 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.AppModel
                     sb.AppendFormat("\n\t\t Uri: {0}, Name({1}), State({2}), QueryCompleted({3})", dev.Uri, dev.Name, dev.State
                         , dev.QueryCompleted);
 
-                    foreach (KeyValuePair<string,Parameter > p in dev.ParameterMap)
+                    lock (dev.Access)
                     {
-                        if (p.Value is IParameterTable) 
+                        foreach (KeyValuePair<string,Parameter > p in dev.ParameterMap)
                         {
-                            sb.AppendFormat("{0}", (p.Value as IParameterTable).Dump());
+                            if (p.Value is IParameterTable) 
+                            {
+                                sb.AppendFormat("{0}", (p.Value as IParameterTable).Dump());
+                            }
                         }
-                    }
 
-                    foreach (KeyValuePair<string, Resource> r in dev.ResourceMap)
-                    {
-                        Resource res = r.Value;
-                        if (res != null && res.Data != null)
+                        foreach (KeyValuePair<string, Resource> r in dev.ResourceMap)
                         {
-                            sb.AppendFormat("\n\t\t Resource Uri: ({0})", r.Key);
-                            continue;
+                            Resource res = r.Value;
+                            if (res != null && res.Data != null)
+                            {
+                                sb.AppendFormat("\n\t\t Resource Uri: ({0})", r.Key);
+                                continue;
+                            }
+                            sb.AppendFormat("\n\t\t Resource Uri: ({0})\tData: NULL", r.Key);
                         }
-                        sb.AppendFormat("\n\t\t Resource Uri: ({0})\tData: NULL", r.Key);
                     }
                 }
 

@@ -530,6 +530,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
                 {
                     _customName = customNameProperty;
                     NotifyPropertyChanged(BindingDictionary.Device.CustomName);
+                    // The display name depends on the custom name too.
+                    _displayName = GetDeviceDisplayName(_objectId, _customName, _name);
+                    NotifyPropertyChanged(BindingDictionary.Device.DisplayName);
+                    UpdateParameterTreeRootFolderName();
                 }
 
                 string[] firmwareVersionProperty;
@@ -756,6 +760,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
                 AlarmMap.Clear();
                 EnumListMap.Clear();
                 PresetMap.Clear();
+                NotifyPropertyChanged(BindingDictionary.Device.State);
+                NotifyPropertyChanged(BindingDictionary.Device.LicenseKey);
+                NotifyPropertyChanged(BindingDictionary.Device.Options);
             }
         }
 

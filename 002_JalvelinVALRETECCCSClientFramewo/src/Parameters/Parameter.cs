@@ -303,7 +303,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                     // every Update.
                     if ((Log.DebugProbe) && !string.IsNullOrEmpty(_uri))
                     {
-                        _name = string.Format($"{name} {additionalInfo}");
+                        _name = $"{name} {additionalInfo}";
                     }
                     else
                     {
@@ -770,14 +770,19 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
         }
 
         /// <summary>
-        /// A non-KeyedString argument falls back to reference equality. GetHashCode is not
-        /// overridden, so hash-based collections still use the reference hash.
+        /// A non-KeyedString argument falls back to reference equality. The hash follows Str, as
+        /// equality does.
         /// </summary>
         public override bool Equals(object obj)
         {
             KeyedString other = obj as KeyedString;
             if (other == null) return base.Equals(obj);
             return this.Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return Str == null ? 0 : Str.GetHashCode();
         }
     }
 }

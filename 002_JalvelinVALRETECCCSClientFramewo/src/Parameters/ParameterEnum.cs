@@ -88,14 +88,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 						}
 						break;
 					case ControlType.CheckBox:
-						// A toggle always sends the key of the last built item, and only when at
-						// least two indices are enabled.
-						if (_enumEnable.Length > 1)
+						// A toggle sends the key of the last built item, or of the first when the
+						// last is selected already, and only when at least two items are built.
+						if (_items != null && _items.Length > 1)
 						{
+							KeyedString toggled = (compareTo != null && compareTo.Key == _items[_items.Length - 1].Key) ? _items[0] : _items[_items.Length - 1];
 							if (_requiresSyncSet)
-								StartParameterSyncSet(_items[_enumEnable.Length - 1].Key);
+								StartParameterSyncSet(toggled.Key);
 							else
-								DeviceManager.Instance.Assign(_uri, _items[_enumEnable.Length - 1].Key);
+								DeviceManager.Instance.Assign(_uri, toggled.Key);
 						}
 						break;
 					default:

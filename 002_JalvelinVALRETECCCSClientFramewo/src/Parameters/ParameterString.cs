@@ -65,9 +65,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 					// A forced update returns right after setting the value, and the new text is
 					// always applied.
 					if (bForceUpdate) { SetValue(new_value); return; }
-					// new_value is not checked for null, so a null text from the device throws
-					// here.
-					if (!new_value.Equals(_value as string))
+					// A null text from the device compares like any other.
+					if (new_value != (_value as string))
 						SetValue(new_value);
 
 				}
@@ -88,9 +87,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 				}
 				else
 				{
-					// Both the value and the display value include the prefix, so the hyperlink
-					// opens the full address.
-					_value = _prefix + value;
+					// The display value includes the prefix, so the hyperlink opens the full
+					// address; the value stays the device's, as it is compared and written back.
+					_value = value;
 					_displayValue = _prefix + value;
 				}
 				NotifyPropertyChanged(BindingDictionary.Parameter.Value);
@@ -120,8 +119,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
 			{
 				SetErrorData(null);
 				string propValue = _value as string;
-				// The comparison is against the prefixed stored value, so text entered without the
-				// prefix always counts as a change.
+				// The comparison is against the device's value, without the prefix.
 				if (parameter != null && (parameter as string) != propValue)
 				{
 					if (_requiresSyncSet)

@@ -295,6 +295,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                         Parameter parameter = r.Parameters[id] as Parameter;
                         if (parameter is not null)
                         {
+                            // A key column's values before the update, for the change event
+                            List<object> oldKeyValues = (parameter.Value as ParameterTableKeyItemList)?.Select(k => k.Value).ToList();
                             parameter.Notify(r.Parameters[id].Uri, properties, bForceUpdate);
                             int[] values;
                             //Check if this column is key column
@@ -304,7 +306,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                                 {
                                     BeginInvoke(() =>
                                         {
-                                            RaiseEventKeyColumnValueChanged(new ParameterTableKeyColumnValueChangedEventArgs(null, null));                  // To Notify UI that the key column value changed
+                                            RaiseEventKeyColumnValueChanged(new ParameterTableKeyColumnValueChangedEventArgs(oldKeyValues, values.Cast<object>()));                  // To Notify UI that the key column value changed
                                         });
                                 }
                             }
@@ -508,9 +510,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                         // the uri argument, so the two must agree for the substring to be right.
                         // Child URIs come out as base + "." + id, for example "a.b" + ".9".
                         string baseUri = Uri.Substring(0, uri.LastIndexOf('.'));
-                        // Each update that carries a non-empty id list appends new entries and
-                        // never clears the old ones. Children are named by their 1-based position
-                        // in this update, not by their id.
+                        // Each update that carries a non-empty id list replaces the entries.
+                        // Children are named by their 1-based position in this update, not by
+                        // their id.
+                        _childTableInfoList.Clear();
                         for (int i = 0; i < childTableIds.Length; i++)
                         {
                             ParameterTableChildTableInfo pctti = new ParameterTableChildTableInfo();

@@ -150,8 +150,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
         public int CompareTo(object obj)
         {
             // Keys are compared item by item in list order, and the first difference decides the
-            // result. A longer local list with an equal prefix compares greater. A shorter one
-            // with an equal prefix compares equal, because only local items are looped over.
+            // result. A longer local list with an equal prefix compares greater, a shorter one
+            // less.
             ParameterTableKeyItemList keyList = obj as ParameterTableKeyItemList;
             if (null == keyList)
                 throw new ArgumentException("Not Type ParameterTableKeyItemList");
@@ -169,7 +169,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Parameters
                     return comparsion;
                 }
             }
-            return 0;
+            return localKeyList.Count < keyList.Count ? -1 : 0;
         }
     }
 }

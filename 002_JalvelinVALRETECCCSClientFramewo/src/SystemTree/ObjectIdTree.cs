@@ -185,6 +185,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
                     return null;
                 }
 
+                // Only an OID under this tree's root names a node of it.
+                for (int i = 0; i < _root.AbsoluteObjectId.Length; i++)
+                {
+                    if (i >= oidArray.Length || _root.AbsoluteObjectId[i] != oidArray[i])
+                    {
+                        return null;
+                    }
+                }
+
                 // Remove detaches the node from its parent's child list but not from its own
                 // Parent link. Clearing Parent here leaves the returned node fully orphaned, with
                 // its own subtree still attached.
@@ -223,14 +232,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
         {
             lock (Access)
             {
-                if (oidArray == null || oidArray.Length < 1)
+                // An array shorter than the root OID names no node of this tree.
+                if (oidArray == null || oidArray.Length < 1 || oidArray.Length < _root.AbsoluteObjectId.Length)
                 {
                     return null;
                 }
 
-                // A root-length prefix is indexed unguarded, so oidArray must be at least as long
-                // as the root OID. A shorter array throws IndexOutOfRangeException rather than
-                // returning null.
                 int i;
                 for (i = 0; i < _root.AbsoluteObjectId.Length; i++)
                 {
@@ -260,7 +267,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
         {
             lock (Access)
             {
-                if (oidArray == null || oidArray.Length < 1)
+                if (oidArray == null || oidArray.Length < 1 || oidArray.Length < _root.AbsoluteObjectId.Length)
                 {
                     return null;
                 }

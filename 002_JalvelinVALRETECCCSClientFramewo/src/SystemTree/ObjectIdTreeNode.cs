@@ -30,22 +30,18 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
             }
             set
             {
-                lock (_valuePropertySyncAccess)
-                {
-                    // The check is by reference, so boxed values that are equal still trigger an
-                    // update.
-                    if (_value == value)
-                    {
-                        return;
-                    }
-                }
-
-                // The assignment and notification run later on the UI dispatcher, so a read right
-                // after a set can still return the old value.
+                // The check, the assignment and the notification run later on the UI dispatcher, in
+                // the order of the sets, so a read right after a set can still return the old value.
                 Action Assigner = () =>
                     {
                         lock (_valuePropertySyncAccess)
                         {
+                            // The check is by reference, so boxed values that are equal still
+                            // trigger an update.
+                            if (_value == value)
+                            {
+                                return;
+                            }
                             _value = value;
                         }
                         ///  Notify value update
