@@ -415,9 +415,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				_receiveEventArgs.SetBuffer(bufferStart, bufferEnd);
 
 				// The same rule applies here: a synchronous completion does not raise Completed. It
-				// is handled on the thread pool, so a run of them does not deepen the stack.
+				// is handled on the thread pool, so a run of them does not deepen the stack, unless
+				// a Terminate has replaced the event args meanwhile.
 				if (_socket.ReceiveAsync(_receiveEventArgs) == false)
-					ThreadPool.QueueUserWorkItem(args => OnReceived(null, (SocketAsyncEventArgs)args), _receiveEventArgs);
+					ThreadPool.QueueUserWorkItem(args => { if (args == _receiveEventArgs) OnReceived(null, (SocketAsyncEventArgs)args); }, _receiveEventArgs);
 			}
 			catch (Exception ex)
 			{
