@@ -293,13 +293,13 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
         private void SendResponse(RequestContext rc, object reqArg, object userToken)
         {
             //Calls back asynchronously on the UI dispatcher.
-            Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
+            Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (rc.Callback != null)
                 {
                     rc.Callback(rc.Argument, reqArg, userToken);
                 }
-            }));
+            });
         }
 
         /// <summary>

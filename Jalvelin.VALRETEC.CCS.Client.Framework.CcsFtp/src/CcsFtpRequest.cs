@@ -77,7 +77,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
         private OnCcsFtpConnectUpdate _connectCallback;
         #endregion
 
-        #region Contructor
+        #region Constructor
         public CcsFtpRequest(string uri)
         {
             _uri = uri;
@@ -143,8 +143,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 // Size 4 =length size 
                 KeyLengthValue kvSize = new KeyLengthValue();
                 kvSize.Key = "Size";
-                kvSize.Length = 4;
-                kvSize.Value = new byte[4];
+                kvSize.Length = LengthSize;
+                kvSize.Value = new byte[LengthSize];
                 kvSize.Value[0] = (byte)((_transferRequestArgs.FileSize & 0xFF000000) >> 24);
                 kvSize.Value[1] = (byte)((_transferRequestArgs.FileSize & 0x00FF0000) >> 16);
                 kvSize.Value[2] = (byte)((_transferRequestArgs.FileSize & 0x0000FF00) >> 8);
@@ -153,7 +153,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
                 buffSize += KeySize;
                 buffSize += LengthSize;
-                buffSize += 4;
+                buffSize += LengthSize;
 
                 // MaxBlockSize= length size
                 int remainSize = _transferRequestArgs.FileSize;
@@ -524,7 +524,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
         #region Background
         private void SocketTransferAsync_Completed(object sender, System.Net.Sockets.SocketAsyncEventArgs e)
         {
-            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 switch(e.LastOperation)
                 {
@@ -540,7 +540,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                         ProcessReceive(e);
                         break;
                 }
-            }));
+            });
         }
 
         public Socket Connect(int id, int port, OnCcsFtpConnectUpdate callback = null)
@@ -574,7 +574,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
         private void RetryConnect()
         {
-            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (_connectRetryNum < ConnectRetries)
                 {
@@ -590,7 +590,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                         }
                     }
                     // Waits off the dispatcher, so the application stays responsive meanwhile
-                    System.Threading.Tasks.Task.Delay(ConnectRetryTime).ContinueWith(t => System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+                    System.Threading.Tasks.Task.Delay(ConnectRetryTime).ContinueWith(t => System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         if (_Socket != null)
                         {
@@ -599,9 +599,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                         }
 
                         Connect(_id, _port, _connectCallback);
-                    })));
+                    }));
                 }
-            }));
+            });
         }
 
         private void ConnectCompleted(System.Net.Sockets.SocketAsyncEventArgs e)
@@ -620,10 +620,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             {
                 if (_connectCallback != null)
                 {
-                    ConnectionObject connecton = new ConnectionObject();
-                    connecton.State = TransferState.Completed;
-                    connecton.Socket = _Socket;
-                    _connectCallback(_id, connecton);
+                    ConnectionObject connection = new ConnectionObject();
+                    connection.State = TransferState.Completed;
+                    connection.Socket = _Socket;
+                    _connectCallback(_id, connection);
 
                 }
                 return;
@@ -672,10 +672,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
             {
                 if (_connectCallback != null)
                 {
-                    ConnectionObject connecton = new ConnectionObject();
-                    connecton.State = TransferState.Failed;
-                    connecton.Socket = null;
-                    _connectCallback(_id, connecton);
+                    ConnectionObject connection = new ConnectionObject();
+                    connection.State = TransferState.Failed;
+                    connection.Socket = null;
+                    _connectCallback(_id, connection);
                 }
                 return;
             }
@@ -706,10 +706,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 
             if (callback != null)
             {
-                ConnectionObject connecton = new ConnectionObject();
-                connecton.State =TransferState.Disconnected;
-                connecton.Socket = null;
-                callback(_id, connecton);
+                ConnectionObject connection = new ConnectionObject();
+                connection.State =TransferState.Disconnected;
+                connection.Socket = null;
+                callback(_id, connection);
             }
         }
 
