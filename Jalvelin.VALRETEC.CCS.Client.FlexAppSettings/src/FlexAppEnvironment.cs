@@ -1,6 +1,4 @@
 using Jalvelin.VALRETEC.CCS.Client.ApplicationCommon;
-using Jalvelin.VALRETEC.CCS.Client.Common.AppInterfaces;
-using System;
 
 namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
 {
@@ -32,22 +30,15 @@ namespace Jalvelin.VALRETEC.CCS.Client.FlexAppSettings
             if (string.IsNullOrEmpty(url))
                 url = "localhost";
 
-            try
-            {
-                string ipAddress = string.Empty;
-                // Any address containing "localhost", including the default, sends this machine's
-                // address as ipAddress, while url itself is still passed on unchanged.
-                if (url.Contains("localhost"))
-                    ipAddress = "127.0.0.1";
-                else
-                    ipAddress = url;
+            string ipAddress = string.Empty;
+            // Any address containing "localhost", including the default, sends this machine's
+            // address as ipAddress, while url itself is still passed on unchanged.
+            if (url.Contains("localhost"))
+                ipAddress = "127.0.0.1";
+            else
+                ipAddress = url;
 
-                base.Initialize(url, ipAddress, (IUiVersion)new FlexUiVersion());
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            base.Initialize(url, ipAddress, new FlexUiVersion());
         }
 
     }
