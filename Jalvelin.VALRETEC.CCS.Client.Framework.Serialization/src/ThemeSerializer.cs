@@ -26,10 +26,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Serialization
         /// <returns> </returns>
         public static ResourceDictionary ImportStyleResources()
         {
-            Uri styleUri = GetStyleResourceLocation();
             // load the style resource dictionary.
-            ResourceDictionary appResources = new ResourceDictionary() { Source = styleUri };
-            return appResources;
+            return new ResourceDictionary() { Source = GetStyleResourceLocation() };
         }
 
         private static Uri GetStyleResourceLocation()
