@@ -70,11 +70,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
                    usr = UsersDeserialzer.Execute(ftf.FileData, ftf.FileSize);
                    if (usr != null)
                    {
-                       foreach (var k in usr.Groups)
+                       foreach (var group in usr.Groups)
                        {
-                           foreach (var u in k.Users)
+                           foreach (var u in group.Users)
                            {
-                               u.Group = k.Name;
+                               u.Group = group.Name;
                            }
                        }
                    }
@@ -159,9 +159,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Modules.Infrastructure
        {
            lock (_userGroupsLock)
            { 
-               foreach (var k in _userGroups.Groups)
+               foreach (var group in _userGroups.Groups)
                {
-                   UserProfile user = k.Users.Where(u => u.Name.ToLowerInvariant() == userName.ToLowerInvariant()).FirstOrDefault();
+                   UserProfile user = group.Users.Where(u => u.Name.ToLowerInvariant() == userName.ToLowerInvariant()).FirstOrDefault();
                    if (user != null)
                    {
                        return user; 
