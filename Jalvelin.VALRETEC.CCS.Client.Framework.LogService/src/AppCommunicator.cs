@@ -73,17 +73,17 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
                 _senderList = new List<AppSender>();
 
                 // Create Senders
-                for (int instantId = 1; instantId <= MAX_SENDER_COUNT; instantId++)
+                for (int instanceId = 1; instanceId <= MAX_SENDER_COUNT; instanceId++)
                 {
                     // Create Sender
                     AppSender sender = new AppSender(webUri, frameUri);
                     sender.OnReceiveSenderMessage += OnReceivePeerMessage;
 
                     // Set instance id of Sender
-                    sender.InstanceId = instantId;
+                    sender.InstanceId = instanceId;
 
                     // Start Sender
-                    sender.Start(String.Format("{0}_{1}", senderName, instantId), retry);
+                    sender.Start(String.Format("{0}_{1}", senderName, instanceId), retry);
 
                     // Add as pool
                     _senderList.Add(sender);

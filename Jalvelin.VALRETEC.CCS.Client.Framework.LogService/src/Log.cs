@@ -180,10 +180,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.LogService
                 {
                     foreach (KeyValuePair<string, IProbe> pair in new List<KeyValuePair<string, IProbe>>(_probeRegistry))
                     {
-                        IProbe friend = pair.Value;
-                        if (friend != null)
+                        IProbe probe = pair.Value;
+                        if (probe != null)
                         {
-                            friend.Dump();
+                            probe.Dump();
                         }
                     }
                 }
