@@ -204,10 +204,10 @@ namespace Jalvelin.VALRETEC.Toolkit.Silverlight.Controls
 			{
 				// Queued on the dispatcher, so handlers run after the change completes and read
 				// Value as it is then.
-				this.Dispatcher.BeginInvoke(new Action(() =>
+				this.Dispatcher.BeginInvoke(() =>
 				{
 					ValueChanged(this, new ValueChangedEventArgs<string>(this.Value));
-				}));
+				});
 			}
 		}
 

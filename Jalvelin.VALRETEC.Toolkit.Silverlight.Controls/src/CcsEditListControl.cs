@@ -168,10 +168,10 @@ namespace Jalvelin.VALRETEC.Toolkit.Silverlight.Controls
 				// Queued on the dispatcher, so handlers run after the current property change
 				// completes. They read Value as it is when they run, which may be newer than the
 				// value that triggered them.
-				this.Dispatcher.BeginInvoke(new Action(() =>
+				this.Dispatcher.BeginInvoke(() =>
 				{
 					ValueChanged(this, new ValueChangedEventArgs<string>(this.Value));
-				}));
+				});
 			}
 		}
 

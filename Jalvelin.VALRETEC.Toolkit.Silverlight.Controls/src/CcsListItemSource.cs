@@ -54,8 +54,8 @@ namespace Jalvelin.VALRETEC.Toolkit.Silverlight.Controls
 		{
 			// The key is read before the base removal, while the item is still at this index; a
 			// null item here throws.
-			ICcsListItem<TKey, TValue> cfItem = this[index];
-			MappedItems.Remove(cfItem.Key);
+			ICcsListItem<TKey, TValue> item = this[index];
+			MappedItems.Remove(item.Key);
 			base.RemoveItem(index);
 		}
 
