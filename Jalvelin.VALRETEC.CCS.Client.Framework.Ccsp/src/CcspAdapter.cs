@@ -681,10 +681,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         RequestArguments currentArguments = rc.Argument;
                         object currentResponse = result;
 
-                        Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                        Application.Current.Dispatcher.BeginInvoke(delegate
                         {
                             currentContext.Callback(currentArguments, currentResponse, currentContext.UserToken);
-                        }));
+                        });
                     }
                     else if (rc.Rs != null)
                     {
@@ -695,20 +695,20 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         {
                             if (rc.Rs.OnResponseError != null)
                             {
-                                Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                                Application.Current.Dispatcher.BeginInvoke(delegate
                                 {
                                     rc.Rs.OnResponseError(rc.Argument, result as Exception);
-                                }));
+                                });
                             }
                         }
                         else    // result is good 
                         {
                             if (rc.Rs.OnResponseCompleted != null)
                             {
-                                Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                                Application.Current.Dispatcher.BeginInvoke(delegate
                                 {
                                     rc.Rs.OnResponseCompleted(rc.Argument, new Response(rc.Rs.SessionId, result));
-                                }));
+                                });
                             }
                         }
                     }
@@ -745,10 +745,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             if (rc.Callback != null)   // V1 callback
             {
-                Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                Application.Current.Dispatcher.BeginInvoke(delegate
                 {
                     rc.Callback(rc.Argument, result, token);
-                }));
+                });
             }
             else if (rc.Rs != null)
             {
@@ -756,20 +756,20 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 {
                     if (rc.Rs.OnResponseError != null)
                     {
-                        Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                        Application.Current.Dispatcher.BeginInvoke(delegate
                         {
                             rc.Rs.OnResponseError(rc.Argument, result as Exception);
-                        }));
+                        });
                     }
                 }
                 else    // result is good 
                 {
                     if (rc.Rs.OnResponseCompleted != null)
                     {
-                        Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                        Application.Current.Dispatcher.BeginInvoke(delegate
                         {
                             rc.Rs.OnResponseCompleted(rc.Argument, new Response(rc.Rs.SessionId, result));
-                        }));
+                        });
                     }
                 }
             }
@@ -1425,10 +1425,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                         IObjectIdTreeNode deviceTreeNode = sysTree.FindClosestNode(oidArr);
                         if (deviceTreeNode != null && deviceTreeNode.Value != null)
                         {
-                            Application.Current.Dispatcher.BeginInvoke(new System.Action(delegate
+                            Application.Current.Dispatcher.BeginInvoke(delegate
                             {
                             _alarmMonitor.OnObjectChanged(deviceTreeNode, alarm as Ccsp.Alarms.Alarm);
-                            }));
+                            });
                         }
                     }
                 }

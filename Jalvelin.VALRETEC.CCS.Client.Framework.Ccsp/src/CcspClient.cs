@@ -294,7 +294,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                     // The exception is rethrown on the UI dispatcher so that it surfaces there
                     // instead of on the socket callback thread.
-                    Application.Current.Dispatcher.BeginInvoke(new Action(() => { throw new LocalSocketException(ex.Message); }));
+                    Application.Current.Dispatcher.BeginInvoke(() => { throw new LocalSocketException(ex.Message); });
                 }
                 else
                 {
@@ -303,7 +303,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     if (ConnectionStatusChanged != null)
                         ConnectionStatusChanged(_host, false, ex.Message);
                     Exception error = new Exception(Dump(), ex);
-                    Application.Current.Dispatcher.BeginInvoke(new Action(() => { throw error; }));
+                    Application.Current.Dispatcher.BeginInvoke(() => { throw error; });
                 }
 			}
 		}
@@ -479,11 +479,11 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 			if (properties.TryGetValue(PropType.PARAMFLAGS, out uimoutput) && uimoutput is int)
 			{
 				int uim = (int)uimoutput;
-				dynamicProperties.Add(BindingDictionary.Parameter.IsVisible, (uim & 0x01) == 0);
-				dynamicProperties.Add(BindingDictionary.Parameter.IsEnabled, (uim & 0x02) != 0);
-				dynamicProperties.Add(BindingDictionary.Parameter.IsReadOnly, (uim & 0x04) == 0);
+				dynamicProperties.Add(BindingDictionary.Parameter.IsVisible, (uim & (int)ParamMask.HIDDEN) == 0);
+				dynamicProperties.Add(BindingDictionary.Parameter.IsEnabled, (uim & (int)ParamMask.ENABLE) != 0);
+				dynamicProperties.Add(BindingDictionary.Parameter.IsReadOnly, (uim & (int)ParamMask.WACCESS) == 0);
 				dynamicProperties.Add(BindingDictionary.Parameter.RequiresSyncSet, (uim & 0x10) != 0);
-				dynamicProperties.Add(BindingDictionary.Parameter.IsNoisy, (uim & 0x20) != 0);
+				dynamicProperties.Add(BindingDictionary.Parameter.IsNoisy, (uim & (int)ParamMask.ISNOISY) != 0);
 
 				properties.Remove(PropType.PARAMFLAGS);
 			}

@@ -17,7 +17,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 7, 0, 2
+                0, (byte)MsgType.Transaction, 0, (byte)DataType.Int16
                 , (byte)(transaction >> 8), (byte)(transaction)
             };
             return data;
@@ -27,7 +27,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 7, 0, 4
+                0, (byte)MsgType.Transaction, 0, (byte)DataType.Int32
                 , (byte)(transaction >> 24), (byte)(transaction >> 16), (byte)(transaction >> 8), (byte)(transaction)
             };
             return data;
@@ -40,9 +40,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[6 + (identifier.Length * 2)];
             data[0] = 0x00;
-            data[1] = 0x02;
+            data[1] = (byte)MsgType.Object;
             data[2] = 0xFF;
-            data[3] = 0x82;
+            data[3] = (byte)DataType.Int16List;
             data[4] = (byte)(identifier.Length >> 8);
             data[5] = (byte)(identifier.Length);
             int identifierDataOffset = 6;
@@ -61,9 +61,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[6 + (identifier.Length << 2)];
             data[0] = 0x00;
-            data[1] = 0x02;
+            data[1] = (byte)MsgType.Object;
             data[2] = 0xFF;
-            data[3] = 0x84;
+            data[3] = (byte)DataType.Int32List;
             data[4] = (byte)(identifier.Length >> 8);
             data[5] = (byte)(identifier.Length);
             int identifierDataOffset = 6;
@@ -81,7 +81,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 3, (byte)command, 0
+                0, (byte)MsgType.Command, (byte)command, (byte)DataType.Null
             };
             return data;
         }
@@ -93,7 +93,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 4, (byte)property, 0
+                0, (byte)MsgType.Payload, (byte)property, (byte)DataType.Null
             };
             return data;
         }
@@ -105,7 +105,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 4, (byte)property, 2
+                0, (byte)MsgType.Payload, (byte)property, (byte)DataType.Int16
                 , 0, (byte)(payload ? 1 : 0)
             };
             return data;
@@ -115,7 +115,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 4, (byte)property, 2
+                0, (byte)MsgType.Payload, (byte)property, (byte)DataType.Int16
                 , (byte)(payload >> 8), (byte)(payload)
             };
             return data;
@@ -125,7 +125,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[]
             {
-                0, 4, (byte)property, 4
+                0, (byte)MsgType.Payload, (byte)property, (byte)DataType.Int32
                 , (byte)(payload >> 24), (byte)(payload >> 16), (byte)(payload >> 8), (byte)(payload)
             };
             return data;
@@ -140,9 +140,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             int payloadLen = Encoding.UTF8.GetByteCount(payload);
             var data = new byte[6 + (payloadLen)];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x10;
+            data[3] = (byte)DataType.String;
             data[4] = (byte)(payloadLen >> 8);
             data[5] = (byte)(payloadLen);
             // Writes straight into data at offset 6, which is sized to the exact byte count.
@@ -154,9 +154,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[6 + payload.Length];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x10;
+            data[3] = (byte)DataType.String;
             data[4] = (byte)(payload.Length >> 8);
             data[5] = (byte)(payload.Length);
             payload.CopyTo(data, 6);
@@ -167,9 +167,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[6 + (payload.Length << 1)];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x82;
+            data[3] = (byte)DataType.Int16List;
             data[4] = (byte)(payload.Length >> 8);
             data[5] = (byte)(payload.Length);
             int payloadDataOffset = 6;
@@ -185,9 +185,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             var data = new byte[6 + (payload.Length << 2)];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x84;
+            data[3] = (byte)DataType.Int32List;
             data[4] = (byte)(payload.Length >> 8);
             data[5] = (byte)(payload.Length);
             int payloadDataOffset = 6;
@@ -216,9 +216,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             var data = new byte[len];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x90;
+            data[3] = (byte)DataType.StringList;
             data[4] = (byte)(payload.Length >> 8);
             data[5] = (byte)(payload.Length);
             int payloadDataOffset = 6;
@@ -248,9 +248,9 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
             var data = new byte[len];
             data[0] = 0x00;
-            data[1] = 0x04;
+            data[1] = (byte)MsgType.Payload;
             data[2] = (byte)property;
-            data[3] = 0x90;
+            data[3] = (byte)DataType.StringList;
             data[4] = (byte)(payload.Length >> 8);
             data[5] = (byte)(payload.Length);
             int payloadDataOffset = 6;

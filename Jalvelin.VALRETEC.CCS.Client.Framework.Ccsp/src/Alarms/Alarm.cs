@@ -706,7 +706,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
         {
             // The colour is chosen on the dispatcher, so the brush is created on the UI thread.
             // The lock is taken there again because this runs after Update has released it.
-            BeginInvoke(new Action(() =>
+            BeginInvoke(() =>
             {
                 lock (Access)
                 {
@@ -741,7 +741,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Alarms
                         this.SetAlarmRowColor(new SolidColorBrush(Colors.Transparent));
                     }
                 }
-            }));
+            });
         }
 
         private void SetAlarmRowColor(SolidColorBrush color)

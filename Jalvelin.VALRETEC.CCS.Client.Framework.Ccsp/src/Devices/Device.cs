@@ -850,7 +850,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
             {
                 // Folder visibility touches bound UI state, so it is always dispatched. This
                 // requires a running WPF application.
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => { parameterFolder.Value.UpdateVisibility(uri, visible, parameterFolder); }));
+                Application.Current.Dispatcher.BeginInvoke(() => { parameterFolder.Value.UpdateVisibility(uri, visible, parameterFolder); });
                 return;
             }
             else
@@ -859,7 +859,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.Devices
                 {
                     if (child.Value.HasParameterUri(uri))
                     {
-                        Application.Current.Dispatcher.BeginInvoke(new Action(() => { child.Value.UpdateVisibility(uri, visible, child); }));
+                        Application.Current.Dispatcher.BeginInvoke(() => { child.Value.UpdateVisibility(uri, visible, child); });
                         return;
                     }
                     else if (child.Children.Count > 0)
