@@ -109,10 +109,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 				socketEventArg = new SocketAsyncEventArgs();
 				socketEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(OnConnected);
 
-				IPAddress ipAddressV6;
+				IPAddress ipAddress;
 				// Only an IPv6 literal selects an IPv6 socket. Host names and IPv4 literals use
 				// IPv4.
-				if (IPAddress.TryParse(_host, out ipAddressV6) && ipAddressV6.AddressFamily == AddressFamily.InterNetworkV6)
+				if (IPAddress.TryParse(_host, out ipAddress) && ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
 				{
 					_socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
 					socketEventArg.RemoteEndPoint = new DnsEndPoint(_host, _port, AddressFamily.InterNetworkV6);

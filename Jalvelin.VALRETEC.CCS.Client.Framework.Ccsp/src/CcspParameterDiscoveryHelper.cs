@@ -418,10 +418,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                     tableContext.TableQueryMap.Add(parameterTableUri, false);
 
                     //query table childs and add them to child context map
-                    int transactionId2 = NewTransactionId(parameterTableUri);
-                    if (!_ccspClient.Send(transactionId2, CcspUriParser.ToArray(parameterTableUri), CmdType.Invoke, PropType.TABLE_GET_CHILD_NAME, null, TableChildTableNamesResponseHandler))
+                    int childNamesTransactionId = NewTransactionId(parameterTableUri);
+                    if (!_ccspClient.Send(childNamesTransactionId, CcspUriParser.ToArray(parameterTableUri), CmdType.Invoke, PropType.TABLE_GET_CHILD_NAME, null, TableChildTableNamesResponseHandler))
                     {
-                        RemoveFromQueryContextTxnIdMap(parameterTableUri, transactionId2);
+                        RemoveFromQueryContextTxnIdMap(parameterTableUri, childNamesTransactionId);
                         return false;
                     }
                     
@@ -668,9 +668,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
                 RemoveFromTxnIdUriMap(transactionId);
 
-                PropertyDictionary pd = properties;
                 int objectType;
-                if (!pd.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
+                if (!properties.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
                 {
                     NotifyError(uri, new CcspError(ErrorMessage.QueryNoObjectType));
                     return;
@@ -730,10 +729,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                                         qcList.Add(_queryContextMap[uri]);
                                     }
 
-                                    int transactionId2 = NewTransactionId(enumUri);
-                                    if (!_ccspClient.Send(transactionId2, CcspUriParser.ToArray(enumUri), CmdType.Query, PropType.NULL, null, EnumResponseHandler))
+                                    int enumTransactionId = NewTransactionId(enumUri);
+                                    if (!_ccspClient.Send(enumTransactionId, CcspUriParser.ToArray(enumUri), CmdType.Query, PropType.NULL, null, EnumResponseHandler))
                                     {
-                                        RemoveFromTxnIdUriMap(transactionId2);
+                                        RemoveFromTxnIdUriMap(enumTransactionId);
                                     }
                                 }
                                 else
@@ -833,14 +832,14 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
 
                 cp.Notify(uri, properties, false);
-                QueryContext qc2;
+                QueryContext queryContext;
                 lock (_queryContextMap)
                 {
-                    _queryContextMap.TryGetValue(uri, out qc2);
+                    _queryContextMap.TryGetValue(uri, out queryContext);
                 }
 
                 // The context can be gone already, for example after HandleDeviceInactive.
-                if (qc2 == null)
+                if (queryContext == null)
                 {
                     NotifyError(uri, new CcspError(ErrorMessage.NullQueryContext));
                     return;
@@ -848,7 +847,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
 
                 if (!bPutInCache)
                 {
-                    qc2.Parameter = cp;
+                    queryContext.Parameter = cp;
                 }
                 else
                 {
@@ -1159,9 +1158,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
             RemoveFromTxnIdUriMap(transactionId);
 
-            PropertyDictionary pd = properties;
             int objectType;
-            if (!pd.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
+            if (!properties.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
             {
                 NotifyError(uri, new CcspError(ErrorMessage.QueryNoObjectType));
                 return; 
@@ -1572,9 +1570,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             }
             RemoveFromTxnIdUriMap(transactionId);
 
-            PropertyDictionary pd = properties;
             int objectType = 0;
-            if (pd != null && !pd.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
+            if (properties != null && !properties.TryGetValue(PropType.OBJTYPE.ToString(), out objectType))
             {
                 NotifyError(uri, new CcspError(ErrorMessage.QueryNoObjectType));
                 return;
@@ -1809,12 +1806,12 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 
                 if (carray.Length >= 1)
                 {
-                    string s0 = carray[0].ToUpperInvariant();
-                    if (s0.Equals("A"))
+                    string linkKind = carray[0].ToUpperInvariant();
+                    if (linkKind.Equals("A"))
                     {
                         return "";
                     }
-                    else if (s0.Equals("R") && carray.Length >= 2)
+                    else if (linkKind.Equals("R") && carray.Length >= 2)
                     {
                         string[] ss = CcspUriParser.ToArray(uri);
                         string RemoteIp = ss[0];

@@ -168,8 +168,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 int row = Convert.ToInt32(uriIdentities[uriIdentities.Length - 2]);
                 // Strips the last two dot segments (row and column) to get the table's uri. For
                 // example "x.5.2" becomes "x".
-                string paramUri2 = paramUri.Substring(0, paramUri.LastIndexOf('.', paramUri.LastIndexOf('.') - 1));
-                Parameter parameter = _dataModel.Retrieve<Parameter>(paramUri2);
+                string tableUri = paramUri.Substring(0, paramUri.LastIndexOf('.', paramUri.LastIndexOf('.') - 1));
+                Parameter parameter = _dataModel.Retrieve<Parameter>(tableUri);
                 if (parameter == null)
                 {
                     NotifyError(paramUri, new CcspError(ErrorMessage.ParamNull));
@@ -177,7 +177,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
                 }
                 // If the parameter is not a table, the cell reply is dropped and completion is
                 // still signalled.
-                if ((parameter as ParameterTable) is ParameterTable table)
+                if (parameter is ParameterTable table)
                 {
                     table.NotifyCellProperty(row, column, properties, true);
                 }

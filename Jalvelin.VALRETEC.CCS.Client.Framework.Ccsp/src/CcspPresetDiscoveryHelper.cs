@@ -571,9 +571,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             public static string Format()
             {                
-              string errMsg = string.Format("Failed to retrieve the preset list.");
-
-              return errMsg;
+              return "Failed to retrieve the preset list.";
             }
         }
 
@@ -700,9 +698,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
         {
             public static string Format(string command)
             {
-                string errMsg = string.Format("Method call failed: {0}.", command);
-
-                return errMsg;
+                return string.Format("Method call failed: {0}.", command);
             }
         }
         #endregion

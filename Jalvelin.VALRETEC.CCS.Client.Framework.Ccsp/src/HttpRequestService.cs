@@ -270,10 +270,10 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp
             request.ContentType = contentType;
             request.Method = "POST";
 
-            request.BeginGetRequestStream(result => WriteDataToStreamAsnc(result, postData), request);
+            request.BeginGetRequestStream(result => WriteDataToStreamAsync(result, postData), request);
         }
 
-        private void WriteDataToStreamAsnc(IAsyncResult asynchronousResult, string postData)
+        private void WriteDataToStreamAsync(IAsyncResult asynchronousResult, string postData)
         {
             // A null body is not sent.
             if (postData == null)

@@ -108,8 +108,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
         {
             if (OnObjectIdTreeChildrenChanged != null)
             {
-                var arg1 = new ObjectIdTreeChangedEventArgs(addedNode, removedNode);
-                OnObjectIdTreeChildrenChanged(this, arg1);
+                OnObjectIdTreeChildrenChanged(this, new ObjectIdTreeChangedEventArgs(addedNode, removedNode));
             }
         }
 
@@ -117,8 +116,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.Ccsp.SystemTree
         {
             if (OnObjectIdTreeChanged != null)
             {
-                var arg1 = new ObjectIdTreeChangedEventArgs(addedNode, removedNode);
-                OnObjectIdTreeChanged(this, arg1);
+                OnObjectIdTreeChanged(this, new ObjectIdTreeChangedEventArgs(addedNode, removedNode));
             }
         }
 
