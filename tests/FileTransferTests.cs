@@ -146,12 +146,20 @@ namespace Tests
             cancelled.CancelManualEvent = new ManualResetEvent(true);
             Assert.Equal(TransferState.Cancelled, Transfer(RequestType.REQUESTTYPE_FILE_GET, cancelled).Last());
 
-            // a request of no type is dropped, and one its caller cancels while it runs frees the queue
+            // a request of no type is dropped, and one its caller cancels while it runs frees the queue:
+            // the next one, started once a block of the cancelled one has come, runs once, beside it
             DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_NONE, (object)null), null, null));
+            byte[] data = Enumerable.Range(0, 2 * 1024 * 1024).Select(i => (byte)(i * 13)).ToArray();
+            System.IO.File.WriteAllBytes(_frame.Files.PathOf("/cancel.bin"), data);
             object token = new object();
-            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, File("/cancel.txt")), null, token));
+            FileTransferObject running = File("/cancel.bin"), next = File("/cancel.bin");
+            DeviceManager.Instance.Request(new RequestContext(new RequestArguments(FrameFixture.Host, RequestType.REQUESTTYPE_FILE_GET, running), null, token));
             DeviceManager.Instance.CancelRequest(token);
-            Assert.Equal(TransferState.Ended, Transfer(RequestType.REQUESTTYPE_FILE_GET, File("/cancel.txt")).Last());
+            Assert.True(SpinWait.SpinUntil(() => running.State == TransferState.Received, 10000), "no block of the cancelled transfer");
+            List<TransferState> states = Transfer(RequestType.REQUESTTYPE_FILE_GET, next);
+            Assert.Equal(TransferState.Ended, states.Last());
+            Assert.Equal(1, states.Count(s => s == TransferState.Starting));
+            Assert.Equal(data, next.FileData);
 
             // a transfer that cancels itself ends itself, not a request queued behind it with the
             // same (null) token: the last of three missing files queues it while the transfer runs

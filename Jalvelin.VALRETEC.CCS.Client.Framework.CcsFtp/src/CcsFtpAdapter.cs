@@ -7,9 +7,10 @@ using System.Windows;
 namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
 {
     /// <summary>
-    /// Runs queued requests one at a time. _requestMap holds every pending or running request, and
-    /// _executingRequest marks that one has been started and not yet finished. All access to both
-    /// goes through a lock on _requestMap.
+    /// Runs queued requests one at a time. _requestMap holds every pending or running request,
+    /// _executingRequest marks that one has been started and not yet finished, and
+    /// _executingRequestId is the id of the one started last. All access goes through a lock on
+    /// _requestMap.
     /// </summary>
     public class CcsFtpAdapter : IProtocalAdapter
     {
@@ -45,6 +46,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
         /// </summary>
         private static int _requestCounter;
         private bool _executingRequest;
+        private int _executingRequestId;
 
         public CcsFtpAdapter()
         {
@@ -137,6 +139,7 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 {
                     RequestContext rc = keyPair.Value.RequestContext;
                     CcsFtpRequest ftpRequest = keyPair.Value.FtpRequest;
+                    _executingRequestId = keyPair.Key;
 
                     switch (rc.Argument.RequestType)
                     {
@@ -241,14 +244,16 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                 }
                 // For connect and disconnect, only these states end the request, cancelled by its
                 // caller or not. Any other state is passed to the caller while the request stays
-                // queued.
+                // queued. The slot is freed only by the request started last: one cancelled while
+                // it ran may end after the next one has started.
                 if (response.State == TransferState.Error ||
                     response.State == TransferState.Failed ||
                     response.State == TransferState.Completed ||
                     response.State == TransferState.Disconnected)
                 {
                     _requestMap.Remove(requestId);
-                    _executingRequest = false;
+                    if (requestId == _executingRequestId)
+                        _executingRequest = false;
                 }
             }
 
@@ -274,8 +279,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     SendResponse(rc, reqArg, rc.UserToken);
                 }
                 // These states are final, so the entry is removed (unless the caller cancelled it
-                // already) and the next request can run. Any other state is a progress report, and
-                // the entry stays.
+                // already) and, if it is the request started last, the next request can run. Any
+                // other state is a progress report, and the entry stays.
                 if (reqArg.State == TransferState.Ended ||
                     reqArg.State == TransferState.NotRead ||
                     reqArg.State == TransferState.Error ||
@@ -283,7 +288,8 @@ namespace Jalvelin.VALRETEC.CCS.Client.Framework.CcsFtp
                     reqArg.State == TransferState.Cancelled)
                 {
                     _requestMap.Remove(requestId);
-                    _executingRequest = false;
+                    if (requestId == _executingRequestId)
+                        _executingRequest = false;
                 }
             }
 
